@@ -1,0 +1,19 @@
+using Firewall;
+
+namespace FirewallBridge
+{
+    /// <summary>
+    /// Thin adapter that forwards every IRuleStore call to the static FirewallHelper, so the
+    /// blocking logic stays independent of the firewall API.
+    /// </summary>
+    internal sealed class FirewallClient : IRuleStore
+    {
+        public System.Collections.Generic.Dictionary<string, string> LoadRules(string prefix) { return global::Firewall.FirewallHelper.GetRemoteAddressesByPrefix(prefix); }
+        public bool TryAddRule(string name, bool enabled, string protocol, string ports, string addresses) { return global::Firewall.FirewallHelper.CreateRule(name, enabled, protocol, ports, addresses); }
+        public void RemoveRule(string name) { global::Firewall.FirewallHelper.RemoveRulesNamed(name); }
+        /// <summary>
+        /// Read right after a failed TryAddRule to learn why it returned false.
+        /// </summary>
+        public string LastError { get { return global::Firewall.FirewallHelper.LastError; } }
+    }
+}

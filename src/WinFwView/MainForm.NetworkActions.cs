@@ -1,0 +1,6 @@
+namespace WinFwView
+{
+    public partial class MainForm
+    {
+    }
+}
