@@ -12,14 +12,6 @@ using WebFilter;
 
 namespace WinFwView {
     public partial class MainForm : Form {
-        [DllImport("user32.dll")] static extern bool IsWindowEnabled(IntPtr hWnd);
-        [DllImport("user32.dll")] static extern bool EnableWindow(IntPtr hWnd, bool on);
-        [DllImport("user32.dll")] static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
-        [DllImport("netapi32.dll")] static extern int NetGetJoinInformation(string lpServer, out IntPtr lpNameBuffer, out int BufferType);
-
-        [DllImport("user32.dll")] static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll")] static extern bool RedrawWindow(IntPtr hWnd, IntPtr rect, IntPtr region, int flags);
 
         internal static Form BuildIncidentForm(MainForm owner, Incident incident, bool offScreen) {
             var state = new AppState();

@@ -5,20 +5,6 @@ using System.Drawing;
 
 namespace WinFwView {
     public partial class MainForm : Form {
-        [DllImport("user32.dll", EntryPoint="IsWindowEnabled")]
-        private static extern bool IsWindowEnabled(IntPtr hWnd);
-        [DllImport("user32.dll", EntryPoint="EnableWindow")]
-        private static extern bool EnableWindow(IntPtr hWnd, bool enable);
-        [DllImport("user32.dll", EntryPoint="GetWindow")]
-        private static extern IntPtr GetWindow(IntPtr hWnd, uint command);
-        [DllImport("user32.dll", EntryPoint="SendMessageW", CharSet=CharSet.Unicode)]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
-        [DllImport("netapi32.dll", EntryPoint="NetGetJoinInformation")]
-        private static extern int NetGetJoinInformation(string server, out IntPtr nameBuffer, out int joinStatus);
-        [DllImport("user32.dll", EntryPoint="SendMessageW")]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll", EntryPoint="RedrawWindow")]
-        private static extern bool RedrawWindow(IntPtr hWnd, IntPtr rect, IntPtr region, int flags);
 
         private void ShowLicenseDialog() {
             bool unlicensed=!global::App.LicenseManager.Active || global::App.LicenseManager.Key.Length==0;

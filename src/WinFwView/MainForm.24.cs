@@ -14,15 +14,6 @@ namespace WinFwView
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll")] static extern bool IsWindowEnabled(IntPtr h);
-        [DllImport("user32.dll")] static extern bool EnableWindow(IntPtr h, bool enable);
-        [DllImport("user32.dll")] static extern IntPtr GetWindow(IntPtr hWnd, uint wCmd);
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr SendMessageW(IntPtr h, int msg, IntPtr wp, string lp);
-        [DllImport("netapi32.dll")]
-        static extern int NetGetJoinInformation(string lpServer, out IntPtr lpNameBuffer, out int BufferType);
-        [DllImport("user32.dll")] static extern IntPtr SendMessageW(IntPtr h, int msg, IntPtr wp, IntPtr lp);
-        [DllImport("user32.dll")] static extern bool RedrawWindow(IntPtr h, IntPtr r, IntPtr u, int f);
-        [DllImport("user32.dll")] static extern bool IsWindowVisible(IntPtr h);
         /// <summary>
         /// Runs the report builder on the UI thread, because the builders read ListView rows and
         /// form state that belong to that thread. A background caller blocks until the UI thread

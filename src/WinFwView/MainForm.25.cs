@@ -16,28 +16,6 @@ using Firewall;
 
 namespace WinFwView {
     public partial class MainForm : Form {
-        [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")]
-        static extern bool IsWindowEnabled(IntPtr hWnd);
-        [DllImport("user32.dll", EntryPoint = "EnableWindow")]
-        static extern bool EnableWindow(IntPtr hWnd, bool enable);
-        [DllImport("user32.dll", EntryPoint = "GetWindow")]
-        static extern IntPtr GetWindow(IntPtr hWnd, uint command);
-        [DllImport("user32.dll", EntryPoint = "SendMessageW", CharSet = CharSet.Unicode)]
-        static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
-        [DllImport("netapi32.dll", EntryPoint = "NetGetJoinInformation")]
-        static extern int NetGetJoinInformation(string server, out IntPtr nameBuffer, out int status);
-        [DllImport("netapi32.dll", EntryPoint = "NetApiBufferFree")]
-        static extern int NetApiBufferFree(IntPtr buffer);
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll", EntryPoint = "RedrawWindow")]
-        static extern bool RedrawWindow(IntPtr hWnd, IntPtr rect, IntPtr region, int flags);
-        [DllImport("user32.dll", EntryPoint = "IsWindowVisible")]
-        static extern bool IsWindowVisible(IntPtr hWnd);
-        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-        static extern bool DestroyIcon(IntPtr icon);
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        static extern IntPtr SendMessageW2(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         /// <summary>
         /// Builds a report on one program given as a full path or a bare exe name. A bare name is

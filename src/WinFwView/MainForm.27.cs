@@ -15,35 +15,6 @@ namespace WinFwView
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")]
-        private static extern bool IsWindowEnabled(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "EnableWindow")]
-        private static extern bool EnableWindow(IntPtr hWnd, bool bEnable);
-
-        [DllImport("user32.dll", EntryPoint = "GetWindow")]
-        private static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
-
-        [DllImport("user32.dll", EntryPoint = "SendMessageW", CharSet = CharSet.Unicode)]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int Msg, IntPtr wParam, string lParam);
-
-        [DllImport("netapi32.dll", EntryPoint = "NetGetJoinInformation")]
-        private static extern int NetGetJoinInformation(string lpServer, out IntPtr lpNameBuffer, out int BufferType);
-
-        [DllImport("netapi32.dll", EntryPoint = "NetApiBufferFree")]
-        private static extern int NetApiBufferFree(IntPtr Buffer);
-
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam);
-
-        [DllImport("user32.dll", EntryPoint = "RedrawWindow")]
-        private static extern bool RedrawWindow(IntPtr hWnd, IntPtr lprcUpdate, IntPtr hrgnUpdate, int flags);
-
-        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-        private static extern bool DestroyIcon(IntPtr hIcon);
-
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        private static extern IntPtr SendMessageW2(IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam);
 
         private static void RenderMarkdown(RichTextBox b, string t)
         {

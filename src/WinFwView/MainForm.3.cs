@@ -13,32 +13,6 @@ using Firewall;
 
 public partial class MainForm : Form
 {
-  [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")]
-  static extern bool IsWindowEnabled(IntPtr hWnd);
-
-  [DllImport("user32.dll", EntryPoint = "EnableWindow")]
-  static extern bool EnableWindow(IntPtr hWnd, bool enable);
-
-  [DllImport("user32.dll", EntryPoint = "GetWindow")]
-  static extern IntPtr GetWindow(IntPtr hWnd, uint command);
-
-  [DllImport("user32.dll", EntryPoint = "SendMessageW", CharSet = CharSet.Unicode)]
-  static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
-
-  [DllImport("netapi32.dll", EntryPoint = "NetGetJoinInformation")]
-  static extern int NetGetJoinInformation(string server, out IntPtr nameBuffer, out int joinStatus);
-
-  [DllImport("netapi32.dll", EntryPoint = "NetApiBufferFree")]
-  static extern int NetApiBufferFree(IntPtr buffer);
-
-  [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-  static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
-  [DllImport("user32.dll", EntryPoint = "RedrawWindow")]
-  static extern bool RedrawWindow(IntPtr hWnd, IntPtr updateRect, IntPtr updateRegion, int flags);
-
-  [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-  static extern IntPtr SendMessageW2(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
   // Opens the incident form on sample incidents, checks its controls and layout,
   // and writes screenshots and a result file to the temp folder.

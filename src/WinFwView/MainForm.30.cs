@@ -11,20 +11,6 @@ using Firewall;
 namespace WinFwView {
 
     public partial class MainForm : Form {
-        [DllImport("user32.dll")]
-        private static extern bool IsWindowEnabled(IntPtr hWnd);
-        [DllImport("user32.dll")]
-        private static extern bool EnableWindow(IntPtr hWnd, bool enable);
-        [DllImport("user32.dll")]
-        private static extern IntPtr GetWindow(IntPtr hWnd, uint command);
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
-        [DllImport("netapi32.dll")]
-        private static extern int NetGetJoinInformation(string server, out IntPtr nameBuffer, out int joinStatus);
-        [DllImport("user32.dll")]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll")]
-        private static extern bool RedrawWindow(IntPtr hWnd, IntPtr updateRect, IntPtr updateRegion, int flags);
 
         private void ShowNotificationSettings()
         {

@@ -14,20 +14,6 @@ namespace WinFwView
 {
   public partial class MainForm : Form
   {
-    [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")]
-    private static extern bool IsWindowEnabled(IntPtr hWnd);
-    [DllImport("user32.dll", EntryPoint = "EnableWindow")]
-    private static extern bool EnableWindow(IntPtr hWnd, bool bEnable);
-    [DllImport("user32.dll", EntryPoint = "GetWindow")]
-    private static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
-    [DllImport("user32.dll", EntryPoint = "SendMessageW", CharSet = CharSet.Unicode)]
-    private static extern IntPtr SendMessageW(IntPtr hWnd, int wMsg, IntPtr wParam, string lParam);
-    [DllImport("netapi32.dll", EntryPoint = "NetGetJoinInformation")]
-    private static extern int NetGetJoinInformation(string server, out IntPtr domain, out int joinStatus);
-    [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-    private static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-    [DllImport("user32.dll", EntryPoint = "RedrawWindow")]
-    private static extern bool RedrawWindow(IntPtr hWnd, IntPtr lprcUpdate, IntPtr hrgnUpdate, int flags);
 
     bool ApplyPortMode(IWin32Window owner, int port, string proto, bool ban)
     {

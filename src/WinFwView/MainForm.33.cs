@@ -17,18 +17,7 @@ namespace WinFwView
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")] static extern bool IsWindowEnabled(IntPtr hWnd);
-        [DllImport("user32.dll", EntryPoint = "EnableWindow")] static extern bool EnableWindow(IntPtr hWnd, bool enable);
-        [DllImport("user32.dll", EntryPoint = "GetWindow")] static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
-        [DllImport("user32.dll", EntryPoint = "SendMessageW", CharSet = CharSet.Unicode)] static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
         // machine's domain/workgroup membership
-        [DllImport("netapi32.dll", EntryPoint = "NetGetJoinInformation")]
-        static extern int NetGetJoinInformation(string lpServer, out IntPtr lpNameBuffer, out int BufferType);
-        [DllImport("netapi32.dll", EntryPoint = "NetApiBufferFree")]
-        static extern int NetApiBufferFree(IntPtr Buffer);
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")] static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll", EntryPoint = "RedrawWindow")] static extern bool RedrawWindow(IntPtr hWnd, IntPtr lprc, IntPtr hrgn, int flags);
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")] static extern IntPtr SendMessageW2(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         void ShowConnectionDetail()
         {

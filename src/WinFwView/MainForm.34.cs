@@ -18,8 +18,6 @@ namespace WinFwView
 {
 	public partial class MainForm : Form
 	{
-		[DllImport("user32.dll")]
-		private static extern bool IsWindowVisible(IntPtr handle);
 
 		/// <summary>
 		/// Modal toggle dialog; the window is disposed in finally whether or not ShowDialog throws.

@@ -14,23 +14,12 @@ namespace WinFwView
     public partial class MainForm : Form
     {
         #region Win32: window state
-        [DllImport("user32.dll")]
-        private static extern bool IsWindowEnabled(IntPtr h);
         #endregion
 
         #region Win32: windows, messages, domain join
-        [DllImport("user32.dll")] private static extern bool EnableWindow(IntPtr h, bool enable);
-        [DllImport("user32.dll")] private static extern IntPtr GetWindow(IntPtr h, uint cmd);
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern IntPtr SendMessageW(IntPtr h, int msg, IntPtr wParam, string lParam);
-        [DllImport("netapi32.dll")] private static extern int NetGetJoinInformation(string server, out IntPtr name, out int type);
         #endregion
 
         #region Win32: redraw and icons
-        [DllImport("user32.dll")] private static extern IntPtr SendMessageW(IntPtr h, int msg, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll")] private static extern bool RedrawWindow(IntPtr h, IntPtr rect, IntPtr rgn, int flags);
-        [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr h);
-        [DllImport("user32.dll")] private static extern bool DestroyIcon(IntPtr icon);
         #endregion
 
         #region Firewall changes

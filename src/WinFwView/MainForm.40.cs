@@ -14,32 +14,6 @@ namespace WinFwView
 {
     public partial class MainForm : Form
     {
-        [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")]
-        private static extern bool IsWindowEnabled(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "EnableWindow")]
-        private static extern bool EnableWindow(IntPtr hWnd, bool enable);
-
-        [DllImport("user32.dll", EntryPoint = "GetWindow")]
-        private static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
-
-        [DllImport("user32.dll", EntryPoint = "SendMessageW", CharSet = CharSet.Unicode)]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
-
-        [DllImport("netapi32.dll", EntryPoint = "NetGetJoinInformation")]
-        private static extern int NetGetJoinInformation(string server, out IntPtr name, out int type);
-
-        [DllImport("netapi32.dll", EntryPoint = "NetApiBufferFree")]
-        private static extern int NetApiBufferFree(IntPtr buffer);
-
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
-        [DllImport("user32.dll", EntryPoint = "RedrawWindow")]
-        private static extern bool RedrawWindow(IntPtr hWnd, IntPtr rect, IntPtr region, int flags);
-
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        private static extern IntPtr SendMessageW2(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         /// <summary>Unusual traffic / quarantine configuration.</summary>
         private void BuildAutoProtectionDialog()

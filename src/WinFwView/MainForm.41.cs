@@ -13,25 +13,6 @@ namespace WinFwView
 {
     public partial class MainForm : System.Windows.Forms.Form
     {
-        [DllImport("user32.dll")]
-        private static extern bool IsWindowEnabled(System.IntPtr hWnd);
-        [DllImport("user32.dll")]
-        private static extern bool EnableWindow(System.IntPtr hWnd, bool enable);
-        [DllImport("user32.dll")]
-        private static extern System.IntPtr GetWindow(System.IntPtr hWnd, uint uCmd);
-        [DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-        private static extern System.IntPtr SendMessageW(System.IntPtr hWnd, int msg, System.IntPtr wParam, string lParam);
-        [DllImport("netapi32.dll")]
-        private static extern int NetGetJoinInformation(
-            string server, out System.IntPtr bufptr, out int joinStatus);
-        [DllImport("netapi32.dll")]
-        private static extern int NetApiBufferFree(System.IntPtr bufptr);
-        [DllImport("user32.dll")]
-        private static extern System.IntPtr SendMessageW(System.IntPtr hWnd, int msg, System.IntPtr wParam, System.IntPtr lParam);
-        [DllImport("user32.dll")]
-        private static extern bool RedrawWindow(System.IntPtr hWnd, System.IntPtr rcUpdate, System.IntPtr hrgnUpdate, int flags);
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        private static extern System.IntPtr SendMessageW2(System.IntPtr hWnd, int msg, System.IntPtr wParam, System.IntPtr lParam);
 
         private void ShowQuarantineDialog(string programName = null, string programPath = null)
         {

@@ -1,23 +1,5 @@
 namespace WinFwView {
   public partial class MainForm : System.Windows.Forms.Form {
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool IsWindowEnabled(System.IntPtr hWnd);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool EnableWindow(System.IntPtr hWnd, bool enable);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern System.IntPtr GetWindow(System.IntPtr hWnd, uint command);
-    [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    private static extern System.IntPtr SendMessageW(System.IntPtr hWnd, int msg, System.IntPtr wParam, string lParam);
-    [System.Runtime.InteropServices.DllImport("netapi32.dll")]
-    private static extern int NetGetJoinInformation(string server, out System.IntPtr nameBuffer, out int status);
-    [System.Runtime.InteropServices.DllImport("netapi32.dll")]
-    private static extern int NetApiBufferFree(System.IntPtr buffer);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern System.IntPtr SendMessageW(System.IntPtr hWnd, int msg, System.IntPtr wParam, System.IntPtr lParam);
-    [System.Runtime.InteropServices.DllImport("user32.dll")]
-    private static extern bool RedrawWindow(System.IntPtr hWnd, System.IntPtr updateRect, System.IntPtr updateRegion, int flags);
-    [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SendMessageW")]
-    private static extern System.IntPtr SendMessageW2(System.IntPtr hWnd, int msg, System.IntPtr wParam, System.IntPtr lParam);
 
     // ---- quarantine: message + ask action -------------------------------------
     private void ShowQuarantineDialog(WebFilter.ProgramState item) {

@@ -20,8 +20,6 @@ namespace WinFwView
         /// Frees an icon handle made by native code. A .NET Icon built from a handle does not
         /// destroy that handle itself.
         /// </summary>
-        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-        private static extern bool DestroyIcon(IntPtr handle);
 
         private void CheckForUpdates()
         {

@@ -46,20 +46,10 @@ public partial class MainForm : Form {
         WriteRegistryString("TabName", MainTabs != null && MainTabs.SelectedTab != null ? MainTabs.SelectedTab.Text : "ALL"); WriteRegistryInt("SortCol", sortColumn); WriteRegistryInt("SortAsc", sortAscending?1:0); WriteRegistryInt("RuleFilter", SortColumn); WriteRegistryInt("HideLoopback", IsProtectionRunning?1:0);
         } catch {}
     }
-    [DllImport("user32.dll")] static extern bool IsWindowEnabled(IntPtr h);
-    [DllImport("user32.dll")] static extern bool EnableWindow(IntPtr h, bool enable);
-    [DllImport("user32.dll")] static extern IntPtr GetWindow(IntPtr h, uint c);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr SendMessageW(IntPtr h, int m, IntPtr wp, string lp);
-    [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
-    static extern int NetGetJoinInformation(string server, out IntPtr name, out int type);   // type: 0=Unknown 1=Workgroup 2=Domain
-    [DllImport("netapi32.dll")] static extern int NetApiBufferFree(IntPtr buf);
 
-    [DllImport("user32.dll")] static extern IntPtr SendMessageW(IntPtr h, int m, IntPtr wp, IntPtr lp);
-    [DllImport("user32.dll")] static extern bool RedrawWindow(IntPtr h, IntPtr r, IntPtr rgn, int f);
     /// <summary>
     /// Same SendMessageW export as above, bound under a separate name.
     /// </summary>
-    [DllImport("user32.dll", EntryPoint = "SendMessageW")] static extern IntPtr SendMessageW2(IntPtr h, int m, IntPtr wp, IntPtr lp);
 
     void BuildMenuBar() {
         MenuActions menu = new MenuActions(); menu.Form = this;

@@ -15,13 +15,6 @@ namespace WinFwView
 {
 	public partial class MainForm : Form
 	{
-		[DllImport("netapi32.dll")] static extern int NetGetJoinInformation(string server, out IntPtr name, out int type);
-		[DllImport("user32.dll")] static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-		[DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
-		[DllImport("user32.dll")] static extern bool RedrawWindow(IntPtr hWnd, IntPtr lprcUpdate, IntPtr hrgnUpdate, int flags);
-		[DllImport("user32.dll")] static extern bool EnableWindow(IntPtr hWnd, bool bEnable);
-		[DllImport("user32.dll")] static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
-		[DllImport("user32.dll")] static extern bool IsWindowEnabled(IntPtr hWnd);
 		
 		void ShowForwardingDialog()
 		{

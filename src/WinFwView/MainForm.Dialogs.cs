@@ -17,13 +17,6 @@ namespace WinFwView
 {
     public partial class MainForm
     {
-        [DllImport("user32.dll")] static extern bool IsWindowEnabled(IntPtr hWnd);
-        [DllImport("user32.dll")] static extern bool EnableWindow(IntPtr hWnd, bool bEnable);
-        [DllImport("user32.dll")] static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
-        [DllImport("netapi32.dll")] static extern int NetGetJoinInformation(string server, out IntPtr nameBuf, out int join);
-        [DllImport("user32.dll")] static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll")] static extern bool RedrawWindow(IntPtr hWnd, IntPtr lprc, IntPtr hrgn, int flags);
 
         private static string BuildDnsRulesReport()
         {

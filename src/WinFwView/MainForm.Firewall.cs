@@ -11,35 +11,6 @@ namespace WinFwView
 {
     public partial class MainForm
     {
-        [DllImport("user32.dll")]
-        private static extern bool IsWindowEnabled(IntPtr hWnd);
-
-        [DllImport("user32.dll")]
-        private static extern bool EnableWindow(IntPtr hWnd, bool bEnable);
-
-        [DllImport("user32.dll")]
-        private static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
-
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, string lParam);
-
-        [DllImport("netapi32.dll")]
-        private static extern int NetGetJoinInformation(string lpServer, out IntPtr lpNameBuffer, out int bufferType);
-
-        [DllImport("netapi32.dll")]
-        private static extern int NetApiBufferFree(IntPtr buffer);
-
-        [DllImport("user32.dll")]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-
-        [DllImport("user32.dll")]
-        private static extern bool RedrawWindow(IntPtr hWnd, IntPtr lprcUpdate, IntPtr hrgnUpdate, int flags);
-
-        [DllImport("user32.dll")]
-        private static extern bool IsWindowVisible(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        private static extern IntPtr SendMessageW2(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         private void RefreshVpnList(List<VpnSession> users, string status, bool ofRemote)
         {

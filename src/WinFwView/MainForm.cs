@@ -14,38 +14,6 @@ using Firewall;
 
 namespace WinFwView {
     public partial class MainForm : Form {
-        [DllImport("user32.dll", EntryPoint = "IsWindowEnabled")]
-        private static extern bool IsWindowEnabled(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "EnableWindow")]
-        private static extern bool EnableWindow(IntPtr hWnd, bool enable);
-
-        [DllImport("user32.dll", EntryPoint = "GetWindow")]
-        private static extern IntPtr GetWindow(IntPtr hWnd, uint command);
-
-        [DllImport("user32.dll", EntryPoint = "SendMessageW", CharSet = CharSet.Unicode)]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int message, IntPtr wParam, string lParam);
-
-        [DllImport("netapi32.dll", EntryPoint = "NetGetJoinInformation")]
-        private static extern int NetGetJoinInformation(string server, out IntPtr nameBuffer, out int joinStatus);
-
-        [DllImport("netapi32.dll", EntryPoint = "NetApiBufferFree")]
-        private static extern int NetApiBufferFree(IntPtr buffer);
-
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int message, IntPtr wParam, IntPtr lParam);
-
-        [DllImport("user32.dll", EntryPoint = "RedrawWindow")]
-        private static extern bool RedrawWindow(IntPtr hWnd, IntPtr updateRect, IntPtr updateRegion, int flags);
-
-        [DllImport("user32.dll", EntryPoint = "IsWindowVisible")]
-        private static extern bool IsWindowVisible(IntPtr hWnd);
-
-        [DllImport("user32.dll", EntryPoint = "DestroyIcon")]
-        private static extern bool DestroyIcon(IntPtr icon);
-
-        [DllImport("user32.dll", EntryPoint = "SendMessageW")]
-        private static extern IntPtr SendMessageW2(IntPtr hWnd, int message, IntPtr wParam, IntPtr lParam);
 
         // ---- Blocked today ----
         private void ReturnToBlockedPage() {

@@ -18,11 +18,6 @@ namespace WinFwView
     // and turns each decision into matching OUTBOUND firewall rules.
     public partial class OutboundGuard
     {
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        private static extern uint GetLongPathName(string p, StringBuilder buf, uint n);
-
-        [DllImport("kernel32.dll")]
-        private static extern ulong GetTickCount64();
 
         // decision tables the tab renders from; loaded from InstallPath at startup
         private readonly Dictionary<string, bool> Flags = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);                  // program -> allowed?

@@ -11,11 +11,6 @@ namespace WinFwView
     // Turns the raw firewall rule list into a plain-English outbound summary.
     public partial class OutboundGuard
     {
-        [DllImport("kernel32.dll", EntryPoint = "GetTickCount64")]
-        private static extern ulong GetTickCount64();
-
-        [DllImport("kernel32.dll", EntryPoint = "GetLongPathName", CharSet = CharSet.Unicode)]
-        private static extern uint GetLongPathName(string path, StringBuilder buffer, uint size);
 
         // ---------------- who owns a rule ----------------
 

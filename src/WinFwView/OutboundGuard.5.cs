@@ -26,8 +26,6 @@ namespace WinFwView
 
     public partial class OutboundGuard
     {
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        private static extern uint GetLongPathName(string shortName, StringBuilder longName, uint cch);
 
         public void AllowLan(string program)
         {

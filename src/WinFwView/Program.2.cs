@@ -10,22 +10,6 @@ namespace WinFwView {
     using Firewall;
     using WebFilter;
     public partial class MainForm : Form {
-        [DllImport("user32.dll")]
-        private static extern bool IsWindowEnabled(IntPtr hWnd);
-        [DllImport("user32.dll")]
-        private static extern bool EnableWindow(IntPtr hWnd, bool enable);
-        [DllImport("user32.dll")]
-        private static extern IntPtr GetWindow(IntPtr hWnd, uint command);
-        [DllImport("user32.dll", CharSet=CharSet.Unicode)]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int message, IntPtr wParam, [MarshalAs(UnmanagedType.LPWStr)] string lParam);
-        [DllImport("netapi32.dll")]
-        private static extern int NetGetJoinInformation([MarshalAs(UnmanagedType.LPWStr)] string server, out IntPtr nameBuffer, out int joinStatus);
-        [DllImport("user32.dll")]
-        private static extern IntPtr SendMessageW(IntPtr hWnd, int message, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll")]
-        private static extern bool RedrawWindow(IntPtr hWnd, IntPtr updateRect, IntPtr updateRegion, int flags);
-        [DllImport("user32.dll")]
-        private static extern bool IsWindowVisible(IntPtr hWnd);
         /// <summary>
         /// Fills every overview tile and the status banner from one snapshot. Returns at once when
         /// the report panel is not built yet. Each tile key used below must exist in Tiles, or the

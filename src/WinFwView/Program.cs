@@ -998,25 +998,5 @@ namespace WinFwView
 			this.SaveCheckState(findings, DateTime.UtcNow);
 		}
 
-		[DllImport("user32.dll", EntryPoint = "IsWindowEnabled")]
-		private static extern bool IsWindowEnabled(IntPtr hWnd);
-
-		[DllImport("user32.dll", EntryPoint = "EnableWindow")]
-		private static extern bool EnableWindow(IntPtr hWnd, bool enable);
-
-		[DllImport("user32.dll", EntryPoint = "GetWindow")]
-		private static extern IntPtr GetWindow(IntPtr hWnd, uint command);
-
-		[DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "SendMessageW")]
-		private static extern IntPtr SendMessageW(IntPtr hWnd, int message, IntPtr wParam, string lParam);
-
-		[DllImport("netapi32.dll", EntryPoint = "NetGetJoinInformation")]
-		private static extern int NetGetJoinInformation(string server, out IntPtr nameBuffer, out int joinStatus);
-
-		[DllImport("user32.dll", EntryPoint = "SendMessageW")]
-		private static extern IntPtr SendMessageW(IntPtr hWnd, int message, IntPtr wParam, IntPtr lParam);
-
-		[DllImport("user32.dll", EntryPoint = "RedrawWindow")]
-		private static extern bool RedrawWindow(IntPtr hWnd, IntPtr updateRect, IntPtr updateRegion, int flags);
 	}
 }

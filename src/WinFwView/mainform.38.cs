@@ -15,15 +15,6 @@ using WebFilter;
 
 namespace WinFwView {
 public partial class MainForm : Form {
-  [DllImport("user32.dll")] static extern bool IsWindowEnabled(IntPtr hwnd);
-  [DllImport("user32.dll")] static extern bool EnableWindow(IntPtr hwnd, bool on);
-  [DllImport("user32.dll")] static extern IntPtr GetWindow(IntPtr hwnd, uint cmd);
-  [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern IntPtr SendMessageW(IntPtr hwnd, int msg, IntPtr wp, string lp);
-  [DllImport("netapi32.dll")] static extern int NetGetJoinInformation(string server, out IntPtr name, out int joinType);
-  [DllImport("netapi32.dll")] static extern int NetApiBufferFree(IntPtr buf);
-  [DllImport("user32.dll")] static extern IntPtr SendMessageW(IntPtr hwnd, int msg, IntPtr wp, IntPtr lp);
-  [DllImport("user32.dll")] static extern bool RedrawWindow(IntPtr hwnd, IntPtr rect, IntPtr rgn, int flags);
-  [DllImport("user32.dll", EntryPoint = "SendMessageW")] static extern IntPtr SendMessageW2(IntPtr hwnd, int msg, IntPtr wp, IntPtr lp);
 
   static string BuildAttackSummary(ActivityReport @do) {
     // The "from N addresses" part appears only when Warnings is above zero. The time window
