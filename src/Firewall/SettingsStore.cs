@@ -1,9 +1,9 @@
 using System.Security.Principal;
 
-namespace Firewall {
+namespace App.Controls {
     // The settings live under HKCU\Software\Quametix: they are per-user choices and need no administrator
     // rights to write.
-    internal static class SettingsStore {
+    internal static partial class SettingsStore {
         public static string ReadSetting(string key, string Default) {
             try {
                 using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Quametix")) {

@@ -229,7 +229,7 @@ namespace WinFwView
         }
 
         /// <summary>"2 hours", "3 days", "1 week", "Never", ... from ban duration</summary>
-        private static string FormatBanDuration(Ban b)
+        private static string FormatBanDuration(BanRecord b)
         {
             if (b.Expires == null) return "Never";
             // The duration is rounded to whole hours, e.g. 48 gives "2 days", 336 gives "2 weeks"
@@ -252,11 +252,11 @@ namespace WinFwView
         /// <summary>Re-render the banned list, but only rebuild the rows when the displayed data changed.</summary>
         private void RefreshBanList()
         {
-            List<Ban> list = banStore.Active;
+            List<BanRecord> list = banStore.Active;
 
             // Snapshot of the displayed data.
             var snap = new System.Text.StringBuilder();
-            foreach (Ban b in list)
+            foreach (BanRecord b in list)
                 snap.Append(b.Ip).Append('|').Append(b.Attempts).Append('|').Append(b.Expires).Append('|')
                     .Append(b.UnderAttack).Append('|').Append(b.Reason).Append('|').Append(Whois.Owner(StripIpRange(b.Ip)).Length > 0).Append(';');
             string s = snap.ToString();
@@ -274,7 +274,7 @@ namespace WinFwView
                 string[] terms = FilterBox != null ? FilterBox.Text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
                                                    : new string[0];
 
-                foreach (Ban b in list)
+                foreach (BanRecord b in list)
                 {
                     if (terms.Length > 0)
                     {
@@ -333,7 +333,7 @@ namespace WinFwView
         {
             if (string.IsNullOrEmpty(key) || BlockIfViewerMode()) return;
             // The key must match the stored Ip text exactly, including a "start-end" range.
-            Ban existing = banStore.Active.FirstOrDefault(b => b.Ip == key);
+            BanRecord existing = banStore.Active.FirstOrDefault(b => b.Ip == key);
             if (existing == null) return;
             if (!ShowBanEditor(existing)) return;
 
@@ -344,7 +344,7 @@ namespace WinFwView
             statusLabel.Text = "ban " + key + " updated";
         }
 
-        private bool ShowBanEditor(Ban existing)
+        private bool ShowBanEditor(BanRecord existing)
         {
             string ip1 = StripIpRange(existing.Ip);
             string ip2 = (existing.Ip.IndexOf('-') > 0) ? existing.Ip.Substring(existing.Ip.IndexOf('-') + 1) : "";
@@ -452,7 +452,7 @@ namespace WinFwView
             finally { if (dlg != null) dlg.Dispose(); }
         }
 
-        private static string BanDurationCode(Ban b)
+        private static string BanDurationCode(BanRecord b)
         {
             string d = FormatBanDuration(b);
             return d == "Never" ? "never" : d == "1 hour" ? "h" : d == "1 day" ? "d" : d == "1 week" ? "w" : d == "1 month" ? "m" : "";

@@ -159,10 +159,10 @@ namespace WinFwView {
             return count == 0 ? "(no matching rules)" : sb.ToString();
         }
         string DescribeBans() {
-            List<Ban> bans = banStore.Active;
+            List<BanRecord> bans = banStore.Active;
             if (bans.Count == 0) return "(no bans)";
             StringBuilder sb = new StringBuilder();
-            foreach (Ban b in bans) sb.AppendLine(b.Ip + "  banned " + b.Banned.ToString("yyyy-MM-dd HH:mm") + "  length " + BanStatusText(b) + "  expires " + (b.Expires.HasValue ? b.Expires.Value.ToString("yyyy-MM-dd HH:mm") : "never") + "  attempts since ban " + b.Attempts + "  (" + BanReasonText(b) + ")");
+            foreach (BanRecord b in bans) sb.AppendLine(b.Ip + "  banned " + b.Banned.ToString("yyyy-MM-dd HH:mm") + "  length " + BanStatusText(b) + "  expires " + (b.Expires.HasValue ? b.Expires.Value.ToString("yyyy-MM-dd HH:mm") : "never") + "  attempts since ban " + b.Attempts + "  (" + BanReasonText(b) + ")");
             // The explanation line is added once, only if at least one ban came from Under Attack
             // mode.
             if (bans.Any(b => IsUnderAttack(b))) sb.AppendLine("'(Under Attack)' after the length = Under Attack mode made this ban last at least 1 month (normal length: " + ProtectionSettings.DescribeHours(ProtectionSettings.AutoBanHours) + ").");

@@ -387,14 +387,14 @@ namespace WinFwView
 
         #region Ban, event and port labels
         // Ban reason, with the offence number from the second offence on.
-        private static string BanReasonText(Ban ban)
+        private static string BanReasonText(BanRecord ban)
         {
             // The offence number is shown only from the second offence on, so first bans show just
             // the reason.
             return (ban.Reason ?? "") + (ban.Offense > 1 ? "  [" + ban.Offense + ". offence]" : "");
         }
 
-        private static string BanStatusText(Ban ban)
+        private static string BanStatusText(BanRecord ban)
         {
             return FormatBanDuration(ban) + (ban.UnderAttack ? " (Under Attack)" : "");
         }

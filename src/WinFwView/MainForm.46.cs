@@ -277,7 +277,7 @@ namespace WinFwView {
       return valueLabel;
     }
     void RefreshRuleMap() { RuleMap.Refresh(); }
-    static bool IsPermanentBan(Ban ban) { return !ban.Expires.HasValue; }
+    static bool IsPermanentBan(BanRecord ban) { return !ban.Expires.HasValue; }
     void RefreshConnections() {
       ConnectionRefresh refresh = new ConnectionRefresh();
       refresh.owner = this;

@@ -273,7 +273,7 @@ namespace WinFwView
             return evt.Severity >= 1 && (DateTime.UtcNow - evt.TimeUtc).TotalHours < 1 && evt.Rule != "reset";
         }
 
-        private static string GetBanIp(Ban ban) { return ban.Ip; }
+        private static string GetBanIp(BanRecord ban) { return ban.Ip; }
         private static DateTime GetChangeTime2(FirewallChange change) { return change.Time; }
         private static string ToTextOrEmpty(object value) { return value == null ? "" : value.ToString(); }
         private static bool IsPositive(long value) { return value > 0; }

@@ -216,7 +216,7 @@ namespace WinFwView
             /// Counts only automatic bans made at or after Since; Banned is converted to UTC
             /// because Since is compared as UTC.
             /// </summary>
-            public bool MatchesAutoBan(Ban ban)
+            public bool MatchesAutoBan(BanRecord ban)
             {
                 return ban.Auto && DateTimeConvert.ToUtc(ban.Banned) >= Since;
             }
@@ -237,7 +237,7 @@ namespace WinFwView
 
             public DateTime Since;
 
-            public List<Ban> Bans;
+            public List<BanRecord> Bans;
 
             public List<LoginFailure> Failures;
 

@@ -12,7 +12,7 @@ namespace App.Controls
 {
     // Shared settings-file helpers: cross-process locks, atomic reads and writes, merging of
     // concurrently edited lists and the settings-history log.
-    internal static class SettingsStore
+    internal static partial class SettingsStore
     {
         /// <summary>
         /// The history log is rotated once it grows past this size, keeping one previous file as

@@ -1,0 +1,4 @@
+namespace App.Controls
+{
+    public static class AuditRules { public class AuditSnapshot { } }
+}

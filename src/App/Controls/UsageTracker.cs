@@ -1,0 +1,5 @@
+namespace App.Controls
+{
+    public class UsageTracker { }
+    public class DisplayOptions { }
+}

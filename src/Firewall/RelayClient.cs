@@ -1,0 +1,4 @@
+namespace Firewall
+{
+    public static class RelayClient { public class RelayTimings { } }
+}

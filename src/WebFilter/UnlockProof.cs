@@ -1,0 +1,5 @@
+namespace WebFilter
+{
+    public class UnlockProof { }
+    public class TokenInfo { }
+}

@@ -1,0 +1,4 @@
+namespace WinFwView
+{
+    public class Conn { }
+}

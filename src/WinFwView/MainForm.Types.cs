@@ -1,0 +1,6 @@
+namespace WinFwView
+{
+    public class AttackDialogContext { }
+    public class DialogHolder22 { }
+    public class GroupStoreHolder { }
+}
