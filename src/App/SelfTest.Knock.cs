@@ -26,7 +26,7 @@ namespace App
         {
             if (NetworkInfo.IsPrivateAddress(address)) return "LAN address";
             if (NetworkInfo.IsLoopbackAddress(address)) return "this computer's own address";
-            string range = global::Firewall.H.a(address);
+            string range = global::Firewall.ProxyRanges.ProviderOf(address);
             if (range != null) return range + " address";
             return AbuseReporter.ExplainNotReported(address);
         }
@@ -147,7 +147,7 @@ namespace App
             Func<IEnumerable<string>> savedOwnList = AbuseReporter.PhoneAddressSource;
             Func<IEnumerable<string>> savedServerPrefixes = AbuseReporter.VpnAddressSource;
             Func<string, string> savedClassify = AbuseReporter.FirewallRuleLookup;
-            Func<string, bool> savedSelf = AbuseReporter.app;
+            Func<string, bool> savedSelf = AbuseReporter.IsOwnIpv6PrefixCheck;
 
             string dir = Path.Combine(Path.GetTempPath(),
                 "quametix-knock-" + Guid.NewGuid().ToString("N"));
@@ -416,7 +416,7 @@ namespace App
                 AbuseReporter.PhoneAddressSource = () => new[] { "93.184.216.34" };
                 AbuseReporter.VpnAddressSource = () => new[] { "203.0.113.90" };
                 AbuseReporter.FirewallRuleLookup = ip => null;
-                AbuseReporter.app = ip => false;
+                AbuseReporter.IsOwnIpv6PrefixCheck = ip => false;
                 AddressLabelFunc = DescribeAddress;
 
                 // ---- Never banned: LAN, this computer, whitelist, own addresses, CDN ----
@@ -550,7 +550,7 @@ namespace App
                 AbuseReporter.PhoneAddressSource = savedOwnList;
                 AbuseReporter.VpnAddressSource = savedServerPrefixes;
                 AbuseReporter.FirewallRuleLookup = savedClassify;
-                AbuseReporter.app = savedSelf;
+                AbuseReporter.IsOwnIpv6PrefixCheck = savedSelf;
                 // Cleanup errors are ignored so they cannot turn a passing run into an exception.
                 try { Directory.Delete(dir, true); } catch { }
             }

@@ -353,9 +353,9 @@ namespace App
                         { session.IsClosed = true; toRecheck.Add(session); }
                         // A device session open for two minutes is checked once for an older
                         // session from the same address on the same port.
-                        if (rule.Mode == "device" && session.State == "device" && !session.hit && session.ElapsedAt(now).TotalSeconds >= 120)
+                        if (rule.Mode == "device" && session.State == "device" && !session.IsFlagged && session.ElapsedAt(now).TotalSeconds >= 120)
                         {
-                            session.hit = true;
+                            session.IsFlagged = true;
                             int others = openSessions.Values.Count(delegate(ConnectionSession other)
                             {
                                 // Counts other open sessions from the same address on the same

@@ -277,7 +277,7 @@ namespace Firewall
 		// The addresses the origin lock allows: the built-in networks plus the loaded Cloudflare list.
 		public static List<string> GetAllowedAddresses()
 		{
-			var result = new List<string>(H.esw);
+			var result = new List<string>(ProxyRanges.Ranges);
 			try
 			{
 				if (File.Exists(RangesFile)) result.AddRange(File.ReadAllLines(RangesFile).Select(delegate(string line) { return line.Trim(); }).Where(delegate(string line) { return line.Length > 0; }));
@@ -288,7 +288,7 @@ namespace Firewall
 
 		public static bool IsCloudflareAddress(string address)
 		{
-			if (H.a(address) != null) return true;
+			if (ProxyRanges.ProviderOf(address) != null) return true;
 			byte[] start, end;
 			if (!global::App.Controls.ScanExceptionList.TryParseRange(address, out start, out end)) return false;
 			return GetCloudflareRanges().Any(delegate(byte[][] range) { return range[0].Length == start.Length && global::App.Controls.ScanExceptionList.CompareAddresses(start, range[0]) >= 0 && global::App.Controls.ScanExceptionList.CompareAddresses(start, range[1]) <= 0; });
@@ -616,7 +616,7 @@ namespace Firewall
 			var stamp = Clock().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + " UTC";
 			for (int start = 0; start < toRemove.Count; start += BatchSize)
 			{
-				error = client.AddListEntries(accountId, list.Id, toRemove.Skip(start).Take(BatchSize));
+				error = client.RemoveListEntries(accountId, list.Id, toRemove.Skip(start).Take(BatchSize));
 				if (error != null) return "removing from " + BanListName + ": " + error;
 				removed += Math.Min(BatchSize, toRemove.Count - start);
 			}
@@ -1185,7 +1185,7 @@ namespace Firewall
 			var savedAllowList = AllowListEntries; var savedExtensions = ExtensionSource; var savedApply = ApplyRule; var savedGet = HttpGet;
 			var savedReporterFolder = AbuseReporter.DataFolder; var savedWhitelisted = AbuseReporter.IsWhitelistedCheck; var savedOwn = AbuseReporter.IsOwnAddressCheck;
 			var savedOwnSource = AbuseReporter.OwnAddressSource; var savedPhoneSource = AbuseReporter.PhoneAddressSource;
-			var savedVpnSource = AbuseReporter.VpnAddressSource; var savedRuleLookup = AbuseReporter.FirewallRuleLookup; var savedApp = AbuseReporter.app;
+			var savedVpnSource = AbuseReporter.VpnAddressSource; var savedRuleLookup = AbuseReporter.FirewallRuleLookup; var savedApp = AbuseReporter.IsOwnIpv6PrefixCheck;
 			var dir = Path.Combine(Path.GetTempPath(), "quametix-cloudflare-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 			try
 			{
@@ -1207,7 +1207,7 @@ namespace Firewall
 				AbuseReporter.PhoneAddressSource = () => new[] { "93.184.216.34" };
 				AbuseReporter.VpnAddressSource = () => new[] { "203.0.113.60" };
 				AbuseReporter.FirewallRuleLookup = ip => null;
-				AbuseReporter.app = ip => ip.StartsWith("2a01:4f8:aa:bb:", StringComparison.OrdinalIgnoreCase);
+				AbuseReporter.IsOwnIpv6PrefixCheck = ip => ip.StartsWith("2a01:4f8:aa:bb:", StringComparison.OrdinalIgnoreCase);
 				ReverseLookup = ip => AbuseReporter.ExplainNotReported(ip);
 				var now = new DateTime(2026, 10, 31, 12, 0, 0, DateTimeKind.Utc);
 				var fakeNow = now;
@@ -1460,7 +1460,7 @@ namespace Firewall
 				lock (StatusLock) cloudflareRanges = null;
 				AbuseReporter.DataFolder = savedReporterFolder; AbuseReporter.IsWhitelistedCheck = savedWhitelisted; AbuseReporter.IsOwnAddressCheck = savedOwn;
 				AbuseReporter.OwnAddressSource = savedOwnSource; AbuseReporter.PhoneAddressSource = savedPhoneSource;
-				AbuseReporter.VpnAddressSource = savedVpnSource; AbuseReporter.FirewallRuleLookup = savedRuleLookup; AbuseReporter.app = savedApp;
+				AbuseReporter.VpnAddressSource = savedVpnSource; AbuseReporter.FirewallRuleLookup = savedRuleLookup; AbuseReporter.IsOwnIpv6PrefixCheck = savedApp;
 				try { Directory.Delete(dir, true); } catch { }
 			}
 			report.AppendLine("RESULT: " + failures + " failed. Fake Cloudflare, temporary folder - nothing was sent, no firewall rule or setting of this computer changed.");

@@ -293,7 +293,7 @@ namespace Firewall
 						break;
 
 					case "update_status":
-						CachedStatus.A(r);
+						CachedStatus.WriteStatus(r);
 						r["ok"] = true;
 						break;
 
@@ -314,8 +314,8 @@ namespace Firewall
 						break;
 
 					case "update_check":
-						CachedStatus.c();
-						CachedStatus.A(r);
+						CachedStatus.CheckNow();
+						CachedStatus.WriteStatus(r);
 						r["ok"] = true;
 						break;
 
@@ -335,9 +335,9 @@ namespace Firewall
 						break;
 
 					case "update_install":
-						var bad = CachedStatus.D();
+						var bad = CachedStatus.InstallNow();
 						if (bad != null) return Error(bad);
-						CachedStatus.A(r);
+						CachedStatus.WriteStatus(r);
 						r["ok"] = true;
 						break;
 

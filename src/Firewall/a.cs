@@ -11,7 +11,7 @@ namespace Firewall {
         /// Reports failure by returning false rather than throwing. LastError then holds the
         /// reason.
         /// </summary>
-        bool TryAddRule(string ruleName, bool inbound, string protocol, string ports, string addresses);
+        bool TryAddRule(string ruleName, bool inbound, string remoteAddresses, string description, string grouping);
         void RemoveRule(string ruleName);
         string LastError { get; }
     }
@@ -24,7 +24,13 @@ namespace Firewall {
         Starting,
         Running,
         Stopping,
-        Stopped
+        Stopped,
+        // The same values as button roles (DialogFrame.StyleButton): Plain = work the role out,
+        // Standard = a plain button, Primary = the filled default button, Link = a text action.
+        Plain = Idle,
+        Standard = Running,
+        Primary = Starting,
+        Link = Stopping
     }
 
     internal enum Mode2 {

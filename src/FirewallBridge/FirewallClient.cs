@@ -9,7 +9,7 @@ namespace FirewallBridge
     internal sealed class FirewallClient : IRuleStore
     {
         public System.Collections.Generic.Dictionary<string, string> LoadRules(string prefix) { return global::Firewall.FirewallHelper.GetRemoteAddressesByPrefix(prefix); }
-        public bool TryAddRule(string name, bool enabled, string protocol, string ports, string addresses) { return global::Firewall.FirewallHelper.CreateRule(name, enabled, protocol, ports, addresses); }
+        public bool TryAddRule(string name, bool inbound, string remoteAddresses, string description, string grouping) { return global::Firewall.FirewallHelper.CreateRule(name, inbound, remoteAddresses, description, grouping); }
         public void RemoveRule(string name) { global::Firewall.FirewallHelper.RemoveRulesNamed(name); }
         /// <summary>
         /// Read right after a failed TryAddRule to learn why it returned false.

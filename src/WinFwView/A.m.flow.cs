@@ -285,7 +285,7 @@ namespace WinFwView
                 if (MessageDialogs.Show(window,
                         "No AI is set up yet.\n\nUse the Quametix AI relay service (comes with your Quametix license: Help > AI relay service), or install an AI tool (Claude Code) on this computer.\n\nOpen the AI relay service settings now?",
                         "Ask AI", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes && owner == null)
-                    ShowAiRelaySettings();
+                    ShowAiRelayDialog();
                 return null;
             }
 

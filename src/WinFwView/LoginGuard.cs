@@ -1419,11 +1419,11 @@ namespace WinFwView
             if (!policy.Enforcing)
             {
                 foreach (FilterEntry e in hits)
-                    if (e.Actions.Block || e.Actions.Report || e.Actions.Ban) WebFilterEngine.RecordFilterHit(e.Description);
+                    if (e.Flags.Block || e.Flags.Report || e.Flags.Ban) WebFilterEngine.RecordFilterHit(e.Description);
                 return;
             }
-            FilterEntry ban = hits.FirstOrDefault(e => e.Actions.Ban);
-            FilterEntry hit = ban ?? hits.FirstOrDefault(e => e.Actions.Report);
+            FilterEntry ban = hits.FirstOrDefault(e => e.Flags.Ban);
+            FilterEntry hit = ban ?? hits.FirstOrDefault(e => e.Flags.Report);
             if (hit == null) return;
             string ip = NormalizeIp(request.ClientIp);
             if (ip == null || NetworkInfo.IsLoopbackAddress(ip)) return;

@@ -378,7 +378,7 @@ namespace WinFwView
             if (ScheduleBar != null) ScheduleBar.Visible = (tab == "Reports");
             FooterPanel.Visible = (tab == "Vpn");
             IncidentsPanel.Visible = (tab == "Web");
-            if (tab == "Web") { RefreshBlockedList(); RefreshWebscanLog(); }
+            if (tab == "Web") { RefreshBlockedList(); RefreshWebProtectionInfo(); }
             // Resetting the load time to DateTime.MinValue forces RefreshVpnUsers to reload the
             // allowed-VPN list on every visit to the page.
             if (tab == "Vpn") { AllowedVpnLoadedUtc = DateTime.MinValue; RefreshVpnUsers(); }

@@ -168,7 +168,7 @@ namespace WinFwView
             }));
             string question = details.ToString();
             menu.Items.Add(new ToolStripMenuItem("Ask AI about this adapter", null,
-                delegate { OpenAiPanel(question); }));
+                delegate { OpenAskAi("Explain this network adapter in plain words: its addresses, network profile and firewall settings - is anything unusual or risky?", question); }));
             return menu;
         }
 
@@ -217,7 +217,7 @@ namespace WinFwView
                 watch.RefreshTimer = new System.Threading.Timer(UpdateLanRulesSafely, null, Timeout.Infinite, Timeout.Infinite);
                 NetworkChange.NetworkAddressChanged += watch.OnRefreshTick;
             }
-            if (ReadRegistryInt("McpOn", 0) != 0)
+            if (ReadRegistryInt("McpEnabled", 0) != 0)
             {
                 ConfigureMcpServer();
                 string token = ReadRegistryString("McpToken", "");
@@ -255,10 +255,10 @@ namespace WinFwView
             // name.
             if (ev.Kind == null && ev.Pid > 4 && !string.IsNullOrEmpty(ev.Process) && ev.Process != "-")
             {
-                string path = TrafficMonitor.FindProcessPath(ev.Process, ev.Pid);
+                string path = TrafficMonitor.NormalizeProgram(ev.Process, ev.Pid);
                 if (path != null)
                 {
-                    ScriptPackage script = ScriptResolver.ReadScript(ev.Pid, path);
+                    ScriptPackage script = ScriptResolver.TryGetCached(ev.Pid, path);
                     if (script != null) ev.Script = ScriptResolver.DisplayName(script);
                     else ScriptResolver.QueueResolve(ev.Pid, path);
                 }
@@ -495,7 +495,7 @@ namespace WinFwView
             bool pending = IsApprovalPending;
             // The pending flag is used once: it is passed to Drain here and then cleared.
             IsApprovalPending = false;
-            string act = DeviceStore.Drain(DateTime.UtcNow, IsQuietHours(), count, pending);
+            string act = DeviceStore.NextAction(DateTime.UtcNow, IsQuietHours(), count, pending);
             if (act == "summary") { ShowHeldSummary(); return; }
             if (act != "show") return;
             context.LogEvent = null;
@@ -607,7 +607,7 @@ namespace WinFwView
             int count;
             lock (SeenEvents) count = EventQueue.Count;
             if (count == 0) return;
-            DeviceStore.ShowNow = true;
+            DeviceStore.ShowLatched = true;
             ProcessOutboundQueue();
         }
 

@@ -46,8 +46,8 @@ namespace WinFwView {
             editor.LeftPanel = new Panel {
                 Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.White
             };
-            editor.CanvasPanel = new Panel { Location = Point.Empty, Size = new Size(scale(820), scale(600)), BackColor = Color.White };
-            editor.LeftPanel.Controls.Add(editor.CanvasPanel);
+            editor.GroupsPanel = new Panel { Location = Point.Empty, Size = new Size(scale(820), scale(600)), BackColor = Color.White };
+            editor.LeftPanel.Controls.Add(editor.GroupsPanel);
             // Cleared until the whole window is built; it is assigned near the end, so nothing
             // tries to fit the form before every group exists.
             editor.RefreshLayout = null;
@@ -108,11 +108,11 @@ namespace WinFwView {
             editor.NotifyCustomersBox = addOption("Duration or service downtime above threshold", incident.Duration);
             editor.PublicBox = addOption("Two or more EU Member States affected", incident.Spread);
             editor.PostmortemBox = addOption("Data losses (availability, integrity, confidentiality)", incident.DataLoss);
-            editor.EconomicBox = addOption("Economic impact above threshold", incident.Economic);
+            editor.OtherOptionBox = addOption("Economic impact above threshold", incident.Economic);
 
             editor.OptionBoxes = new[] {
                 editor.AffectsWebBox, editor.AffectsApiBox, editor.AffectsLoginBox, editor.AffectsPaymentsBox,
-                editor.NotifyCustomersBox, editor.PublicBox, editor.PostmortemBox, editor.EconomicBox
+                editor.NotifyCustomersBox, editor.PublicBox, editor.PostmortemBox, editor.OtherOptionBox
             };
 
             editor.ExtraPanel = new Panel { BackColor = Color.White };
@@ -354,7 +354,7 @@ namespace WinFwView {
             // allowance, plus the list's real content height with at least 150. For example, at
             // 100% with a 60px header, a 600px canvas and a 300px list, that gives 60+56+450+302 =
             // 868.
-            int wantedHeight = editor.Mode.Height + scale(56) + (editor.CanvasPanel.Height - editor.ItemCount) + Math.Max(scale(150), editor.Editor.ContentHeight + 2);
+            int wantedHeight = editor.Mode.Height + scale(56) + (editor.GroupsPanel.Height - editor.ItemCount) + Math.Max(scale(150), editor.Editor.ContentHeight + 2);
             // Width is only ever narrowed, to fit the work area; height is kept between 360 units
             // and the work-area height minus the frame.
             form.ClientSize = new Size(Math.Min(form.ClientSize.Width, workArea.Width - frameWidth), Math.Max(scale(360), Math.Min(wantedHeight, workArea.Height - frameHeight)));

@@ -42,7 +42,7 @@ namespace WinFwView
                 string own=inet?Whois.Owner(g.Key):"",cc=inet?Whois.Country(g.Key):"";
                 // Private addresses are checked before the whitelist, so a whitelisted LAN address
                 // shows only [LAN]. At most five distinct account names are listed per address.
-                sb.AppendLine("  "+g.Key+(own.Length>0?" "+own:"")+(cc.Length>0?", "+cc:"")+(!inet||NetworkInfo.IsPrivateAddress(g.Key)?" [LAN]":ScanExceptionList.IsAddressAllowed(g.Key)?" [whitelisted - not an attack]":"")+": "+g.Count()+"x "+string.Join("/",g.Select(lf=>lf.Service).Distinct().ToArray())+(g.Any(lf=>!string.IsNullOrEmpty(lf.Account))?", users "+string.Join(", ",g.Where(lf=>!string.IsNullOrEmpty(lf.Account)).Select(lf=>lf.Account).Distinct().Take(5).ToArray()):"")+", last "+last.Time.ToString("MM-dd HH:mm")+(last.Action.Length>0?" -> "+last.Action:""));
+                sb.AppendLine("  "+g.Key+(own.Length>0?" "+own:"")+(cc.Length>0?", "+cc:"")+(!inet||NetworkInfo.IsPrivateAddress(g.Key)?" [LAN]":ScanExceptionList.IsAddressAllowed(g.Key)?" [whitelisted - not an attack]":"")+": "+g.Count()+"x "+string.Join("/",g.Select(lf=>lf.Service).Distinct().ToArray())+(g.Any(lf=>!string.IsNullOrEmpty(lf.User))?", users "+string.Join(", ",g.Where(lf=>!string.IsNullOrEmpty(lf.User)).Select(lf=>lf.User).Distinct().Take(5).ToArray()):"")+", last "+last.Time.ToString("MM-dd HH:mm")+(last.Action.Length>0?" -> "+last.Action:""));
             }
             return sb.ToString();
         }
@@ -89,7 +89,7 @@ namespace WinFwView
             // adds nothing.
             sb.AppendLine("Banned now: "+(banStore.IsBanned(ip)?"yes":"no")+ScanExceptionList.IsAddressAllowed(ip).ToString().Replace("True","; on the whitelist").Replace("False",""));
             List<LoginFailure> lf; lock(loginFailures) lf=loginFailures.Where(f=>f.Ip==ip).ToList();
-            if (lf.Count>0) sb.AppendLine("Failed logins from it: "+lf.Count+" ("+string.Join(", ",lf.Select(f=>DescribeFailure(f)).Distinct().Take(5).ToArray())+")");
+            if (lf.Count>0) sb.AppendLine("Failed logins from it: "+lf.Count+" ("+string.Join(", ",lf.Select(f=>LoginGuard.DescribeFailure(f)).Distinct().Take(5).ToArray())+")");
             List<FwEvent> ev; lock(LogEvents) ev=LogEvents.Where(x=>x.Ip==ip).ToList();
             if (ev.Count>0)
             {
@@ -149,7 +149,7 @@ static string ItemRowText(ListView lv, ListViewItem it)
                 // Name, display name and UPN are added as they are, including any null or
                 // duplicate values.
                 if (allowed!=null) foreach (var a in allowed) { names.Add(a.User); names.Add(a.Name); names.Add(a.Upn); }
-                lock(loginFailures) names.AddRange(loginFailures.Select(f=>f.Account));
+                lock(loginFailures) names.AddRange(loginFailures.Select(f=>f.User));
                 AiTextRedactor.RegisterNames(names);
             }
             catch {}

@@ -58,8 +58,8 @@ namespace WinFwView {
                 try { FileInfo fi = new FileInfo(exe); r.AppendLine("  size " + fi.Length.ToString("N0") + " bytes, modified " + fi.LastWriteTime.ToString("yyyy-MM-dd")); } catch { }
                 // Both sides are normalised so that differences in path spelling do not hide a
                 // decision.
-                List<string[]> winMine = outboundGuard.Entries.Where(e => OutboundGuard.Norm(e[1]) == OutboundGuard.Norm(exe)).ToList();
-                r.AppendLine("  outbound decision: " + (winMine.Count > 0 ? string.Join("; ", winMine.Select(e => e[0] + " about " + e[2] + " " + OutboundGuard.Age(e[3])).ToArray()) : "none")
+                List<string[]> winMine = outboundGuard.Entries.Where(e => OutboundGuard.NormalizePath(e[2]) == OutboundGuard.NormalizePath(exe)).ToList();
+                r.AppendLine("  outbound decision: " + (winMine.Count > 0 ? string.Join("; ", winMine.Select(e => e[0] + " about " + e[2] + " " + e[1]).ToArray()) : "none")
                              + (outboundGuard.TrustedNames.Any(n => string.Equals(n, Path.GetFileName(exe), StringComparison.OrdinalIgnoreCase)) ? "; a program of this name is allowed in all versions (publisher + place: same place, one folder may change, same publisher)" : ""));
             }
             r.AppendLine("Firewall rules naming it:");

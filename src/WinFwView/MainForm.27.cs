@@ -487,7 +487,7 @@ namespace WinFwView
             if (!closer.Closing) closer.Form.ShowDialog(this);
             closer.Form.Dispose();
             // A missing result is treated as no findings.
-            List<Finding> findings = bus ?? new List<Finding>();
+            List<Finding> findings = scanFindings ?? new List<Finding>();
             statusLabel.Text = ScanStatusText();
             ComputeRulesHash(findings);
         }

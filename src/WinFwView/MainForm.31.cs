@@ -368,7 +368,7 @@ namespace WinFwView
     /// from an empty name. Input is limited to 40 characters, the same as the registration name
     /// box.
     /// </summary>
-    static string ShowTextPrompt(IWin32Window owner, string title, string line, string initial)
+    static string PromptPhoneName(IWin32Window owner, string title, string line, string initial)
     {
       using (Form dlg = new Form())
       {

@@ -162,7 +162,7 @@ namespace WinFwView
                     }
                     else
                     {
-                        TrayAlerts.Notify("watch", "🔓 " + event_.Device + " unlocked " + DeviceApprovalService.FormatPorts(event_.Ports), event_.Device + " unlocked " + DeviceApprovalService.FormatPorts(event_.Ports) + " for " + ApprovalStore.MaskAddress(event_.Ip) + " until " + DateTimeConvert.ToLocal(event_.Until).ToString("HH:mm") + (event_.Severity >= 2 ? " - from an UNUSUAL country (" + event_.Country + ")" : ""), event_.Severity >= 2 ? ToolTipIcon.Warning : ToolTipIcon.Info, CreateOpenAction("watched", event_.Device));
+                        TrayAlerts.Notify("watch", "🔓 " + event_.Device + " unlocked " + DeviceApprovalService.DescribePorts(event_.Ports), event_.Device + " unlocked " + DeviceApprovalService.DescribePorts(event_.Ports) + " for " + ApprovalStore.MaskAddress(event_.Ip) + " until " + DateTimeConvert.ToLocal(event_.Until).ToString("HH:mm") + (event_.Severity >= 2 ? " - from an UNUSUAL country (" + event_.Country + ")" : ""), event_.Severity >= 2 ? ToolTipIcon.Warning : ToolTipIcon.Info, CreateOpenAction("watched", event_.Device));
                     }
                 }
             }
@@ -191,7 +191,7 @@ namespace WinFwView
             var detail = SelectedRule = new ContentPanel();
             detail.Header.Title = "Watched ports";
             detail.Header.BackClicked += ToggleView;
-            deviceApprovalButton = detail.AddChip("Device approval...", true, false);
+            PillButton deviceApprovalButton = detail.AddChip("Device approval...", true, false);
             acceptButton = detail.AddChip("Accept + watch...", false, false);
             closePortButton = detail.AddChip("Close port...", false, false);
             allowToggle = detail.AddChip("That's me", false, false);
@@ -203,7 +203,7 @@ namespace WinFwView
             ToolTips.SetToolTip(banButton, "Ban the address and close the port");
             askAiButton2 = detail.AddChip("Ask AI", false, false);
             detail.Notice.MultiSelect = false;
-            detail.Notice.A(new[] { "Time", "Address", "Owner / Country", "Duration", "Device / Assessment" }, new[] { 15f, 22f, 20f, 11f, 32f }, new[] { "dim", "bold", "text", "text", "text" });
+            detail.Notice.SetColumns(new[] { "Time", "Address", "Owner / Country", "Duration", "Device / Assessment" }, new[] { 15f, 22f, 20f, 11f, 32f }, new[] { "dim", "bold", "text", "text", "text" });
             DetailsBox = new RichTextBox { ReadOnly = true, BorderStyle = BorderStyle.None, DetectUrls = false, Font = Theme.GetCachedFont(9.75f, FontStyle.Regular), TabStop = false, BackColor = Color.White };
             detail.SetSideContent(DetailsBox);
             detail.SplitRatio = 0.42f;
@@ -354,7 +354,7 @@ namespace WinFwView
                 watching.Add(ApprovalStore.PortLabel(accepted_.HitCount) + ": accepted" + (accepted_.Enabled ? " + watched" : " (not watched)") + " - open to everybody, review " + DateTimeConvert.ToLocal(accepted_.ExpiresAt).ToString("yyyy-MM-dd") + (accepted_.IsExpired(moment) ? " (DUE)" : ""));
             }
             page.Header.BodyText = "Every allowed connection from the internet to a watched port: who, from where, how long - and whether it was a registered phone (device approval), an address a firewall allow rule whitelists (e.g. IPBan_GlobalWhitelist), a network you confirmed (\"that's me\") or unknown. An unknown session of a minute asks \"was that you?\". Right-click a row: Who is, Filter log, Ban, That's me." + (watching.Count > 0 ? "  " + string.Join("  ·  ", watching.ToArray()) : "  No port is watched yet - accept a risk or switch on device approval from a finding on the Security check page.") + (state == null || state.Relayer != "unsupported" ? "" : "  The Quametix relayer does not support device approval yet.") + (state != null && !state.Stale ? "" : "  (The protection service has not reported for a while.)") + (isAdministrator ? "" : " Viewer mode: changes need administrator rights.");
-            page.Notice.A(rows);
+            page.Notice.SetItems(rows);
             page.SetNotice(rows.Count > 0 ? "" : watchedCount == 0 ? "Nothing is watched yet." : "No connection from the internet to a watched port yet.");
             page.DetailVisible = true;
             page.LayoutChildren();

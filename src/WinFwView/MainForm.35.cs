@@ -177,7 +177,7 @@ namespace WinFwView
                 // are still written; the count check below then fails if steps are missing.
                 try
                 {
-                    job.OwnerForm.RunSecurityCheck(tracker);
+                    job.OwnerForm.RunSecurityChecks(tracker);
                 }
                 catch
                 {

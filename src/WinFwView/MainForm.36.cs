@@ -101,7 +101,7 @@ namespace WinFwView
                 item.ToolTipText = change.Title.Length > 400 ? change.Title.Substring(0, 400) + "..." : change.Title;
                 items.Add(item);
             }
-            panel.Notice.A(items);
+            panel.Notice.SetItems(items);
             panel.SetNotice(changes.Count > 0 ? "" : FirewallWatcher.On ? "No other program changed the firewall " + period + "." : "The firewall change watch is off.");
             panel.LayoutChildren();
             SetStatusText("FwChanges", FormatCount(changes.Count, "change", "changes"));

@@ -235,7 +235,7 @@ namespace WinFwView
                     refresh();
                 };
                 protectBtn.Click += OnLogButtonClick;
-                lockdownBtn.Click += delegate(object _, EventArgs __) { ShowLockdown(); refresh(); };
+                lockdownBtn.Click += delegate(object _, EventArgs __) { ShowLockdownDialog(); refresh(); };
                 EventHandler assist4 = delegate(object _, EventArgs __) { InspectUnusualProgram(current()); };
                 analyzeBtn.Click += assist4;
 

@@ -26,7 +26,7 @@ namespace WinFwView
             // Without a tray notifier nothing can be shown, so no registry marks are touched
             // either.
             if (!TrayAlerts.Attached) return;
-            var s = CachedStatus.Read();
+            var s = CachedStatus.Load();
             // No cached service status means that there is nothing to compare yet.
             if (s == null) return;
             var now = DateTime.UtcNow;
@@ -42,7 +42,7 @@ namespace WinFwView
                 // The registry mark is written only when Notify returns true. If the notice could
                 // not be shown, it is tried again on the next check instead of being lost.
                 if (TrayAlerts.Notify("update",
-                        "Quametix updated to " + CachedStatus.Describe(last),
+                        "Quametix updated to " + CachedStatus.FormatVersion(current),
                         "Your protection is running with the new version.",
                         ToolTipIcon.Info, new Action(ResetAndFocusList)))
                     WriteRegistryString("NotifyUpdDone", last);
@@ -66,7 +66,7 @@ namespace WinFwView
                     if (ReadRegistryString("NotifyUpdAnn", "") != mark
                         && TrayAlerts.Notify("update",
                               "Quametix update at " + at.ToLocalTime().ToString("HH:mm"),
-                              "Quametix " + CachedStatus.Describe(v) + " will be installed at " + at.ToLocalTime().ToString("HH:mm")
+                              "Quametix " + CachedStatus.FormatVersion(v) + " will be installed at " + at.ToLocalTime().ToString("HH:mm")
                               + ". The protection restarts for a few seconds; Quametix opens again by itself.",
                               ToolTipIcon.Info, new Action(ResetAndFocusView)))
                         WriteRegistryString("NotifyUpdAnn", mark);
@@ -75,8 +75,8 @@ namespace WinFwView
                          && ReadRegistryString("NotifyUpdAvail", "") != avail)
                 {
                     if (TrayAlerts.Notify("update",
-                            "Quametix " + CachedStatus.Describe(v) + " is available",
-                            "Quametix " + CachedStatus.Describe(v) + " is available - Help > Check for updates.",
+                            "Quametix " + CachedStatus.FormatVersion(v) + " is available",
+                            "Quametix " + CachedStatus.FormatVersion(v) + " is available - Help > Check for updates.",
                             ToolTipIcon.Info, new Action(ResetAndFocusStatus)))
                         WriteRegistryString("NotifyUpdAvail", avail);
                 }
@@ -162,10 +162,10 @@ namespace WinFwView
             bool running;
             var s = FetchUpdateStatus(out running);
             var sb = new StringBuilder();
-            sb.AppendLine("Installed version: " + CachedStatus.Current + " (" + CachedStatus.Describe(CachedStatus.Current) + ")");
+            sb.AppendLine("Installed version: " + CachedStatus.Current + " (" + CachedStatus.FormatVersion(CachedStatus.Current) + ")");
             // An empty "mode" from the service falls back to the cached mode, so the report shows
             // a mode even when the service did not send one.
-            sb.AppendLine("Update mode: " + CachedStatus.Describe(CachedStatus.ParseMode(PipeClient.GetString(s, "mode").Length > 0 ? PipeClient.GetString(s, "mode") : CachedStatus.ModeName(CachedStatus.CurrentMode)))
+            sb.AppendLine("Update mode: " + CachedStatus.DescribeMode(CachedStatus.ParseMode(PipeClient.GetString(s, "mode").Length > 0 ? PipeClient.GetString(s, "mode") : CachedStatus.ModeName(CachedStatus.CurrentMode)))
                           + " (Help > Check for updates...; machine-wide, administrator)");
             DateTime last = DateTimeConvert.ParseUtc(PipeClient.GetString(s, "lastCheckUtc"));
             // ParseUtc yields MinValue for a missing time, and MinValue is shown as "not yet"
@@ -648,7 +648,7 @@ namespace WinFwView
         {
             // A user closing the window hides it to the tray instead of exiting. Layouts are saved
             // first so they survive later.
-            if (e.CloseReason == CloseReason.UserClosing && !box && trayIcon != null)
+            if (e.CloseReason == CloseReason.UserClosing && !isExiting && trayIcon != null)
             {
                 e.Cancel = true;
                 SaveColumnLayouts();

@@ -209,7 +209,7 @@ namespace WinFwView
 
         void OnRefreshIcons(object sender, EventArgs e)
         {
-            this.RefreshIcons();
+            this.ShowWebProtectionDialog();
         }
 
         void OnRefreshRules(object sender, EventArgs e)
@@ -310,7 +310,7 @@ namespace WinFwView
 
         void OnRescan(object sender, EventArgs e)
         {
-            this.Rescan();
+            this.ShowAbuseReportingDialog();
         }
 
         void OnCloseForm(object sender, EventArgs e)
@@ -365,7 +365,7 @@ namespace WinFwView
 
         void OnRunReport(object sender, EventArgs e)
         {
-            this.ShowTipsDialog();
+            this.ShowLicenseDialog();
         }
 
         void OnApplyFilter(object sender, EventArgs e)
@@ -385,7 +385,7 @@ namespace WinFwView
 
         void OnRunDiagnostics(object sender, EventArgs e)
         {
-            this.RunDiagnostics();
+            this.ShowAiRelayDialog();
         }
 
         void OnShowSetupDialog(object sender, EventArgs e)
@@ -869,12 +869,12 @@ namespace WinFwView
 
         void OnShowTipsDialog(object sender, EventArgs e)
         {
-            this.ShowTipsDialog();
+            this.ShowLicenseDialog();
         }
 
         void OnResetView(object sender, EventArgs e)
         {
-            this.ResetView();
+            this.RefreshLicenseStatus();
         }
 
         /// <summary>

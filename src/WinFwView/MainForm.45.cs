@@ -259,7 +259,7 @@ namespace WinFwView
         private void RefreshWebPanel(object sender, EventArgs E)
         {
             // The panel is hidden only when it is visible and no context menu holds IsSaving.
-            if (IncidentsPanel.Visible && !IsSaving) HideDetailsPanel();
+            if (IncidentsPanel.Visible && !IsSaving) RefreshBlockedList();
         }
         private void BeginWebMenuSuppression(object sender, System.ComponentModel.CancelEventArgs E) => IsSaving = true;
         private void EndWebMenuSuppression(object sender, ToolStripDropDownClosedEventArgs E) => IsSaving = false;
@@ -285,7 +285,7 @@ namespace WinFwView
         }
 
         private void UnbanWebAddress(object sender, EventArgs E) => FilterLogByAddress(ReadSelectedSubItem(IncidentsList, 1));
-        private void ClearWebEntries(object sender, EventArgs E) => ClearWebLog();
+        private void ClearWebEntries(object sender, EventArgs E) => ShowWebProtectionDialog();
         private void ExportWebEntries(object sender, EventArgs E) => ShowCloudflareSettings();
         private void BeginWebDetailSuppression(object sender, System.ComponentModel.CancelEventArgs E) => IsSaving = true;
         private void EndWebDetailSuppression(object sender, ToolStripDropDownClosedEventArgs E) => IsSaving = false;

@@ -441,7 +441,7 @@ namespace WinFwView
         void OnExportClicked(object sender, EventArgs e) { ShowPrivateDnsDialog(); }
         void OnDeleteClicked(object sender, EventArgs e) { ShowPublicWifiDialog(); }
         void OnApplyClicked(object sender, EventArgs e) { ShowLockdownDialog(); }
-        void OnResetClicked(object sender, EventArgs e) { ShowIncidents(); }
+        void OnResetClicked(object sender, EventArgs e) { ShowAbuseReportingDialog(); }
         void OnOpenFirewallClicked(object sender, EventArgs e) { ProblemReporter.ShowSettingsDialog(this); }
         void OnFilterClicked(object sender, EventArgs e) { ShowSentLogDialog(); }
         void OnSettingsClicked(object sender, EventArgs e) { ShowHistoryDialog(); }

@@ -374,7 +374,7 @@ public partial class MainForm : Form {
 
   void OnSplitFindings(object sender, EventArgs ev) {
     // The ignored list opens only when at least one finding is ignored.
-    List<Finding> kept, ignored; SplitFindings(lastFindings, out kept, out ignored); if (ignored.Count > 0) ShowIgnoredFindings(this, ignored);
+    List<Finding> kept, ignored; SplitFindings(scanFindings, out kept, out ignored); if (ignored.Count > 0) ShowIgnoredFindings(this, ignored);
   }
 
   void OnFixFirst(object sender, EventArgs ev) { Finding one = GetSelectedFindings().FirstOrDefault();
@@ -405,7 +405,7 @@ public partial class MainForm : Form {
     if (ScanIgnores.GetFileStamp() == PaintText) return;
     // Status is refreshed only when no scan result exists, a snooze is set and no banner is
     // showing.
-    if (lastFindings == null && SnoozeUntil != DateTime.MinValue && !IsBannerShown) RefreshStatus();
+    if (scanFindings == null && SnoozeUntil != DateTime.MinValue && !IsBannerShown) RefreshStatus();
     RefreshScanView();
   }
 

@@ -167,7 +167,7 @@ namespace WinFwView
 
         private void ShowServerSection(string section)
         {
-            if (LicenseManager.HasFeature("server")) SelectTreeNode(section);
+            if (global::App.LicenseManager.HasFeature("server")) SelectTreeNode(section);
             else ChangePlan("server", this);
         }
 
@@ -416,6 +416,12 @@ namespace WinFwView
             public string Source;
             public Action Action;
             public string Tooltip;
+
+            // The scan dialog's names: the status line is the title, the action the one-click
+            // fix, the tooltip the text for the administrator.
+            public string Title { get { return Status; } }
+            public Action Fix { get { return Action; } }
+            public string Reference { get { return Tooltip; } }
 
             public Finding(int severity, string status, string detail, string source)
             {

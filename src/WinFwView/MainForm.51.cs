@@ -58,7 +58,7 @@ namespace WinFwView
                 x.Duration = NotifyCustomersBox.Checked;
                 x.Spread = PublicBox.Checked;
                 x.DataLoss = PostmortemBox.Checked;
-                x.Economic = EconomicBox.Checked;
+                x.Economic = OtherOptionBox.Checked;
                 return x;
             }
 

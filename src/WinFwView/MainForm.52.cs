@@ -88,7 +88,7 @@ namespace WinFwView
 
             public void RestoreScanBan()
             {
-                ScanBanCheck.Checked = TrafficSettings.Current.InboundTraffic;
+                ScanBanCheck.Checked = TrafficSettings.Current.InboundFloodEnabled;
             }
 
             public void RestoreAutoHours()

@@ -315,7 +315,7 @@ public partial class MainForm : Form
 
             // Enrolment goes through the relayer, which needs a license key, so it stops here
             // without one.
-            if (LicenseManager.Key.Length == 0)
+            if (global::App.LicenseManager.Key.Length == 0)
             {
                 MessageDialogs.Show(Host.Window, "Device approval needs a Quametix license key (also the trial): the phone unlocks through the Quametix relayer. Help > License.", Host.Window.Text);
                 return;

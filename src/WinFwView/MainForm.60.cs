@@ -689,7 +689,7 @@ namespace WinFwView
                 } else if (OutboundLockdown.Active) {
                     Host.RunWithSelection("programs", new Action(Host.ShowLockdownDialog));
                     Host.RefreshOverview();
-                } else if (Menu.ConnectionList.D == "quarantine") {
+                } else if (Menu.ConnectionList.Subtitle == "quarantine") {
                     Host.RunWithSelection("programs", new Action(Host.ShowStoppedPrograms));
                     Host.RefreshOverview();
                 } else
@@ -698,7 +698,7 @@ namespace WinFwView
 
             public void NavigateSelected()
             {
-                switch (Menu.ConnectionList.D) {
+                switch (Menu.ConnectionList.Subtitle) {
                     case "attack":
                         Host.RunWithSelection(MainForm.AlertTargetSections["attack"], new Action(Host.ShowUnderAttackDialog));
                         break;

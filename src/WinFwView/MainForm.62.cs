@@ -426,7 +426,7 @@ namespace WinFwView
 
             public void OnApplyMode(object sender, EventArgs e)
             {
-                CachedStatus.UpdateMode mode = FirstModeRadio.Checked ? CachedStatus.UpdateMode.Automatic : SecondModeRadio.Checked ? CachedStatus.UpdateMode.Notify : CachedStatus.UpdateMode.Off;
+                CachedStatus.UpdateMode mode = FirstModeRadio.Checked ? CachedStatus.UpdateMode.NotifyOnly : SecondModeRadio.Checked ? CachedStatus.UpdateMode.Night : CachedStatus.UpdateMode.Automatic;
                 // Choosing the mode that is already set closes the dialog without the viewer-mode
                 // check and without contacting the service.
                 if (mode == CachedStatus.CurrentMode) { Context.Dialog.DialogResult = DialogResult.OK; return; }

@@ -146,7 +146,7 @@ namespace WinFwView {
                 group.Controls.Add(new Label {Left = 12, Top = 108, Width = 552, Height = 40, ForeColor = adv ? Color.DimGray : Color.FromArgb(150, 100, 0), UseMnemonic = false,
                                       Text = adv ? "One duration for both. The unusual-traffic start is the same setting as Security > Detection > Automatic protection... (inbound), which also has its thresholds."
                                                  : "Essentials: the unusual-traffic start is always on, for 4 hours, with the default thresholds (Security > Detection > Automatic protection...). Switching it off, other durations and the password-attack start: Pro."});
-                state.AutoBlockCheck.CheckedChanged += state.OnAutoBlockCheckChanged;
+                state.AutoBlockCheck.CheckedChanged += state.OnAutoBlockToggled;
                 state.ScanBanCheck.CheckedChanged += state.OnScanBanChanged;
                 state.AutoHoursCombo.SelectedIndexChanged += state.OnAutoHoursChanged;
                 top += group.Height + 8;

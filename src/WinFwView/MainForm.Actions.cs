@@ -324,10 +324,10 @@ namespace WinFwView
                 // The set is rebuilt only when _allRules refers to a different list than the one
                 // last cached. A list changed in place is not noticed.
                 if (!ReferenceEquals(rules, FilteredRules)) {
-                    TrustedPrograms = new HashSet<string>(rules.Where(HasRuleName).Select(GetRuleName), StringComparer.OrdinalIgnoreCase);
+                    RuleNames = new HashSet<string>(rules.Where(HasRuleName).Select(GetRuleName), StringComparer.OrdinalIgnoreCase);
                     FilteredRules = rules;
                 }
-                return path != null && TrustedPrograms.Contains(path);
+                return path != null && RuleNames.Contains(path);
             }
         }
 

@@ -139,13 +139,13 @@ namespace WinFwView
         void OnScanDetected(ScanInfo scan)
         {
             string line = scan.Line;
-            lock (btn)
+            lock (recentScans)
             {
-                btn.Add(scan);
+                recentScans.Add(scan);
                 // Trims the scan list back to the newest 3000 entries in one RemoveRange. For
                 // example, 3005 entries lose the first 5.
-                if (btn.Count > 3000)
-                    btn.RemoveRange(0, btn.Count - 3000);
+                if (recentScans.Count > 3000)
+                    recentScans.RemoveRange(0, recentScans.Count - 3000);
             }
             /* Scans from before this program was started are kept out of the log and out
                of the notifications, but still recorded. */
@@ -184,29 +184,8 @@ namespace WinFwView
                     ProgramsList.BeginUpdate();
                     try
                     {
-                        // Only the first row of an empty list receives the history from program
-                        // start up to now. Later rows are built without it.
-                        bool isFirst = ProgramsList.Items.Count == 0;
-                        ak row;
-                        if (isFirst)
-                        {
-                            bi.I history = j.A(System.DateTime.UtcNow.ToFileTimeUtc(), startedAt.ToFileTimeUtc());
-                            row = new ak(scan, isOld, history == null ? null : history.A, history == null ? null : history.B);
-                        }
-                        else
-                            row = new ak(scan, isOld);
-                        bml(row.Item);
-                        // Red for a LAN scan takes precedence over grey for an old one, so an old
-                        // LAN scan still shows red.
-                        if (scan.Lan)
-                            row.Item.BackColor = ColorTranslator.FromHtml("#FFD9DE");
-                        else if (isOld)
-                            row.Item.BackColor = ColorTranslator.FromHtml("#ECECEC");
-                        ProgramsList.Items.Add(row.Item);
-                        // The first row is not invalidated on its own; EndUpdate repaints the list
-                        // anyway.
-                        if (!isFirst)
-                            ProgramsList.Invalidate(row.Item.Bounds);
+                        // The row is built, filtered and looked up by ScanContext.Write.
+                        new ScanContext { Owner = this, Scan = scan, Silent = isOld }.Write();
                         // Only a new scan clears IsSaving. An old one leaves it as it was.
                         if (!isOld)
                             IsSaving = false;
@@ -288,7 +267,7 @@ namespace WinFwView
             // thread also does not keep the process alive on exit.
             System.Threading.Thread thread = new System.Threading.Thread(() =>
             {
-                Whois.Info info = Whois.A(ip);
+                Whois.Info info = Whois.LookupInfo(ip);
                 try
                 {
                     // Without a handle the result dialog is shown directly from the worker thread.
@@ -333,7 +312,7 @@ namespace WinFwView
             }
             // The "Filter log" button is left out while another modal form is open.
             if (!Application.OpenForms.Cast<Form>().Any(IsOtherModalForm))
-                dialog.AddActionButton("Filter log", () => GetServiceStatus(ip), true);
+                dialog.AddActionButton("Filter log", () => FilterLogByAddress(ip), true);
             dialog.AddResultButton("OK", DialogResult.OK, true);
             MessageDialogs.ShowSpec(dialog);
         }

@@ -195,7 +195,7 @@ namespace WinFwView
                 {
                     list.BeginUpdate();
                     list.Items.Clear();
-                    foreach (var name in store.Order) list.Items.Add(name);
+                    foreach (var name in store.Names) list.Items.Add(name);
                     list.EndUpdate();
                     // With no group selected, the entries box is read-only, so typed text can
                     // never be lost.
@@ -205,7 +205,7 @@ namespace WinFwView
                 };
                 Action save = () =>
                 {
-                    if (current != null) store.Save(current, entries.Text);
+                    if (current != null) store.Set(current, entries.Text.Split('\n'));
                 };
                 refresh();
                 list.SelectedIndexChanged += delegate
@@ -213,11 +213,11 @@ namespace WinFwView
                     // Pending edits are saved under the old group before current moves to the new
                     // selection.
                     save();
-                    current = list.SelectedIndex >= 0 ? store.Order[list.SelectedIndex] : null;
+                    current = list.SelectedIndex >= 0 ? store.Names.ElementAt(list.SelectedIndex) : null;
                     refresh();
                     // The text is loaded after refresh, because refresh clears the box whenever no
                     // group is selected.
-                    entries.Text = current == null ? "" : store.Entries(current);
+                    entries.Text = current == null ? "" : string.Join("\r\n", store.Get(current));
                 };
 
                 int buttonX = 12;
@@ -235,8 +235,8 @@ namespace WinFwView
                     // Cancel and empty names both leave the groups unchanged.
                     if (name == null || name.Length == 0) return;
                     // Names must be unique because groups are looked up by name.
-                    if (store.Has(name)) { MessageBox.Show(form, "A group with that name already exists."); return; }
-                    current = store.Create(name);
+                    if (store.Names.Contains(name, StringComparer.OrdinalIgnoreCase)) { MessageBox.Show(form, "A group with that name already exists."); return; }
+                    store.Set(name, new string[0]); current = name;
                     refresh();
                     // Setting SelectedIndex raises SelectedIndexChanged, which saves and then
                     // loads the entries.
@@ -247,11 +247,11 @@ namespace WinFwView
                     if (current == null) return;
                     var name = ShowTextPrompt(form, "Rename group:", "Rename", current);
                     if (name == null || name.Length == 0 || name == current) return;
-                    if (store.Has(name)) { MessageBox.Show(form, "A group with that name already exists."); return; }
+                    if (store.Names.Contains(name, StringComparer.OrdinalIgnoreCase)) { MessageBox.Show(form, "A group with that name already exists."); return; }
                     // The entries are written under the new name before the old group is deleted,
                     // so they survive the rename.
-                    store.Save(name, entries.Text);
-                    store.Delete(current);
+                    store.Set(name, entries.Text.Split('\n'));
+                    store.Remove(current);
                     current = name;
                     refresh();
                     list.SelectedIndex = list.Items.IndexOf(name);
@@ -259,7 +259,7 @@ namespace WinFwView
                 addButton("Delete", 66, delegate
                 {
                     if (current == null) return;
-                    store.Delete(current);
+                    store.Remove(current);
                     current = null;
                     refresh();
                 });
@@ -270,7 +270,7 @@ namespace WinFwView
                     // The group takes its name from the file name, so importing a file twice
                     // collides with the first import.
                     var name = Path.GetFileNameWithoutExtension(dlg.FileName);
-                    if (store.Has(name)) { MessageBox.Show(form, "A group with that name already exists."); return; }
+                    if (store.Names.Contains(name, StringComparer.OrdinalIgnoreCase)) { MessageBox.Show(form, "A group with that name already exists."); return; }
                     // Blank lines and lines starting with '#' are dropped. This drops the header
                     // line that Export writes.
                     var lines = File.ReadAllLines(dlg.FileName)
@@ -278,8 +278,8 @@ namespace WinFwView
                     // Unsaved edits to the open group are kept before it switches to the imported
                     // one.
                     save();
-                    current = store.Create(name);
-                    store.Save(name, string.Join("\r\n", lines.ToArray()));
+                    current = name;
+                    store.Set(name, lines);
                     refresh();
                     list.SelectedIndex = list.Items.IndexOf(name);
                 });
@@ -291,7 +291,7 @@ namespace WinFwView
                     if (dlg.ShowDialog(form) != DialogResult.OK) return;
                     // The header begins with '#', so Import skips it.
                     var sb = new StringBuilder("# Quametix " + (isPorts ? "port group" : "IP address group") + "\r\n");
-                    sb.Append(store.Entries(current));
+                    sb.Append(string.Join("\r\n", store.Get(current)));
                     sb.Append("\r\n");
                     File.WriteAllText(dlg.FileName, sb.ToString());
                 });

@@ -109,7 +109,7 @@ namespace WinFwView
                 if (note.Length < 3) { MessageDialogs.Show(form, "Please say why this port has to be reachable - the note is shown on every port line and in the dialog. Without one nothing is recorded.", form.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 picked = new FirewallRule
                 {
-                    coe = finding.Status, HitCount = port, Protocol = protocol, LocalPort = note, RemoteAddress = CurrentUser,
+                    RuleName = finding.Status, HitCount = port, Protocol = protocol, LocalPort = note, RemoteAddress = CurrentUser,
                     FirstSeen = existing != null ? existing.FirstSeen : DateTime.UtcNow,
                     ExpiresAt = DateTimeConvert.ToUtc(dtp.Value.Date), Enabled = chkWatch.Checked
                 };
@@ -168,14 +168,14 @@ namespace WinFwView
         {
             // Keys are compared case-insensitively, and expired risks are included here. Findings
             // with an accepted risk stay out of the list even after the review date.
-            var accepted = new HashSet<string>(ApprovalStore.CachedAcceptedRisks().Select(r => r.coe), StringComparer.OrdinalIgnoreCase);
+            var accepted = new HashSet<string>(ApprovalStore.CachedAcceptedRisks().Select(r => r.RuleName), StringComparer.OrdinalIgnoreCase);
             return findings.Where(f => !accepted.Contains(f.Status)).ToList();
         }
 
         private static HashSet<string> OpenPortKeys()
         {
             // Only risks whose review date has not passed count as open ports.
-            return new HashSet<string>(ApprovalStore.ActiveRisks(ApprovalStore.CachedAcceptedRisks(), DateTime.UtcNow).Select(r => r.coe),
+            return new HashSet<string>(ApprovalStore.ActiveRisks(ApprovalStore.CachedAcceptedRisks(), DateTime.UtcNow).Select(r => r.RuleName),
                 StringComparer.OrdinalIgnoreCase);
         }
 
@@ -328,7 +328,7 @@ namespace WinFwView
                     // still go ahead.
                     if (FirewallHelper.AddRemoteAddresses(ruleName, allowAddrs, out error) == 0) errors.Add(ruleName + ": " + error);
                 }
-                var acceptedKeys = ApprovalStore.CachedAcceptedRisks().Where(r => r.HitCount == port && string.Equals(r.Protocol, protocol, StringComparison.OrdinalIgnoreCase)).Select(r => r.coe).ToList();
+                var acceptedKeys = ApprovalStore.CachedAcceptedRisks().Where(r => r.HitCount == port && string.Equals(r.Protocol, protocol, StringComparison.OrdinalIgnoreCase)).Select(r => r.RuleName).ToList();
                 // Accepted risks for this port and protocol are removed and un-ignored, so the
                 // finding shows again under device mode.
                 if (acceptedKeys.Count > 0) { ApprovalStore.MaxLatencySeconds(acceptedKeys); ScanIgnores.SaveIgnored(acceptedKeys, false); }    // a closed port does not stay accepted + watched silently

@@ -51,7 +51,7 @@ namespace WinFwView {
             blockedPage.Header.BackClicked += new Action(ShowOverview);
             CardGallery rangeGallery = blockedPage.AddGallery();
             rangeGallery.MoreText = "What is counted?";
-            askAiButton = blockedPage.AddChip("Ask AI", true, false);
+            PillButton askAiButton = blockedPage.AddChip("Ask AI", true, false);
             whoButton = blockedPage.AddChip("Who is this?", false, false);
             logButton = blockedPage.AddChip("Show in log", false, false);
             allServicesButton = blockedPage.AddChip("All services", false, false);

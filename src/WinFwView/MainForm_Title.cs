@@ -174,7 +174,7 @@ namespace WinFwView
             renderer.IsBackground = true;
             renderer.Name = "Quametix overview";
             renderer.Start();
-            bool emptyFindings = (_sql == null && !IsBannerDismissed);
+            bool emptyFindings = (scanFindings == null && !IsBannerDismissed);
             // A status check is started when none was ever saved, when the last one is six hours
             // old, or when no results exist yet and the banner was not dismissed. It waits until
             // 15 seconds after start and never runs while a check is in progress.

@@ -125,6 +125,50 @@ namespace WinFwView
             try { if (l != null) l.Stop(); } catch { }
         }
 
+        // The typed port when it is one (1-65535), else the port in use, else the default 8731.
+        public int ClampPort(string text)
+        {
+            int port;
+            if (int.TryParse((text ?? "").Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out port) && port >= 1 && port <= 65535) return port;
+            return Port >= 1 && Port <= 65535 ? Port : 8731;
+        }
+
+        // Starts again with the stored port and address (HKCU\Software\Quametix McpPort / McpHost),
+        // keeping the token. Null, or why it could not start.
+        public string StartOrRestart()
+        {
+            int port = Port > 0 ? Port : 8731;
+            string host = BindHost ?? "127.0.0.1";
+            try
+            {
+                using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Quametix"))
+                {
+                    if (key != null)
+                    {
+                        if (key.GetValue("McpPort") is int) port = (int)key.GetValue("McpPort");
+                        if (key.GetValue("McpHost") is string) host = (string)key.GetValue("McpHost");
+                    }
+                }
+            }
+            catch { }
+            return Start(port, Token, host);
+        }
+
+        // A new token, stored as McpToken; the old one stops working at once (a running server
+        // restarts with the new one).
+        public void ResetToken()
+        {
+            string token = NewToken();
+            try
+            {
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Quametix"))
+                    key.SetValue("McpToken", token, Microsoft.Win32.RegistryValueKind.String);
+            }
+            catch { }
+            Token = token;
+            if (Running) StartOrRestart();
+        }
+
         // ---- connection handling ----
 
         private volatile TcpListener listener;

@@ -191,7 +191,7 @@ namespace WinFwView
         public List<string> ExpireDue()
         {
             ReloadIfChanged();
-            var due = untilDates.Where(FlagKeyText).Select(DescribeAllowBlock).ToList();
+            var due = untilDates.Where(IsEntryExpired).Select(EntryName).ToList();
             foreach (var p in due) Forget(p);
             return due;
         }
@@ -384,8 +384,8 @@ namespace WinFwView
                 n++;
             }
             foreach (var pg in certPorts.Keys.Where(IsLsass).ToList()) { certPorts.Remove(pg); this.SaveDecisions(); DeleteRule(pg, CertSuffix); n++; }
-            foreach (var pg in dnsRules.Keys.Where(IsLsass).ToList()) { dnsRules.Remove(pg); this.SaveDecisions(); this.RemoveNameRules(pg, null); n++; }
-            foreach (var pg in allowedIps.Where(IsLsassAllowed).ToList())
+            foreach (var pg in dnsRules.Keys.Where(IsLsass).ToList()) { dnsRules.Remove(pg); this.SaveDecisions(); RemoveNameRules(pg, null); n++; }
+            foreach (var pg in allowedIps.Where(IsLsassEntry).ToList())
             {
                 var keep = pg.Value.Where(LanScopeOnly).ToList();
                 if (keep.Count == pg.Value.Count) continue;

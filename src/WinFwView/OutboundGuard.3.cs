@@ -137,7 +137,7 @@ namespace WinFwView
 
         public IEnumerable<KeyValuePair<string, HashSet<string>>> IpDecisions
         {
-            get { return allowedIps.OrderBy( FlagKeyOf); }
+            get { return allowedIps.OrderBy( ProgramOf); }
         }
 
         // ---------- allow by signer: every program file of that publisher, from the same installed place ----------

@@ -66,9 +66,9 @@ namespace WinFwView
         {
             return (rules ?? new FwRule[0]).Where(IsRuleAllowOut)
                    .Select(BuildAllowEntry)
-                   .OrderBy(IsLsassAllowed, StringComparer.OrdinalIgnoreCase)
-                   .ThenBy(FlagKeyOf, StringComparer.OrdinalIgnoreCase)
-                   .ThenBy(FlagKeyText, StringComparer.OrdinalIgnoreCase)
+                   .OrderBy(EntryFileName, StringComparer.OrdinalIgnoreCase)
+                   .ThenBy(EntryPath, StringComparer.OrdinalIgnoreCase)
+                   .ThenBy(EntryRuleName, StringComparer.OrdinalIgnoreCase)
                    .ToList();
         }
 

@@ -368,7 +368,7 @@ namespace WinFwView
                         "rows: LAN / VPN only, the addresses, the port (" + row("C:\\Apps\\sync.exe") + ")");
                     // The 4 rows are hmail, print, sync and web. Guard and own rules, disabled,
                     // inbound and any-program rules give no row.
-                    check(run.Entries2.Count == 4 && run.Entries2.All(DescribeAllowBlock),
+                    check(run.Entries2.Count == 4 && run.Entries2.All(IsForeignRuleEntry),
                         "no row for the guard's / Quametix's own rules, a disabled or inbound rule, a rule for any program (" + run.Entries2.Count + " rows)");
                     // Three addresses are shown and then the total count: 5 addresses give "... (5
                     // addresses)".

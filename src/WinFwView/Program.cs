@@ -21,7 +21,7 @@ namespace WinFwView
 			{
 				return;
 			}
-			List<Finding> findings = this.bus;
+			List<Finding> findings = this.scanFindings;
 			List<Finding> accepted;
 			List<Finding> items;
 			SplitFindings(findings, out items, out accepted);
@@ -67,12 +67,12 @@ namespace WinFwView
 			{
 				parts.Add(failed ? "The check failed" : "Not checked yet");
 			}
-			page.Header.B = string.Join(" · ", parts.ToArray());
+			page.Header.ChipText = string.Join(" · ", parts.ToArray());
 			// While a check is running, or when none has completed, the colour shows failure or
 			// danger. Otherwise it follows the worst severity: any high finding wins over medium,
 			// and medium wins over the accent colour.
-			page.Header.jck = ((!this.IsBannerShown && !(this.SnoozeUntil == DateTime.MinValue)) ? ((highCount > 0) ? Theme.HighlightColor : ((mediumCount > 0) ? Theme.SelectedColor : Theme.AccentColor)) : (failed ? Theme.HighlightColor : Theme.DangerColor));
-			page.Header.b = "Quametix checks the firewall settings and rules, the open ports, the signatures of listening programs and more, and ranks what it finds. Select a finding to see what was found and the recommended fix. Findings with a one-click fix: select them (Ctrl / Shift for several) and press Fix selected - Quametix checks again afterwards. Ignore selected hides findings that are fine for you." + ((ignoredCount > 0) ? (" " + FormatCount(ignoredCount, "finding is", "findings are") + " ignored (Show ignored).") : "") + (this.isAdministrator ? "" : " Viewer mode: fixing and ignoring need administrator rights.");
+			page.Header.ChipColor = ((!this.IsBannerShown && !(this.SnoozeUntil == DateTime.MinValue)) ? ((highCount > 0) ? Theme.HighlightColor : ((mediumCount > 0) ? Theme.SelectedColor : Theme.AccentColor)) : (failed ? Theme.HighlightColor : Theme.DangerColor));
+			page.Header.BodyText = "Quametix checks the firewall settings and rules, the open ports, the signatures of listening programs and more, and ranks what it finds. Select a finding to see what was found and the recommended fix. Findings with a one-click fix: select them (Ctrl / Shift for several) and press Fix selected - Quametix checks again afterwards. Ignore selected hides findings that are fine for you." + ((ignoredCount > 0) ? (" " + FormatCount(ignoredCount, "finding is", "findings are") + " ignored (Show ignored).") : "") + (this.isAdministrator ? "" : " Viewer mode: fixing and ignoring need administrator rights.");
 			this.checkNowButton.Text = ((this.IsBannerShown && this.fixProgress == null) ? "Checking..." : "Check now");
 			this.showIgnoredButton.Text = "Show ignored (" + ignoredCount + ")";
 			this.showIgnoredButton.Enabled = (ignoredCount > 0 && !this.CheckWorking);
@@ -125,7 +125,7 @@ namespace WinFwView
 			// The pending selection is cleared before the list is replaced, so a stale finding is
 			// not reselected against the new rows.
 			this.pendingFinding = null;
-			page.Notice.A(rows);
+			page.Notice.SetItems(rows);
 			// After a refresh with no selection, the first row is selected so the detail pane is
 			// never empty while rows exist.
 			if (page.Notice.SelectedItems.Count == 0 && page.Notice.Items.Count > 0)
@@ -749,7 +749,7 @@ namespace WinFwView
 				Visible = false
 			};
 			this.buy.Picked += new Action<string>(this.HandlePicked);
-			this.buy.LicenseClicked += new Action(this.Bd);
+			this.buy.LicenseClicked += new Action(this.ShowLicenseDialog);
 			this.buy.LicenseLinkClicked += new Action(this.OnLicenseLinkClicked);
 			base.Controls.Add(this.buy);
 			// Index 1 puts the sidebar just behind the first control in docking order.
@@ -859,7 +859,7 @@ namespace WinFwView
 				this.ChangePlan(null, this);
 				return;
 			}
-			this.Bd();
+			this.ShowLicenseDialog();
 		}
 
 		void UpdateSidebarLicense()

@@ -322,7 +322,7 @@ namespace WinFwView
             var src = f.SrcIp;
             // Private and loopback sources are never flood-banned.
             if (string.IsNullOrEmpty(src) || NetworkInfo.IsPrivateAddress(src) || NetworkInfo.IsLoopbackAddress(src)) return;
-            if (TrustedPeers.Trusted(src) != null) return;
+            if (KnockSelfTest.DescribeAddress(src) != null) return;
 
             var now = DateTime.UtcNow;
             var key = NetworkInfo.ToBanRange(src);

@@ -154,19 +154,19 @@ public partial class MainForm : Form {
     EntryListView @or = @do.Notice;
     // Headers, weights and styles must all have 13 entries, one per column, in the same order as
     // the values built in RefreshUnderAttackView.
-    @or.A(new string[] { "Time", "What", "Address", "Owner / Country", "Port / Service", "Count", "User names tried", "Ports tried", "Reason", "Attempts since ban", "Last attempt", "Expiry", "Details" },
+    @or.SetColumns(new string[] { "Time", "What", "Address", "Owner / Country", "Port / Service", "Count", "User names tried", "Ports tried", "Reason", "Attempts since ban", "Last attempt", "Expiry", "Details" },
       new float[] { 7f, 11f, 10f, 12f, 10f, 5f, 9f, 9f, 14f, 6f, 7f, 10f, 15f },
       new string[] { "dim", "pill", "bold", "text", "text", "text", "text", "text", "text", "text", "dim", "text", "text" });
     // One entry per column, 13 in all, matching the column order above.
-    @do.Notice.jdb = new int[] { 64, 132, 110, 110, 100, 50, 88, 80, 130, 70, 64, 132, 130 };
+    @do.Notice.ColumnWidths = new int[] { 64, 132, 110, 110, 100, 50, 88, 80, 130, 70, 64, 132, 130 };
     @do.Notice.jdc = true;
     // These keys must match the "What" texts of the rows exactly for the colour to apply.
-    @do.Notice.jct["Banned"] = Theme.HighlightColor;
-    @do.Notice.jct["Failed login"] = Theme.SelectedColor;
-    @do.Notice.jct["Blocked (closed port)"] = Theme.DangerColor;
-    @do.Notice.jct["Blocked"] = Theme.ColorFromRgb(7043208);
-    @do.Notice.jct["Port scan"] = Theme.ColorFromRgb(8015808);
-    @do.Notice.A(new Func<ListViewItem, int, object>(GetColumnValue));
+    @do.Notice.PillColors["Banned"] = Theme.HighlightColor;
+    @do.Notice.PillColors["Failed login"] = Theme.SelectedColor;
+    @do.Notice.PillColors["Blocked (closed port)"] = Theme.DangerColor;
+    @do.Notice.PillColors["Blocked"] = Theme.ColorFromRgb(7043208);
+    @do.Notice.PillColors["Port scan"] = Theme.ColorFromRgb(8015808);
+    @do.Notice.SetCellText(new Func<ListViewItem, int, object>(GetColumnValue));
     @do.Notice.SelectedIndexChanged += OnRefreshResults;
     @do.Notice.DoubleClick += OnShowEntryInfo;
     @do.Notice.ContextMenuStrip = BuildEntryContextMenu();
@@ -275,7 +275,7 @@ public partial class MainForm : Form {
       @add.ToolTipText = FormatEntryDetails(@or).Replace(" | ", "\n");
       @on.Add(@add);
     }
-    ev.Notice.A(@on);
+    ev.Notice.SetItems(@on);
     // Three cases: rows to show (no notice), nothing happened at all, or nothing of the chosen
     // kind.
     ev.SetNotice(kv.Count > 0 ? "" : @do.Quiet ? !@do.IsRunning ? "Quiet - no attacks, bans or blocked attempts while Under Attack was on (it started at " + fe + ")." : "Quiet so far - no attacks, bans or blocked attempts since Under Attack started at " + fe + "." : "Nothing of this kind since " + fe + " - click All to see everything.");
@@ -339,14 +339,14 @@ public partial class MainForm : Form {
     @do.AddSearchBox("Filter: name, folder, decision ...");
     @do.SearchBox.TextChanged += new EventHandler(OnShowFindings);
     @do.Notice.MultiSelect = true;
-    @do.Notice.A(new string[] { "Program", "Decision", "Where to", "Publisher" },
+    @do.Notice.SetColumns(new string[] { "Program", "Decision", "Where to", "Publisher" },
       new float[] { 38f, 17f, 27f, 18f },
       new string[] { "path", "pill", "dim", "text" });
-    @do.Notice.jct["Check"] = Theme.SelectedColor;
-    @do.Notice.jct["Allowed everywhere"] = Theme.AccentColor;
-    @do.Notice.jct["All versions"] = Theme.AccentColor;
-    @do.Notice.jct["Blocked"] = Theme.HighlightColor;
-    @do.Notice.jct["Quarantined"] = Theme.HighlightColor;
+    @do.Notice.PillColors["Check"] = Theme.SelectedColor;
+    @do.Notice.PillColors["Allowed everywhere"] = Theme.AccentColor;
+    @do.Notice.PillColors["All versions"] = Theme.AccentColor;
+    @do.Notice.PillColors["Blocked"] = Theme.HighlightColor;
+    @do.Notice.PillColors["Quarantined"] = Theme.HighlightColor;
     @do.Notice.SelectedIndexChanged += new EventHandler(OnShowFixes);
     @do.Notice.DoubleClick += new EventHandler(OnFixSingle);
     LastRule.Click += OnFixMatching;

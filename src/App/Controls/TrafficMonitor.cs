@@ -757,7 +757,7 @@ namespace App.Controls
                 int bar = pair.Key.LastIndexOf('|');
                 string program = pair.Key.Substring(0, bar);
                 string remote = pair.Key.Substring(bar + 1);
-                string owner = KnownNetworks.OwnerOf(remote) ?? Whois.Cached(remote);
+                string owner = ProxyRanges.ProviderOf(remote) ?? Whois.Cached(remote);
                 if (Heuristics.IsTrustedVendor(owner)) continue;
                 // When the owner of an address is still unknown, a lookup is started. The beacon
                 // is held back for 10 minutes, so a trusted owner can be found first.
