@@ -705,7 +705,8 @@ namespace Firewall
         private static void WriteRows(string path, List<string[]> rows)
         {
             string error;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            // A file that cannot be written (a window without the rights) is left as it is.
+            try { Directory.CreateDirectory(Path.GetDirectoryName(path)); } catch { return; }
             SettingsStore.TryWriteFile(path, string.Concat(rows.Select(r => string.Join("\t", r.Select(Clean).ToArray()) + "\r\n").ToArray()), out error);
         }
 

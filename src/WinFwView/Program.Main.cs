@@ -19,6 +19,7 @@ namespace WinFwView
         static readonly Dictionary<string, Func<int>> SelfTests = new Dictionary<string, Func<int>>(StringComparer.OrdinalIgnoreCase)
         {
             { "scanignore", ScanIgnores.RunSelfTest },
+            { "tray", WebFilter.StartupTaskManager.RunSelfTest },
         };
 
         [STAThread]
@@ -44,13 +45,29 @@ namespace WinFwView
             }
             string report = Path.Combine(Path.GetTempPath(), "quametix-selftest-" + name.ToLowerInvariant() + ".txt");
             try { File.Delete(report); } catch { }
-            int result = test();
-            if (File.Exists(report))
+            // Some tests print their report themselves: the file is shown only when nothing was printed.
+            CountingWriter console = new CountingWriter(Console.Out);
+            Console.SetOut(console);
+            int result;
+            try { result = test(); }
+            finally { Console.SetOut(console.Inner); }
+            if (console.Count == 0 && File.Exists(report))
             {
                 Console.Out.Write(File.ReadAllText(report));
             }
             Console.Out.Flush();
             return result;
+        }
+
+        sealed class CountingWriter : TextWriter
+        {
+            public readonly TextWriter Inner;
+            public long Count;
+            public CountingWriter(TextWriter inner) { Inner = inner; }
+            public override System.Text.Encoding Encoding { get { return Inner.Encoding; } }
+            public override void Write(char value) { Count++; Inner.Write(value); }
+            public override void Write(string value) { Count += value == null ? 0 : value.Length; Inner.Write(value); }
+            public override void Flush() { Inner.Flush(); }
         }
     }
 }
