@@ -57,6 +57,9 @@ namespace Firewall
         private static List<KeyValuePair<string, byte[][]>> allowRules;
         private static DateTime allowRulesAt = DateTime.MinValue;
         private static List<string> phonebook;
+        private static List<byte[]> ownPrefixes;
+        private static DateTime ownPrefixesAt = DateTime.MinValue;
+        private static KeyValuePair<string, List<string[]>> ownRows;
         private static DateTime phonebookAt = DateTime.MinValue;
 
         private sealed class LoginTries
@@ -184,21 +187,29 @@ namespace Firewall
             return mine != null && string.Equals(mine, NetworkInfo.CanonicalAddress(ip), StringComparison.OrdinalIgnoreCase);
         }
 
-        // An IPv6 address in the /64 of one of this computer's public IPv6 addresses.
+        // An IPv6 address in the /64 of one of this computer's IPv6 addresses (read at most once a minute).
         private static bool IsOwnIpv6Prefix(string ip)
         {
             IPAddress parsed;
             if (!IPAddress.TryParse(ip ?? "", out parsed) || parsed.AddressFamily != System.Net.Sockets.AddressFamily.InterNetworkV6) return false;
+            List<byte[]> prefixes = ownPrefixes;
+            if (prefixes == null || (DateTime.UtcNow - ownPrefixesAt).TotalMinutes >= 1)
+            {
+                prefixes = new List<byte[]>();
+                foreach (System.Net.NetworkInformation.NetworkInterface adapter in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
+                    foreach (System.Net.NetworkInformation.UnicastIPAddressInformation own in adapter.GetIPProperties().UnicastAddresses)
+                        if (own.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && !own.Address.IsIPv6LinkLocal)
+                            prefixes.Add(own.Address.GetAddressBytes());
+                ownPrefixes = prefixes;
+                ownPrefixesAt = DateTime.UtcNow;
+            }
             byte[] b = parsed.GetAddressBytes();
-            foreach (System.Net.NetworkInformation.NetworkInterface adapter in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
-                foreach (System.Net.NetworkInformation.UnicastIPAddressInformation own in adapter.GetIPProperties().UnicastAddresses)
-                {
-                    if (own.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetworkV6 || own.Address.IsIPv6LinkLocal) continue;
-                    byte[] o = own.Address.GetAddressBytes();
-                    bool same = true;
-                    for (int i = 0; i < 8 && same; i++) same = o[i] == b[i];
-                    if (same) return true;
-                }
+            foreach (byte[] o in prefixes)
+            {
+                bool same = true;
+                for (int i = 0; i < 8 && same; i++) same = o[i] == b[i];
+                if (same) return true;
+            }
             return false;
         }
 
@@ -315,9 +326,20 @@ namespace Firewall
             catch { }
         }
 
+        // The saved own addresses of one kind; the file is read again only when it changed.
         private static IEnumerable<string> SavedAddresses(string kind)
         {
-            return ReadRows(OwnFile).Where(r => r.Length >= 2 && r[1] == kind).Select(r => r[0]).ToList();
+            string path = OwnFile;
+            DateTime stamp = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
+            KeyValuePair<string, List<string[]>> cached = ownRows;
+            List<string[]> rows;
+            if (cached.Value != null && cached.Key == path + "|" + stamp.Ticks) rows = cached.Value;
+            else
+            {
+                rows = ReadRows(path);
+                ownRows = new KeyValuePair<string, List<string[]>>(path + "|" + stamp.Ticks, rows);
+            }
+            return rows.Where(r => r.Length >= 2 && r[1] == kind).Select(r => r[0]).ToList();
         }
 
         #endregion

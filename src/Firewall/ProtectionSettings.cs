@@ -43,6 +43,12 @@ namespace Firewall {
         public static Int32   WebWindowMin      { get { return Clamp(GetInt("WebWindowMin", 10), 1, 1440); } set { SetInt("WebWindowMin", Clamp(value, 1, 1440)); } }
         public static Boolean WebSignatures     { get { return GetInt("WebSignatures", 1) != 0; } set { SetInt("WebSignatures", value ? 1 : 0); } }
         public static String  WebLogs           { get { return GetString("WebLogs", ""); } set { SetString("WebLogs", value ?? ""); } }
+        // The newsletter address: a new one is held in memory until Save writes it, so an
+        // address the server did not confirm is never kept.
+        private static String newsletterEmail;
+        public static String  NewsletterEmail   { get { return newsletterEmail ?? GetString("NewsletterEmail", ""); } set { newsletterEmail = value; } }
+        // Writes the values held in memory to the file; throws with lastError when that fails.
+        public static void Save() { String email = newsletterEmail; if (email != null && !SetString("NewsletterEmail", email)) throw new IOException(lastError); }
 
         public static Boolean TrapBan { get { return GetInt("TrapBan", 1) != 0; } set { SetInt("TrapBan", value ? 1 : 0); } }
         // Absent means the default list, empty means none. Comma separated.

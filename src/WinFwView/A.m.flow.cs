@@ -72,7 +72,7 @@ namespace WinFwView
                 this.Cursor = Cursors.Default;
             }
 
-            lookup.lookup = GetArgument;
+            lookup.lookup = PipeClient.GetString;
             string provider = lookup.lookup(info, "provider");
             // An empty provider falls back to generic wording. This relies on the lookup returning
             // "" rather than null for missing keys.

@@ -315,7 +315,7 @@ namespace WinFwView
                 // add, so it never grows past 2001 entries before trimming.
                 if (_recentLog.Count > 2000) _recentLog.RemoveRange(0, _recentLog.Count - 2000);
             }
-            if (AlertService.ProtectionOn && ev.Kind == null)
+            if (AlertService.Enabled && ev.Kind == null)
             {
                 try { AlertService.CheckRuleHit(ev.WinFilter ?? ev.Rule, ev); }
                 catch { }

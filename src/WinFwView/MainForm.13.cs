@@ -29,7 +29,7 @@ namespace WinFwView {
             var frame = global::Firewall.DialogFrame.Create(form, "outbound", form.Text, "Change where this program may connect to - right here, without waiting for a prompt.");
             // The signer subject is kept only for a valid signature, so the name from an untrusted
             // signature is never shown after "Signed by".
-            string subject = null; Signature.Status sig = File.Exists(programPath) ? Signature.Check(programPath, out subject) : Signature.Status.Unknown;
+            string subject = null; Signature.Status sig = File.Exists(programPath) ? Signature.Check(programPath, out subject) : Signature.Status.Unsigned;
             subject = sig == Signature.Status.Valid ? subject : null;
             form.Controls.Add(new Label { Left = 14, Top = 12, Width = 532, Height = 34, Font = new Font(this.Font, FontStyle.Bold), Text = Path.GetFileName(programPath) + "\n" + programPath, UseMnemonic = false });
             form.Controls.Add(new Label { Left = 14, Top = 50, Width = 532, Height = 16, UseMnemonic = false, Text = !File.Exists(programPath) ? "The file no longer exists." : subject != null ? "Signed by: " + subject : sig == Signature.Status.Invalid ? "SIGNED but NOT TRUSTED" : "UNSIGNED - no digital signature", ForeColor = subject != null ? Color.FromArgb(0, 130, 0) : Color.FromArgb(200, 0, 0) });

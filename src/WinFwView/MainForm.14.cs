@@ -40,7 +40,7 @@ namespace WinFwView
                 list.Context = state;
                 window.Form.Font = DialogFrame.Body;
                 window.Form.BackColor = Color.White;
-                window.Form.ForeColor = DialogFrame.TextColor2;
+                window.Form.ForeColor = DialogFrame.TextColor;
 
                 list.RuleList = new ListView
                 {
@@ -128,12 +128,12 @@ namespace WinFwView
 
                 Button close = new Button { Text = "Close", Width = 90, DialogResult = DialogResult.OK };
                 window.Form.AcceptButton = close;
-                list.Firewall.AddLeading(list.ApplyButton);
-                list.Firewall.AddTrailing(list.ConfirmButton);
-                list.Firewall.AddTrailing(list.CreateButton);
-                list.Firewall.AddTrailing(list.EditButton);
-                list.Firewall.AddTrailing(list.AddButton);
-                list.Firewall.AddTrailing(close);
+                list.Firewall.AddLeft(list.ApplyButton);
+                list.Firewall.AddRight(list.ConfirmButton);
+                list.Firewall.AddRight(list.CreateButton);
+                list.Firewall.AddRight(list.EditButton);
+                list.Firewall.AddRight(list.AddButton);
+                list.Firewall.AddRight(close);
                 list.ApplyButton.TextChanged += list.ResizeAskAiButton;
                 list.AddButton.TextChanged += list.ResizeDeleteButton;
 

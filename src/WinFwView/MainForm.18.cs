@@ -240,7 +240,7 @@ namespace WinFwView
 					FullRowSelect = true,
 					GridLines = true
 				};
-				this.HookListKeyDown(mwVar.listView);
+				HookListKeyDown(mwVar.listView);
 				mwVar.listView.Columns.Add("App / rule name", 180);
 				mwVar.listView.Columns.Add("Versions", 70);
 				mwVar.listView.Columns.Add("Remove", 70);
@@ -334,7 +334,7 @@ namespace WinFwView
 					FullRowSelect = true,
 					GridLines = true
 				};
-				this.HookListKeyDown(mzVar.listView);
+				HookListKeyDown(mzVar.listView);
 				mzVar.listView.Columns.Add("Program / rule name", 300);
 				mzVar.listView.Columns.Add("Copies", DefaultScanGapSec);
 				mzVar.listView.Columns.Add("Extra", DefaultScanGapSec);

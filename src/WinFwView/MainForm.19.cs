@@ -418,26 +418,14 @@ namespace WinFwView
                         // address leaves the store untouched.
                         if (newIp != existing.Ip && banStore.Active.Any(b => b.Ip == newIp))
                             throw new Exception("That IP is already banned - use a different address.");
-                        if (newIp != existing.Ip && !banStore.Remove(existing.Ip))
-                            throw new Exception("Couldn't update that ban.");
 
                         // This subtracts the inserted "(unchanged)" row when present. A pick of -1
-                        // means that row was kept, and Expires stays as it was.
+                        // means that row was kept, and the expiry stays as it was.
                         int pick = cbExp.SelectedIndex - (cbExp.Items.Count > Firewall.ProtectionSettings.AllowedAutoBanHours.Length ? 1 : 0);
-                        if (pick >= 0)
-                            existing.Expires = pick < codes.Length && codes[pick] == "never"
-                                ? (DateTime?)null
-                                : existing.Banned.AddHours(Firewall.ProtectionSettings.AllowedAutoBanHours[pick]);
-                        existing.Reason = er.Text.Trim();
-                        if (countReset) existing.Attempts = 0;
-                        // A changed address is re-added under its new key, since the old key was
-                        // removed above; otherwise the entry is updated in place.
-                        if (newIp != existing.Ip)
-                        {
-                            existing.Ip = newIp;
-                            banStore.Add(existing);
-                        }
-                        else banStore.Update(existing);
+                        // The store changes the ban under its old key (a non-owner copy forwards
+                        // the edit to the service); the codes match AllowedAutoBanHours.
+                        string error = banStore.Edit(existing.Ip, newIp, er.Text.Trim(), pick >= 0 && pick < codes.Length ? codes[pick] : "keep", countReset);
+                        if (error != null) throw new Exception(error);
                         // Only the success path sets DialogResult and closes the dialog; any
                         // exception shows its message in lEditErr and keeps the dialog open.
                         dlg.DialogResult = DialogResult.OK;

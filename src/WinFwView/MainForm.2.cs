@@ -310,7 +310,7 @@ namespace WinFwView {
                 && editor.StartTime == DateTime.MinValue && editor.EndTime == DateTime.MinValue && editor.UpdateTime == DateTime.MinValue;
             // What happened opens only for a long timeline where every note field passes
             // EntryMatchesSelectedKey.
-            editor.TargetGroup.IsExpanded = longTimeline && editor.FieldPairs.All(EntryMatchesSelectedKey);
+            editor.TargetGroup.IsExpanded = longTimeline && editor.FieldPairs.All(IsNoteFieldEmpty);
 
             editor.GroupIndexer = state.LayoutGroup;
             // Fixed vertical space around the scrolling content: 24 + 8 + 30 + 10 + 12 = 84 units

@@ -72,7 +72,7 @@ namespace WinFwView
                     // are written into the report text.
                     AiTextRedactor.RegisterNames(allowed.SelectMany(a=>new[]{a.User,a.Name,a.Upn}));
                     var stale=allowed.Where(a=>IsStaleVpnAccount(a)).ToList();
-                    sb.AppendLine("Allowed to connect (AD Dial-in = Allow access): "+allowed.Count+" accounts, "+allowed.Count(a=>!a.Enabled)+" disabled, "+stale.Count+" unused for 90+ days"+(stale.Count>0?": "+string.Join(", ",stale.Select(a=>DescribeVpnAccount(a)).ToArray()):"")+". Accounts controlled by an NPS network policy are not listed.");
+                    sb.AppendLine("Allowed to connect (AD Dial-in = Allow access): "+allowed.Count+" accounts, "+allowed.Count(a=>a.Disabled)+" disabled, "+stale.Count+" unused for 90+ days"+(stale.Count>0?": "+string.Join(", ",stale.Select(a=>DescribeVpnAccount(a)).ToArray()):"")+". Accounts controlled by an NPS network policy are not listed.");
                 }
             }
             return sb.ToString();
@@ -90,7 +90,7 @@ namespace WinFwView
             sb.AppendLine("Banned now: "+(banStore.IsBanned(ip)?"yes":"no")+ScanExceptionList.IsAddressAllowed(ip).ToString().Replace("True","; on the whitelist").Replace("False",""));
             List<LoginFailure> lf; lock(loginFailures) lf=loginFailures.Where(f=>f.Ip==ip).ToList();
             if (lf.Count>0) sb.AppendLine("Failed logins from it: "+lf.Count+" ("+string.Join(", ",lf.Select(f=>LoginGuard.DescribeFailure(f)).Distinct().Take(5).ToArray())+")");
-            List<FwEvent> ev; lock(LogEvents) ev=LogEvents.Where(x=>x.Ip==ip).ToList();
+            List<FwEvent> ev; lock(LogEvents) ev=LogEvents.Where(x=>x.SrcIp==ip||x.DstIp==ip).ToList();
             if (ev.Count>0)
             {
                 // Shows at most the 30 newest events, e.g. 45 events skips the first 15.
@@ -105,9 +105,9 @@ namespace WinFwView
             if (port<=0) return "";
             // A null rule list counts as empty. The list is capped at 15 matches, so the "none"
             // text appears only when nothing at all matches, not when matches were cut off.
-            var rules=(_allRules??new List<FwRule>()).Where(x=>x.Direction=="Inbound" && x.Enabled=="True"
+            var rules=(_allRules??new List<FwRule>()).Where(x=>x.Dir=="In" && x.Enabled=="Yes"
                     && (x.Protocol=="Any" || x.Protocol==proto)
-                    && (string.IsNullOrEmpty(x.LocalPorts)||x.LocalPorts=="Any"||Svc.PortMatches(x.LocalPorts,port))
+                    && (string.IsNullOrEmpty(x.LocalPort)||x.LocalPort=="Any"||PortListContains(x.LocalPort,port))
                     && (RuleAppliesHere(x)))
                 .Take(15).ToList();
             var sb=new StringBuilder();
@@ -116,8 +116,8 @@ namespace WinFwView
             List<FwEvent> inb;
             // Keeps only inbound events on this exact destination port; when proto is "Any" the
             // protocol filter is skipped entirely.
-            lock(LogEvents) inb=LogEvents.Where(x=>x.Dir=="<-" && (proto=="Any"||x.Proto==Enums.FromName(proto)) && x.DstPort==port).ToList();
-            if(inb.Count>0) sb.AppendLine("Inbound attempts on this port this session: "+inb.Count+" ("+inb.Count(x=>x.Action==FwEvent.Allow)+" allowed, from "+inb.Select(x=>x.Src).Distinct().Count()+" addresses)");
+            lock(LogEvents) inb=LogEvents.Where(x=>x.Direction=="Inbound" && (proto=="Any"||x.Protocol==proto) && x.DstPort==port).ToList();
+            if(inb.Count>0) sb.AppendLine("Inbound attempts on this port this session: "+inb.Count+" ("+inb.Count(x=>x.Action=="Allowed")+" allowed, from "+inb.Select(x=>x.SrcIp).Distinct().Count()+" addresses)");
             return sb.ToString();
         }
 

@@ -109,7 +109,7 @@ namespace WinFwView
             {
                 Finding finding = Selected();
                 if (finding == null) { DetailBox.Clear(); return; }
-                ShowFindingDetails(DetailBox, finding, new Font("Segoe UI", 11f, FontStyle.Bold), DetailBox.Font, new Font(DetailBox.Font, FontStyle.Bold), "Tick it and press Fix selected to apply it automatically.");
+                ShowFindingDetails(DetailBox, finding, Theme.GetCachedFont(11f, FontStyle.Bold), Theme.GetCachedFont(9.75f, FontStyle.Regular), Theme.GetCachedFont(9.75f, FontStyle.Bold), "Tick it and press Fix selected to apply it automatically.");
             }
 
             public void UpdateButtons()

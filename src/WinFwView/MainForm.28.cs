@@ -53,7 +53,7 @@ namespace WinFwView
                     + (selection.Checked.Count > 0 ? "   " + selection.Checked.Count + " ignored." : "");
 
                 f.Font = DialogFrame.Body;
-                f.ForeColor = DialogFrame.TextColor2;
+                f.ForeColor = DialogFrame.TextColor;
 
                 int W = f.ClientSize.Width;
                 // 44 pixels below the list area are reserved; the detail box takes whatever height
@@ -318,7 +318,7 @@ namespace WinFwView
                 var buttons = holder.Dialog;
                 buttons.Font = DialogFrame.Body;
                 buttons.BackColor = Color.White;
-                buttons.ForeColor = DialogFrame.TextColor2;
+                buttons.ForeColor = DialogFrame.TextColor;
 
                 dialog.CheckedList = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, IntegralHeight = false };
                 foreach (Finding d in options.Findings) dialog.CheckedList.Items.Add(SeverityLabels[d.Severity] + "  " + d.Title);

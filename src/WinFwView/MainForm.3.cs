@@ -89,7 +89,7 @@ public partial class MainForm : Form
           ok(all.OfType<TextBox>().Count(IsMultilineBox) == 3, who + "impact, root cause, measures");
           ok(all.OfType<TextBox>().Any(context.MatchesTitle), who + "title field holds the title");
           OptionCard head = all.OfType<OptionCard>().FirstOrDefault();
-          List<string> chip = head == null ? new List<string>() : head.Items.Select(EntryMatchesSelectedKey).ToList();
+          List<string> chip = head == null ? new List<string>() : head.Items.Select(GetLevelKey).ToList();
           bool isMajor = inc == tampered;
           // Only the tampered incident is expected to be major. The others must show "Not major"
           // and no reporting steps.

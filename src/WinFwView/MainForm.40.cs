@@ -40,7 +40,7 @@ namespace WinFwView
                 view.ExplainHandler = state;
                 view.NumericFactory = context;
                 Form form = state.OwnerForm;
-                TrafficSettings settings = context.SettingsSource;
+                DetectionSettings settings = context.SettingsSource;
                 DialogFrame frame = DialogFrame.Create(form, "pulse", form.Text, "How Quametix reacts to clearly unusual traffic, once it has learned what is normal here.");
 
                 Label intro = new Label
@@ -99,7 +99,7 @@ namespace WinFwView
                 {
                     Left = 12, Top = top, Width = 590,
                     Text = "On: inbound flood (connections) and attacker wave (different addresses)",
-                    Checked = settings.InboundEnabled,
+                    Checked = settings.InboundFloodEnabled,
                     Enabled = context.ControlsEnabled
                 };
                 inboundGroup.Controls.Add(view.EnabledCheck);
@@ -108,17 +108,17 @@ namespace WinFwView
                 addText(floodRow, "when at least");
                 // The factor is converted through double before decimal. The box has 1 decimal
                 // place and a range of 1.5 to 100, so a stored 3.0 shows as "3.0".
-                view.InboundFactorBox = numeric(floodRow, (decimal)(double)settings.InboundFactor, 1.5m, 100m, 1);
+                view.InboundRatioBox = numeric(floodRow, (decimal)(double)settings.InboundFloodRatio, 1.5m, 100m, 1);
                 addText(floodRow, "x normal and normal +");
-                view.InboundConnectionsBox = numeric(floodRow, (decimal)settings.InboundMinConnections, 0m, 1000000m, 0);
+                view.InboundMinimumBox = numeric(floodRow, (decimal)settings.InboundFloodMinimum, 0m, 1000000m, 0);
                 addText(floodRow, "connections / +");
-                view.InboundAddressesBox = numeric(floodRow, (decimal)settings.InboundMinAddresses, 0m, 1000000m, 0);
+                view.AttackerMinimumBox = numeric(floodRow, (decimal)settings.AttackerWaveMinimum, 0m, 1000000m, 0);
                 addText(floodRow, "addresses");
                 top = rowBottom(floodRow);
                 FlowLayoutPanel durationRow = newRow(inboundGroup, top);
                 addText(durationRow, "for");
-                view.InboundMinutesBox = numeric(durationRow, (decimal)settings.InboundMinutes, 1m, 60m, 0);
-                addText(durationRow, "minutes in a row. Normal is taken as at least " + settings.NormalConnections + " connections / " + settings.NormalAddresses + " addresses.");
+                view.WindowMinutesBox = numeric(durationRow, (decimal)settings.WindowMinutes, 1m, 60m, 0);
+                addText(durationRow, "minutes in a row. Normal is taken as at least " + settings.InboundBaselineMinimum + " connections / " + settings.AttackerWaveBaselineMinimum + " addresses.");
                 top = rowBottom(durationRow);
                 // The group is resized to fit its last row, with a 6 px margin. The Height set in
                 // the initializer is only a starting value.
@@ -132,34 +132,34 @@ namespace WinFwView
                 };
                 form.Controls.Add(outboundGroup);
                 int outTop = DialogFrame.MeasureGroupBoxTitle(outboundGroup) + 6;
-                view.QuarantineCheck = new CheckBox
+                view.AttackerWaveCheck = new CheckBox
                 {
                     Left = 12, Top = outTop, Width = 590,
                     Text = "On: quarantine programs with unusual outbound traffic, outbound lockdown on 2 quarantines in 15 minutes",
-                    Checked = settings.QuarantineEnabled,
+                    Checked = settings.AttackerWaveEnabled,
                     Enabled = context.ControlsEnabled
                 };
-                outboundGroup.Controls.Add(view.QuarantineCheck);
-                outTop = checkBottom(view.QuarantineCheck);
+                outboundGroup.Controls.Add(view.AttackerWaveCheck);
+                outTop = checkBottom(view.AttackerWaveCheck);
                 FlowLayoutPanel fanOutRow = newRow(outboundGroup, outTop);
                 addText(fanOutRow, "Fan-out: at least");
-                view.FanOutAddressesBox = numeric(fanOutRow, (decimal)settings.FanOutMinAddresses, 10m, 1000000m, 0);
+                view.FanOutAddressBox = numeric(fanOutRow, (decimal)settings.FanOutAddressCount, 10m, 1000000m, 0);
                 addText(fanOutRow, "internet addresses in 5 min and");
-                view.FanOutFactorBox = numeric(fanOutRow, (decimal)(double)settings.FanOutFactor, 1.5m, 1000m, 1);
+                view.FanOutRatioBox = numeric(fanOutRow, (decimal)(double)settings.FanOutRatio, 1.5m, 1000m, 1);
                 addText(fanOutRow, "x the program's normal");
                 outTop = rowBottom(fanOutRow);
                 FlowLayoutPanel scanRow = newRow(outboundGroup, outTop);
                 addText(scanRow, "Scan:");
-                view.ScanPortsBox = numeric(scanRow, (decimal)settings.ScanMinPorts, 5m, 10000m, 0);
+                view.ScanPortBox = numeric(scanRow, (decimal)settings.ScanPortCount, 5m, 10000m, 0);
                 addText(scanRow, "ports of one address, or one port on");
-                view.ScanAddressesBox = numeric(scanRow, (decimal)settings.ScanMinAddresses, 5m, 100000m, 0);
+                view.ScanAddressBox = numeric(scanRow, (decimal)settings.ScanAddressCount, 5m, 100000m, 0);
                 addText(scanRow, "addresses (not 80 / 443)");
                 outTop = rowBottom(scanRow);
                 FlowLayoutPanel burstRow = newRow(outboundGroup, outTop);
                 addText(burstRow, "Sudden traffic:");
-                view.BurstFactorBox = numeric(burstRow, (decimal)(double)settings.BurstFactor, 2m, 1000m, 1);
+                view.SuddenRatioBox = numeric(burstRow, (decimal)(double)settings.SuddenTrafficRatio, 2m, 1000m, 1);
                 addText(burstRow, "x normal connections, at least");
-                view.BurstConnectionsBox = numeric(burstRow, (decimal)settings.BurstMinConnections, 20m, 1000000m, 0);
+                view.SuddenMinimumBox = numeric(burstRow, (decimal)settings.SuddenTrafficMinimum, 20m, 1000000m, 0);
                 addText(burstRow, "(unsigned: quarantine; signed: logged)");
                 outTop = rowBottom(burstRow);
                 FlowLayoutPanel lockdownRow = newRow(outboundGroup, outTop);
@@ -191,14 +191,14 @@ namespace WinFwView
                 {
                     Left = 12, Top = listenTop, Width = 590,
                     Text = "On: new listening ports, and a new listener of an unsigned program reachable from the network",
-                    Checked = settings.ListenerWatch,
+                    Checked = settings.FanOutEnabled,
                     Enabled = context.ControlsEnabled
                 };
                 listenGroup.Controls.Add(view.LearningCheck);
                 listenTop = checkBottom(view.LearningCheck);
                 FlowLayoutPanel listenerRow = newRow(listenGroup, listenTop);
                 addText(listenerRow, "Alert at");
-                view.ListenerPairsBox = numeric(listenerRow, (decimal)settings.ListenerAlertPairs, 1m, 1000m, 0);
+                view.NewListenPortBox = numeric(listenerRow, (decimal)settings.NewListenPortCount, 1m, 1000m, 0);
                 addText(listenerRow, "new (port, program) pairs within 10 minutes (not seen in the last 7 days).");
                 listenTop = rowBottom(listenerRow);
                 listenGroup.Height = listenTop + 6;

@@ -3,7 +3,7 @@ namespace WinFwView {
 
     // ---- quarantine: message + ask action -------------------------------------
     private void ShowQuarantineDialog(WebFilter.ProgramState item) {
-      var quarantine = new QuarantineContext() { Entry = item, Owner = this };
+      var quarantine = new QuarantineContext() { Program = item, Owner = this };
       var handlers = new DialogContext() { Context = quarantine };
       using (var dialog = new System.Windows.Forms.Form() {
         Text = "Program quarantined",

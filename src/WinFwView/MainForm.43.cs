@@ -547,9 +547,9 @@ namespace WinFwView
 
         private static string FormatProcessParent(ProcessTree.Parent parent) => parent.Pid + " " + parent.Path;
 
-        private static void OnUiThreadException(object sender, ThreadExceptionEventArgs e) => LogCrash("UI-thread", e.Exception);
+        internal static void OnUiThreadException(object sender, ThreadExceptionEventArgs e) => LogCrash("UI-thread", e.Exception);
 
-        private static void OnBackgroundException(object sender, UnhandledExceptionEventArgs e) => LogCrash("background", e.ExceptionObject as Exception);
+        internal static void OnBackgroundException(object sender, UnhandledExceptionEventArgs e) => LogCrash("background", e.ExceptionObject as Exception);
 
         private void OnResizeSplitter(object sender, EventArgs e)
         {

@@ -270,7 +270,7 @@ namespace WinFwView
         }
         static string GetSubItemText2(ListViewItem.ListViewSubItem sub) { return sub.Text; }
 
-        void OnRunCheckClicked(object sender, EventArgs e) { try { ShowFindings(); } catch { } }
+        void OnRunCheckClicked(object sender, EventArgs e) { try { StartCheck2(true); } catch { } }
         void OnDetailsClicked2(object sender, EventArgs e) { RunNotificationChecks(); }
         /// <summary>
         /// The timer is stopped first so it acts as a one-shot debounce; it restarts only on the
@@ -295,8 +295,8 @@ namespace WinFwView
         /// </summary>
         void RestartRefreshTimer() { WatcherTimer.Stop(); WatcherTimer.Start(); }
 
-        bool IsBanNewer(BanRecord b) { return DateTimeConvert.ParseUtc(b.Banned) > LastRepaint; }
-        static DateTime GetBanTime(BanRecord b) { return DateTimeConvert.ParseUtc(b.Banned); }
+        bool IsBanNewer(BanRecord b) { return DateTimeConvert.ToUtc(b.Banned) > LastRepaint; }
+        static DateTime GetBanTime(BanRecord b) { return DateTimeConvert.ToUtc(b.Banned); }
 
         static DateTimePicker CreateTimePicker(int minutes)
         {

@@ -130,7 +130,7 @@ public partial class MainForm : Form {
       // always give null.
       case 5: return r.MinPort >= 0 ? (object)r.MinPort : null;
       case 9: return r.MaxPort >= 0 ? (object)r.MaxPort : null;
-      case 10: return r.Score.HasValue ? (object)r.Score.Value : null;
+      case 10: return r.LastSeen.HasValue ? (object)r.LastSeen.Value : null;
     }
     return null;
   }

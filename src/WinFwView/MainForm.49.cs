@@ -471,6 +471,7 @@ namespace WinFwView
             public bool IsNew;
             public bool IsEdited;
             public bool IsFlagged;
+            public bool HasProgramOwner;
             public bool IsPinned;
             public string Title = "";
             public string Summary = "";
@@ -490,7 +491,7 @@ namespace WinFwView
         private sealed class AttackRow
         {
             public DateTime From;
-            public DateTime? Until;
+            public DateTime? LastSeen;
             public bool IncludeBans;
             public bool IncludeLogins;
             public string Heading = "";
@@ -588,6 +589,7 @@ namespace WinFwView
             public bool IsLoaded;
             public bool IsReady;
             public TrafficStatus Traffic;
+            public int DecidedProgramCount;
             public int Index;
             public int Rank;
             public int Order;

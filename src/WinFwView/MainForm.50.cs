@@ -47,7 +47,7 @@ namespace WinFwView
 
             public void RefreshProtectionStatus()
             {
-                List<string> rules = CloudflareSync.GetOriginLockRules();
+                List<string> rules = CloudflareSync.FindOriginLockRules();
                 HintLabel.Text = rules.Count > 0
                     ? "ON - " + rules.Count + " Quametix rule(s): only Cloudflare (and your LAN / whitelist) reach ports 80 / 443 directly."
                     : "Off. Attackers who know this server's real address can bypass Cloudflare. The origin lock blocks them on ports 80 / 443 - only for sites that are proxied; sites reached directly would be cut off and are never locked.";
@@ -99,7 +99,7 @@ namespace WinFwView
                 runner.Owner = this;
                 runner.Host = Host;
                 if (Owner.BlockIfViewerMode()) return;
-                if (!CloudflareSync.HasToken || !CloudflareSync.Enabled)
+                if (!CloudflareSync.HasToken || !CloudflareSync.On)
                 {
                     StatusLabel.ForeColor = Color.FromArgb(190, 0, 0);
                     StatusLabel.Text = "Save a token with the protection switched on first (OK), then Sync now.";
@@ -334,7 +334,7 @@ namespace WinFwView
                     public void FinishRemoval()
                     {
                         CloudflareSync.Token = "";
-                        CloudflareSync.Enabled = false;
+                        CloudflareSync.On = false;
                         Owner.ShowClosedBox.Checked = false;
                         App.Controls.SettingsStore.RecordSettingChange("Cloudflare protection: token removed");
                         Owner.TitleLabel.Text = "Token: not set";

@@ -306,8 +306,8 @@ namespace WinFwView
                 }
                 if (StatusCombo.Text.Trim().Length > 0)
                     Mode.Items.Add(new KeyValuePair<string, Level>(StatusCombo.Text.Trim(), Level.None));
-                Mode.Kind = major ? Mode2.Auto : Mode2.Disabled;
-                Mode.Height = Mode.MeasureHeight(HostLayout.IncidentView.ClientSize.Width);
+                Mode.State = major ? Mode2.Auto : Mode2.Disabled;
+                Mode.Height = Mode.GetPreferredHeight(HostLayout.IncidentView.ClientSize.Width);
                 Mode.Invalidate();
             }
 
@@ -389,7 +389,7 @@ namespace WinFwView
                         // Widens the content to match the minimum inner width, so a horizontal
                         // scrollbar appears instead of clipping.
                         if (inner + HostLayout.Scale(40f) > outer) outer = inner + HostLayout.Scale(40f);
-                        ScrollContent.Size = new Size(outer, y);
+                        GroupsPanel.Size = new Size(outer, y);
                         break;
                     }
                 }

@@ -549,9 +549,9 @@ namespace WinFwView
                 foreach (TrafficEntry check in TrafficChecker.GetEntries(true))
                 {
                     MainForm.AllowListController.CheckFilter checkFilter = new MainForm.AllowListController.CheckFilter();
-                    checkFilter.Owner = this;
-                    checkFilter.FormHost = FormHost;
-                    checkFilter.Context = Context;
+                    checkFilter.Controller = this;
+                    checkFilter.WindowRef = FormHost;
+                    checkFilter.State = Context;
                     checkFilter.SearchText = "Check " + check.Plain + " " + check.Path;
                     if (System.Linq.Enumerable.All<string>(words, checkFilter.ContainsSearchText))
                     {
@@ -570,11 +570,11 @@ namespace WinFwView
                 foreach (KeyValuePair<FwRule, string[]> row in rows)
                 {
                     MainForm.AllowListController.ProgramTextFilter rowFilter = new MainForm.AllowListController.ProgramTextFilter();
-                    rowFilter.Owner = this;
-                    rowFilter.FormHost = FormHost;
-                    rowFilter.Context = Context;
+                    rowFilter.Controller = this;
+                    rowFilter.WindowRef = FormHost;
+                    rowFilter.State = Context;
                     string[] fields = row.Value;
-                    rowFilter.RowText = fields[0] + " " + fields[1] + " " + fields[2];
+                    rowFilter.ProgramText = fields[0] + " " + fields[1] + " " + fields[2];
                     if (System.Linq.Enumerable.All<string>(words, rowFilter.ContainsProgramText))
                     {
                         ListViewItem item = new ListViewItem(fields);
@@ -723,9 +723,9 @@ namespace WinFwView
             public void OnBlockClicked(object sender, EventArgs e)
             {
                 MainForm.AllowListController.BlockSelection selection = new MainForm.AllowListController.BlockSelection();
-                selection.Owner = this;
-                selection.FormHost = FormHost;
-                selection.Context = Context;
+                selection.Controller = this;
+                selection.WindowRef = FormHost;
+                selection.State = Context;
                 IEnumerable<ListViewItem> selected = System.Linq.Enumerable.Cast<ListViewItem>(RuleList.SelectedItems);
                 List<ListViewItem> items = System.Linq.Enumerable.ToList<ListViewItem>(System.Linq.Enumerable.Where<ListViewItem>(selected, IsUntrustedItem));
                 if (items.Count == 0 || Context.Main2.BlockIfViewerMode())
@@ -738,7 +738,7 @@ namespace WinFwView
                 {
                     return;
                 }
-                selection.Failed = new List<string>();
+                selection.ExcludeList = new List<string>();
                 foreach (string path in paths)
                 {
                     // Each path is blocked separately, so one failure does not stop the others.
@@ -746,17 +746,17 @@ namespace WinFwView
                     // them.
                     if (!Context.Main2.SetOutboundScope(path, false, true, false, null, "always"))
                     {
-                        selection.Failed.Add(path);
+                        selection.ExcludeList.Add(path);
                     }
                 }
                 // Blocked paths are marked as checked so they no longer show as pending checks,
                 // except those the exclude filter rejects.
                 TrafficChecker.MarkChecked(System.Linq.Enumerable.Where<string>(paths, selection.NotInExcludeList));
-                if (selection.Failed.Count > 0)
+                if (selection.ExcludeList.Count > 0)
                 {
-                    MessageDialogs.Show(FormHost.Form, "Not changed:\n- " + string.Join("\n- ", selection.Failed.ToArray()), "Block", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    MessageDialogs.Show(FormHost.Form, "Not changed:\n- " + string.Join("\n- ", selection.ExcludeList.ToArray()), "Block", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
-                Context.Main2.statusLabel.Text = "outbound: " + (paths.Count - selection.Failed.Count) + " program(s) blocked";
+                Context.Main2.statusLabel.Text = "outbound: " + (paths.Count - selection.ExcludeList.Count) + " program(s) blocked";
                 RefreshRequested();
             }
 

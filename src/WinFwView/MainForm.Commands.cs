@@ -354,8 +354,8 @@ namespace WinFwView
                 // Port rules are only looked up when the packet has a destination port. At most
                 // three enabled allow rules in the packet's direction are named.
                 var portRules = evt.DstPort <= 0 ? new System.Collections.Generic.List<FwRule>()
-                                            : rules.Where(r => r.Enabled && r.Action == FwEvent.ActAllow && r.RuleDirection == inbound
-                                                             && r.HasPort(evt.DstPort)).Take(3).ToList();
+                                            : rules.Where(r => r.Enabled == "Yes" && r.Action == "Allow" && (r.Dir == "In") == inbound
+                                                             && HoursOfUseService.PortInList(inbound ? r.LocalPort : r.RemotePort, evt.DstPort)).Take(3).ToList();
                 string message = "No firewall rule matched this packet - it was " + evt.Action.ToLowerInvariant() + " by the profile's default" + (evt.WinFilter != null ? " (Windows' filter \"" + evt.WinFilter + "\")" : "") + ", not by a rule you can edit.";
                 // The current profile types are masked to their low three bits, and no profile
                 // counts as 0.
@@ -425,11 +425,11 @@ namespace WinFwView
             // user rule with all wildcards scores 3. For example, an allow-in TCP rule for the
             // same program scores 1+2+3 = 6. A null rule list gives null.
             return (rules ?? new FwRule[0]).OrderByDescending(r =>
-                       (r.Action == action && r.Direction == direction ? 1 : 0)
+                       (r.Action == action && r.Dir == direction ? 1 : 0)
                        + (r.Protocol == "Any" ? 1 : (r.Protocol ?? "").EndsWith(protocol, System.StringComparison.OrdinalIgnoreCase) ? 2 : 0)
-                       + (programPath != "" && r.Process.EndsWith(programPath, System.StringComparison.OrdinalIgnoreCase) ? 3 : 0)
-                       + (programPath == "" && string.IsNullOrEmpty(r.Service) && r.Service2 == "*" && r.WinFilter == "*"
-                          && r.RemoteAddresses == "*" && r.Group == RuleKind.kUserRulesGroup ? 3 : 0)).FirstOrDefault();
+                       + (programPath != "" && (r.Program ?? "").EndsWith(programPath, System.StringComparison.OrdinalIgnoreCase) ? 3 : 0)
+                       + (programPath == "" && string.IsNullOrEmpty(r.Program) && r.LocalPort == "Any" && r.RemotePort == "Any"
+                          && r.RemoteIp == "Any" && string.IsNullOrEmpty(r.Grouping) ? 3 : 0)).FirstOrDefault();
         }
 
         void CreateRule()

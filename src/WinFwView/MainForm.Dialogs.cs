@@ -111,7 +111,7 @@ namespace WinFwView
                 };
                 addButton("Update DNS details now", 170, () =>
                 {
-                    DnsRuleEngine.UpdateAllRules(() =>
+                    DnsRuleEngine.UpdateAllRules(_ =>
                     {
                         // The lookup can finish after the dialog closed, so a disposed form is not
                         // touched.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -80,6 +81,9 @@ namespace WinFwView
                     break;
                 case "check":
                     StartCheck2(false);
+                    break;
+                case "attacks":
+                    RunWithSelection("attacks", ShowUnderAttackDialog);
                     break;
                 case "watched":
                     ActivateWatchedPage();
@@ -169,11 +173,11 @@ namespace WinFwView
             }
         }
 
-        // A kind is on unless switched off in Notification settings; the kinds TrayAlerts always
-        // shows are always on.
+        // A kind is on unless switched off in Notification settings (single bans are off by
+        // default); the kinds TrayAlerts always shows are always on.
         static bool IsNotifyEnabled(string key)
         {
-            return TrayAlerts.IsKnownKind(key) || ReadRegistryInt("Notify_" + key, 1) != 0;
+            return TrayAlerts.IsKnownKind(key) || ReadRegistryInt("Notify_" + key, key == "ban" ? 0 : 1) != 0;
         }
 
         // "HH:mm" as minutes after midnight; the fallback for missing or bad text.
@@ -216,10 +220,13 @@ namespace WinFwView
                 change.Alert ? ToolTipIcon.Error : ToolTipIcon.Warning, CreateNavigateAction("firewall"));
         }
 
-        // The tray timer: notifications that come from files and the service are checked once a
-        // minute.
+        // The tray notifications: balloons go through the tray icon (only the kinds switched on,
+        // none in quiet hours except those always shown), and what comes from files and the
+        // service is checked once a minute.
         private void StartPollTimer()
         {
+            TrayAlerts.Attach(trayIcon, this);
+            TrayAlerts.AllowFilter = key => IsNotifyEnabled(key) && !IsQuietHours();
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
             timer.Interval = 60000;
             timer.Tick += OnDetailsClicked2;
@@ -261,7 +268,9 @@ namespace WinFwView
         private void UpdateTrayAnimation()
         {
             if (trayIcon == null) return;
-            int level = UnderAttackMode.Active || OutboundLockdown.Active ? 2 : EventQueue != null && EventQueue.Count > 0 ? 1 : 0;
+            int waiting = 0;
+            if (EventQueue != null) lock (SeenEvents) waiting = EventQueue.Count;
+            int level = UnderAttackMode.Active || OutboundLockdown.Active ? 2 : waiting > 0 ? 1 : 0;
             if (level == IconIndex) return;
             IconIndex = level;
             LoadIcons();
@@ -302,8 +311,9 @@ namespace WinFwView
         {
             string profiles = rule.Profiles ?? "";
             if (profiles.Length == 0 || profiles.IndexOf("All", StringComparison.OrdinalIgnoreCase) >= 0 || profiles.IndexOf("Any", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-            string current = DescribeCurrentProfile();
-            return current.Split(new[] { ',', ' ', '/' }, StringSplitOptions.RemoveEmptyEntries)
+            int? current = FirewallHelper.GetCurrentProfileTypes();
+            if (current == null) return true;
+            return FirewallHelper.FormatProfiles(current.Value).Split(',')
                 .Any(p => profiles.IndexOf(p, StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
@@ -338,7 +348,7 @@ namespace WinFwView
             {
                 Dictionary<string, object> request = new Dictionary<string, object> { { "cmd", cmd } };
                 if (cmd == "newsletter") request["email"] = ProtectionSettings.NewsletterEmail;
-                Dictionary<string, object> answer = RelayClient.SendRequest(request, 30, LicenseManager.Key.Length == 0);
+                Dictionary<string, object> answer = RelayClient.SendRequest(request, 30, false);
                 return answer != null && LicenseClient.ErrorMessage(answer) == null;
             }
             catch { return false; }
@@ -469,6 +479,561 @@ namespace WinFwView
         {
             return "Which programs on this computer talk to which internet hosts? Use list_connections, outbound_decisions and recent_log action=allowed. "
                 + "Point out anything unusual (unknown programs, unexpected countries or owners, many connections) and explain in plain words whether I need to do something.";
+        }
+            // ---------------- the security check ----------------
+
+        // Ports whose service must not be reachable from the internet by an allow rule for any
+        // address: the name GetServiceRiskLevel rates.
+        static readonly Dictionary<int, string> ExposedServicePorts = new Dictionary<int, string>
+        {
+            { 21, "FTP" }, { 22, "SSH" }, { 23, "Telnet" }, { 135, "RPC" }, { 139, "SMB" }, { 445, "SMB" }, { 1433, "MS SQL" }, { 1521, "Oracle" },
+            { 2049, "NFS" }, { 3306, "MySQL" }, { 3389, "RDP" }, { 5432, "PostgreSQL" }, { 5800, "VNC-HTTP" }, { 5900, "VNC" },
+            { 5985, "WinRM" }, { 5986, "WinRM" }, { 6379, "Redis" }, { 27017, "MongoDB" }
+        };
+
+        /// <summary>
+        /// The security check: 12 steps (firewall profiles, rules, listening programs, ...), every
+        /// finding with its severity (0 info - 3 high), explanation, fix text and, where possible, a
+        /// one-click fix. Read-only: nothing is changed here. Highest severity first.
+        /// </summary>
+        private List<Finding> RunSecurityChecks(ProgressTracker progress)
+        {
+            List<Finding> findings = new List<Finding>();
+
+            ProgressTracker.Advance(progress, "Firewall profiles");
+            foreach (string profile in new[] { "domain", "private", "public" })
+            {
+                string label = char.ToUpperInvariant(profile[0]) + profile.Substring(1);
+                string netshProfile = profile + "profile";
+                if (FirewallHelper.GetFirewallEnabled(profile) == false)
+                {
+                    Finding off = new Finding(3, "Windows Firewall is off (" + label + " profile)",
+                        "The Windows Firewall does not filter anything while this profile is active: every listening program is reachable from the network.",
+                        "Switch the firewall on for the " + label + " profile.");
+                    off.Action = () => RunNetsh2("advfirewall set " + netshProfile + " state on");
+                    findings.Add(off);
+                }
+                else if (FirewallHelper.GetDefaultInboundAction(profile) == 1)
+                {
+                    bool blockOut = FirewallHelper.GetDefaultOutboundAction(profile) == 0;
+                    Finding open = new Finding(3, "All inbound connections are allowed (" + label + " profile)",
+                        "The default for inbound connections is Allow, so every program that listens is reachable without a rule.",
+                        "Set the default for inbound connections back to Block.");
+                    open.Action = () => RunNetsh2("advfirewall set " + netshProfile + " firewallpolicy blockinbound," + (blockOut ? "blockoutbound" : "allowoutbound"));
+                    findings.Add(open);
+                }
+            }
+
+            ProgressTracker.Advance(progress, "Firewall rules");
+            List<FwRule> rules;
+            try { rules = FirewallRules.List() ?? new List<FwRule>(); }
+            catch { rules = new List<FwRule>(); }
+            List<FwRule> enabledAllows = rules.Where(r => IsYes(r.Enabled) && string.Equals(r.Action, "Allow", StringComparison.OrdinalIgnoreCase)).ToList();
+            List<FwRule> inboundAllows = enabledAllows.Where(r => string.Equals(r.Dir, "In", StringComparison.OrdinalIgnoreCase)).ToList();
+
+            ProgressTracker.Advance(progress, "Services open to the internet");
+            foreach (var service in inboundAllows
+                .Where(r => string.IsNullOrEmpty(r.RemoteIp) || r.RemoteIp == "Any" || r.RemoteIp == "*")
+                .SelectMany(r => ExposedServicePorts.Where(p => PortListContains(r.LocalPort, p.Key)).Select(p => new { Rule = r, Port = p.Key, Name = p.Value }))
+                .GroupBy(x => x.Rule.Name + "|" + x.Port))
+            {
+                var first = service.First();
+                string ruleName = first.Rule.Name;
+                Finding exposed = new Finding(GetServiceRiskLevel(first.Name), first.Name + " (port " + first.Port + ") is allowed from any address",
+                    "The enabled inbound rule " + FormatRuleLabel2(first.Rule) + " lets every address reach " + first.Name + " (profiles " + first.Rule.Profiles + "). From the internet this service is a favourite target of password guessing and exploits.",
+                    "Restrict the rule to your local network (and VPN) - or accept the risk and watch the port.");
+                exposed.Action = () => RestrictFirewallRule(ruleName, "LocalSubnet");
+                findings.Add(exposed);
+            }
+            // With an admin service open to the internet, Under Attack mode should close it by
+            // itself during a password attack.
+            if (findings.Any(f => f.Status.EndsWith(" is allowed from any address")) && LicenseManager.HasFeature("server") && !UnderAttackMode.AutoOn)
+            {
+                Finding auto = new Finding(1, "Under Attack mode does not start by itself",
+                    "Admin services of this computer are reachable from the internet. During a password attack from many addresses Under Attack mode can close them automatically - it is switched off.",
+                    "Let Under Attack mode start automatically on a password attack.");
+                auto.Action = EnableAutoMode;
+                findings.Add(auto);
+            }
+
+            ProgressTracker.Advance(progress, "Listening programs");
+            List<Conn> listening;
+            try { listening = Connections.List().Where(c => c.State == "LISTEN" && IsExternalConn(c)).ToList(); }
+            catch { listening = new List<Conn>(); }
+            foreach (var program in listening.Where(c => !string.IsNullOrEmpty(c.Path) && !IsQuametixExecutable(c.Path)).GroupBy(c => c.Path, StringComparer.OrdinalIgnoreCase))
+            {
+                string signer;
+                Signature.Status status;
+                try { status = Signature.Check(program.Key, out signer); }
+                catch { continue; }
+                if (status == Signature.Status.Valid) continue;
+                bool writable = IsWritableByUsers(program.Key);
+                findings.Add(new Finding(status == Signature.Status.Invalid || writable ? 3 : 2,
+                    (status == Signature.Status.Invalid ? "Untrusted signature: " : "Unsigned program listening: ") + Path.GetFileName(program.Key),
+                    program.Key + " waits for connections on " + string.Join(", ", program.Select(DescribeConnEndpoint).Distinct().ToArray()) + ". "
+                        + DescribeProcess(program.Key) + (writable ? " It lies in a folder ordinary users can write to." : ""),
+                    "Make sure you installed it deliberately; close its ports to the internet or uninstall it."));
+            }
+
+            ProgressTracker.Advance(progress, "File sharing (SMB) from the internet");
+            if (listening.Any(c => c.LocalPort == 445 || c.LocalPort == 139) && !IsSmbBlockInPlace())
+            {
+                Finding smb = new Finding(2, "File sharing (SMB / NetBIOS) is not blocked from the internet",
+                    "This computer offers file sharing (port 445 / 139). No rule keeps internet addresses away from it - SMB is a main path of ransomware and worms.",
+                    "Add the Quametix rules that block SMB / NetBIOS from internet addresses (LAN and VPN keep working).");
+                smb.Action = AddSmbBlockRules;
+                findings.Add(smb);
+            }
+
+            ProgressTracker.Advance(progress, "Rules for missing programs");
+            List<FwRule> missing = enabledAllows.Where(r => !string.IsNullOrEmpty(r.Program) && r.Program != "Any" && r.Program != "System"
+                && IsPathMissing(Environment.ExpandEnvironmentVariables(r.Program))).ToList();
+            if (missing.Count > 0)
+            {
+                Finding stale = new Finding(1, FormatCount(missing.Count, "allow rule names", "allow rules name") + " a program that no longer exists",
+                    "Left over from uninstalled programs - a program placed at the same path later would be allowed:\n" + AskAi(missing),
+                    "Delete these rules.");
+                stale.Action = () => BuildReport(missing);
+                findings.Add(stale);
+            }
+
+            ProgressTracker.Advance(progress, "Rules for programs in user folders");
+            List<FwRule> userFolder = inboundAllows.Where(r => !string.IsNullOrEmpty(r.Program) && r.Program != "Any" && r.Program != "System" && IsProgramPathMatch(r)).ToList();
+            if (userFolder.Count > 0)
+                findings.Add(new Finding(2, FormatCount(userFolder.Count, "inbound rule allows", "inbound rules allow") + " a program in a user-writable folder",
+                    "Any program a user (or malware running as the user) puts at that path gets the same access:\n" + AskAi(userFolder)
+                        + "\nFolders: " + string.Join(", ", userFolder.Select(GetProgramDisplayName).Distinct().ToArray()),
+                    "Check the rules; keep only those of programs you use, preferably installed under Program Files."));
+
+            ProgressTracker.Advance(progress, "Credentials (lsass) to the internet");
+            List<FwRule> lsass = enabledAllows.Where(IsLsassOutbound).Where(r => string.IsNullOrEmpty(r.RemoteIp) || r.RemoteIp == "Any" || GetRemoteAddresses(r).Any()).ToList();
+            if (lsass.Count > 0)
+            {
+                Finding credentials = new Finding(3, "lsass.exe may reach the internet",
+                    "lsass holds the sign-in credentials. These rules let it connect out beyond the local network:\n" + AskAi(lsass),
+                    "Delete these rules - lsass needs only the LAN (domain controllers).");
+                credentials.Action = () => BuildReport(lsass);
+                findings.Add(credentials);
+            }
+
+            ProgressTracker.Advance(progress, "Duplicate rules");
+            List<IGrouping<string, FwRule>> duplicates = rules.Where(HasDisplayableName)
+                .GroupBy(r => r.Name + "|" + r.Dir + "|" + r.Action + "|" + r.Protocol + "|" + r.LocalPort + "|" + r.RemoteIp + "|" + r.Program + "|" + r.Profiles + "|" + r.User)
+                .Where(HasDuplicateGroup).ToList();
+            if (duplicates.Count > 0)
+            {
+                List<string> names = duplicates.Select(GetGroupName).Distinct().ToList();
+                Finding twice = new Finding(0, FormatCount(duplicates.Sum(GetGroupExtraCount), "rule exists", "rules exist") + " more than once",
+                    "Identical copies make the rule list hard to read: " + string.Join(", ", names.Take(12).ToArray()) + (names.Count > 12 ? " ..." : ""),
+                    "Remove the extra copies (one of each stays).");
+                twice.Action = () =>
+                {
+                    foreach (string name in names)
+                    {
+                        string error;
+                        FirewallHelper.RemoveDuplicateRules(name, out error);
+                        if (error != null) lock (_fixErrors) _fixErrors.Add(name + ": " + error);
+                    }
+                };
+                findings.Add(twice);
+            }
+
+            ProgressTracker.Advance(progress, "Print spooler");
+            try
+            {
+                using (var spooler = new System.ServiceProcess.ServiceController("Spooler"))
+                {
+                    if (IsServerOperatingSystem() && spooler.Status == System.ServiceProcess.ServiceControllerStatus.Running)
+                    {
+                        Finding print = new Finding(2, "The print spooler runs on this server",
+                            "The print spooler has had serious remote attacks (PrintNightmare). A server that does not share printers does not need it.",
+                            "Stop the print spooler and disable it - only if this server does not print or share printers.");
+                        print.Action = DisablePrintSpooler;
+                        findings.Add(print);
+                    }
+                }
+            }
+            catch { }
+
+            ProgressTracker.Advance(progress, "IPv6 tunnel adapters");
+            List<string> tunnels = new[] { "teredo", "6to4", "isatap" }
+                .Where(t => { string o = RunNetshOutput("interface " + t + " show state"); return o.Length > 0 && o.IndexOf("disabled", StringComparison.OrdinalIgnoreCase) < 0; }).ToList();
+            if (tunnels.Count > 0)
+            {
+                Finding tunnel = new Finding(1, "IPv6 tunnel adapters are on (" + string.Join(", ", tunnels.ToArray()) + ")",
+                    "Tunnel adapters can carry traffic past the network's own firewall and are rarely needed.",
+                    "Switch the tunnel adapters off.");
+                tunnel.Action = DisableTunnelInterfaces;
+                findings.Add(tunnel);
+            }
+
+            ProgressTracker.Advance(progress, "Security log");
+            try
+            {
+                AuditRules.AuditSnapshot snapshot = AuditRules.GetSnapshot();
+                if (snapshot.ReadSucceeded)
+                    foreach (AuditRules.Finding load in AuditRules.BuildFindings(snapshot, AuditRules.ReadPolicyState(), Environment.MachineName))
+                    {
+                        Finding log = new Finding(load.Details.StartsWith("HIGH") ? 3 : 2, load.Title, load.Details, load.FixInstructions ?? "");
+                        log.Tooltip = string.IsNullOrEmpty(load.AdministratorText) ? null : load.AdministratorText;
+                        findings.Add(log);
+                    }
+            }
+            catch { }
+
+            findings.Sort(CompareByPriority);
+            return findings;
+        }
+
+        static bool IsYes(string value) { return string.Equals(value, "Yes", StringComparison.OrdinalIgnoreCase) || string.Equals(value, "True", StringComparison.OrdinalIgnoreCase); }
+
+        // "Any", a single port, a list "80,443" or ranges "5900-5910".
+        static bool PortListContains(string ports, int port)
+        {
+            if (string.IsNullOrEmpty(ports) || ports == "Any" || ports == "*") return false;
+            foreach (string part in ports.Split(','))
+            {
+                string p = part.Trim();
+                int dash = p.IndexOf('-'), from, to;
+                if (dash > 0 ? int.TryParse(p.Substring(0, dash), out from) && int.TryParse(p.Substring(dash + 1), out to) && port >= from && port <= to
+                             : int.TryParse(p, out from) && from == port) return true;
+            }
+            return false;
+        }
+
+        // After a background check: one notification for high risks, again only when they change.
+        private void CheckSecurityScore()
+        {
+            List<Finding> open, ignored;
+            SplitFindings(scanFindings, out open, out ignored);
+            List<Finding> high = open.Where(IsBlockedRow).ToList();
+            string key = string.Join("|", high.Select(f => ScanIgnores.Normalize(f.Status)).OrderBy(x => x).ToArray());
+            if (key == ReadRegistryString("CheckNotified", "")) return;
+            WriteRegistryString("CheckNotified", key);
+            if (high.Count == 0) return;
+            TrayAlerts.Notify("check", "Security check: " + FormatCount(high.Count, "high risk", "high risks"), string.Join("\n", high.Take(3).Select(f => f.Status).ToArray()),
+                ToolTipIcon.Error, CreateNavigateAction("check"));
+        }
+            // ---------------- the outbound prompt ----------------
+
+        /// <summary>
+        /// Asks about one program that was blocked going out: who it is (file, publisher,
+        /// signature, started by), where it wanted to go (Who is) and the choices. Returns the
+        /// choice ("allver", "all", "lan", "ip", "name", "certs", "block", "ignore", "later" or
+        /// "decided" when another prompt decided meanwhile). For "name" the host name is left in
+        /// DeviceName; the duration chosen is in DeviceToken.
+        /// </summary>
+        private string ShowOutboundPrompt(FwEvent ev)
+        {
+            OutboundPrompt prompt = new OutboundPrompt();
+            prompt.Holder = new DialogHolder2();
+            ConnectionAttempt connection = new ConnectionAttempt();
+            connection.Owner = this;
+            connection.Event = ev;
+            prompt.Connection = connection;
+            string path = OutboundGuard.NormalizePath(ev.Process) ?? ev.Process ?? "";
+            prompt.HasSelection = ev.Pid == 4 || string.Equals(ev.Process, "System", StringComparison.OrdinalIgnoreCase);
+            prompt.AllowEmpty = OutboundGuard.IsLsass(path);
+            connection.Address = path;
+            connection.Reason = prompt.HasSelection ? "" : ReadFileDescription(path);
+            string signer = "";
+            try { connection.Verdict = prompt.HasSelection || !File.Exists(path) ? Signature.Status.Unsigned : Signature.Check(path, out signer); }
+            catch { connection.Verdict = Signature.Status.Unsigned; }
+            connection.Port = signer ?? "";
+            bool lan = IsAllowedAddress(ev.DstIp);
+            string host = "";
+            try { host = lan ? "" : DnsCache.Host(ev.DstIp) ?? ""; } catch { }
+            string crlHost = "";
+            string issuer = prompt.AllowEmpty || lan ? null : CertChecks.Detect(ev, out crlHost);
+            if (issuer != null) prompt.CrlUrl = (crlHost.Length > 0 ? crlHost : ev.DstIp) + " (" + issuer + ")";
+            bool named = !prompt.AllowEmpty && !lan && host.Length > 0 && host != ev.DstIp && (ev.Protocol == "TCP" || ev.Protocol == "UDP");
+            prompt.Caption = named ? host : null;
+            connection.Program = (host.Length > 0 ? host + " " : "") + ev.DstIp + ":" + ev.DstPort;
+            prompt.Note = ev.Script != null && ev.Script.Length > 0 ? "(script " + ev.Script + ")" : "";
+
+            // The recommendation: certificate checks only for a revocation check, the name for a
+            // Microsoft-signed svchost, every version for a valid signature, LAN for a LAN
+            // destination, else Block.
+            string fileName = Path.GetFileName(path);
+            if (prompt.AllowEmpty) { prompt.PreviousValue = "LAN only"; prompt.NewValue = "lsass holds the sign-in credentials and never needs the internet."; }
+            else if (prompt.CrlUrl != null) { prompt.PreviousValue = "Allow certificate checks"; prompt.NewValue = "a certificate revocation check - only plain certificate lookups are let through."; }
+            else if (named && string.Equals(fileName, "svchost.exe", StringComparison.OrdinalIgnoreCase) && connection.Verdict == Signature.Status.Valid)
+            { prompt.PreviousValue = "Allow this name"; prompt.NewValue = "svchost.exe hosts many Windows services - allow only this destination."; }
+            else if (connection.Verdict == Signature.Status.Valid || prompt.HasSelection) { prompt.PreviousValue = "Allow (all versions)"; prompt.NewValue = "validly signed by " + (prompt.HasSelection ? "Microsoft (part of Windows)" : signer) + "."; }
+            else if (lan) { prompt.PreviousValue = "Allow LAN"; prompt.NewValue = "it only wants to reach your own network."; }
+            else { prompt.PreviousValue = "Block"; prompt.NewValue = connection.Verdict == Signature.Status.Invalid ? "the signature is NOT trusted (tampered or expired)." : "unsigned - allow it only if you know the program."; }
+
+            List<string[]> choices = new List<string[]>();
+            if (prompt.AllowEmpty)
+            {
+                choices.Add(new[] { "LAN only", "lan", "Your own networks incl. VPN (domain controllers) - never the internet." });
+                if (lan) choices.Add(new[] { "Allow this IP", "ip", "Only " + ev.DstIp + "." });
+            }
+            else
+            {
+                choices.Add(new[] { "Allow (all versions)", "allver", "This program and its updates, anywhere (same name, place and publisher)." });
+                choices.Add(new[] { "Allow (all)", "all", "This file, anywhere." });
+                choices.Add(new[] { "Allow LAN", "lan", "Your own networks incl. VPN - the internet stays blocked." });
+                choices.Add(new[] { "Allow this IP", "ip", "Only " + ev.DstIp + "." });
+                if (named) choices.Add(new[] { "Allow this name", "name", "Only " + host + ", " + ev.Protocol + " port " + ev.DstPort + " - the addresses follow the name." });
+                if (prompt.CrlUrl != null) choices.Add(new[] { "Allow certificate checks", "certs", "Only certificate revocation checks (TCP port 80" + (ev.DstPort == 443 ? " and 443" : "") + ")." });
+            }
+            choices.Add(new[] { "Block", "block", "Stop it and remember." });
+            choices.Add(new[] { "Ignore", "ignore", "Stop asking about it, no rule." });
+            choices.Add(new[] { "Later", "later", "Ask again at its next connection." });
+            prompt.Choices = choices.Select(c => c[0]).ToList();
+
+            DeviceToken = ComboValues[0];
+            DeviceName = null;
+            Form dlg = new Form { Text = "Quametix - a program wants to go online", ClientSize = new Size(Math.Max(760, choices.Count * 96 + 24), 330), StartPosition = FormStartPosition.CenterScreen,
+                FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = true, TopMost = true };
+            prompt.Holder.Dialog = dlg;
+            try
+            {
+                dlg.Font = DialogFrame.Body;
+                dlg.BackColor = Color.White;
+                int width = dlg.ClientSize.Width - 24;
+                dlg.Controls.Add(new Label { Left = 12, Top = 10, Width = width, Height = 24, UseMnemonic = false, Font = new Font(DialogFrame.Body, FontStyle.Bold),
+                    Text = (prompt.HasSelection ? "System (the Windows kernel)" : fileName) + " wants to connect to " + (lan ? "your network: " : "the internet: ") + connection.Program + " (" + ev.Protocol + ")" });
+                dlg.Controls.Add(new Label { Left = 12, Top = 38, Width = width, Height = 58, UseMnemonic = false,
+                    Text = (prompt.HasSelection ? "part of Windows" : path) + (connection.Reason.Length > 0 ? "\n" + connection.Reason : "")
+                        + "\nSignature: " + (prompt.HasSelection ? "part of Windows" : connection.Verdict == Signature.Status.Valid ? "valid, signed by " + signer : connection.Verdict == Signature.Status.Invalid ? "signed but NOT trusted" : "unsigned")
+                        + (ev.Parents != null && ev.Parents.Count > 0 ? "\nStarted by: " + ProcessTree.Text(ev.Parents) : "") + (prompt.Note.Length > 0 ? "  " + prompt.Note : "") });
+                prompt.PromptLabel = new Label { Left = 12, Top = 100, Width = width, Height = 40, UseMnemonic = false, ForeColor = Color.DimGray, Text = lan ? "a device in your own network" : "" };
+                dlg.Controls.Add(prompt.PromptLabel);
+                if (prompt.CrlUrl != null) dlg.Controls.Add(new Label { Left = 12, Top = 142, Width = width, Height = 20, UseMnemonic = false, Text = "This is a certificate revocation check of " + prompt.CrlUrl + "." });
+                dlg.Controls.Add(new Label { Left = 12, Top = 174, Width = 150, Height = 22, Text = "Allow for:" });
+                prompt.ModeCombo = new ComboBox { Left = 164, Top = 170, Width = 220, DropDownStyle = ComboBoxStyle.DropDownList };
+                prompt.ModeCombo.Items.AddRange(ClosedPortNames);
+                prompt.ModeCombo.SelectedIndex = 0;
+                prompt.ModeCombo.SelectedIndexChanged += prompt.OnModeChanged;
+                dlg.Controls.Add(prompt.ModeCombo);
+                LinkLabel folder = new LinkLabel { Left = 400, Top = 174, AutoSize = true, Text = "Open folder", Enabled = File.Exists(path) };
+                folder.LinkClicked += delegate { connection.OnOpenAddress(folder, EventArgs.Empty); };
+                dlg.Controls.Add(folder);
+                LinkLabel ask = new LinkLabel { Left = 500, Top = 174, AutoSize = true, Text = "Ask AI" };
+                ask.LinkClicked += delegate { prompt.ShowPrompt(ask, EventArgs.Empty); };
+                dlg.Controls.Add(ask);
+                prompt.ChoiceLabel = new Label { Left = 12, Top = 206, Width = width, Height = 56, UseMnemonic = false, ForeColor = Color.FromArgb(40, 40, 40) };
+                dlg.Controls.Add(prompt.ChoiceLabel);
+                prompt.MinWidth = 12;
+                prompt.ButtonWidth = (width - 4 * (choices.Count - 1)) / choices.Count;
+                foreach (string[] choice in choices) prompt.AddChoiceButton(choice[0], choice[1], choice[2]);
+                prompt.DebounceTimer = new System.Windows.Forms.Timer { Interval = 2000 };
+                prompt.DebounceTimer.Tick += prompt.PollDecision;
+                dlg.Shown += prompt.StartPolling;
+                if (!lan) dlg.Shown += prompt.StartLookup;
+                dlg.FormClosing += prompt.ReleaseWindow;
+                dlg.FormClosed += prompt.StopPolling;
+                dlg.ShowDialog(this);
+            }
+            finally { dlg.Dispose(); }
+            string pick = connection.Direction ?? "later";
+            if (pick == "name") DeviceName = host;
+            return pick;
+        }
+
+        // A choice button's caption: the Windows shield in front when the choice needs an
+        // administrator's approval, port 443 named for a certificate check that went to 443, and
+        // broken into two lines when it does not fit the button.
+        static string FormatRuleLabel(string label, int width, bool shield, bool https)
+        {
+            string text = (shield ? "\U0001F6E1 " : "") + label + (https && label == "Allow certificate checks" ? " (80 + 443)" : "");
+            if (TextRenderer.MeasureText(text, DialogFrame.Body).Width <= width - 10) return text;
+            int middle = text.Length / 2, space = text.LastIndexOf(' ', middle);
+            if (space <= 0) space = text.IndexOf(' ', middle);
+            return space > 0 ? text.Substring(0, space) + "\n" + text.Substring(space + 1) : text;
+        }
+
+        // The first question of an Ask AI chat as it is sent: the question, Quametix's context and
+        // whether the AI may look up this computer's data with the Quametix tools.
+        private string BuildPrompt(string question, string context, bool mayLookUp)
+        {
+            return question
+                + (string.IsNullOrEmpty(context) ? "" : "\n\nCONTEXT FROM QUAMETIX (this computer):\n" + context)
+                + (mayLookUp ? "\n\nYou may read this computer's Quametix data with the Quametix tools (read-only) - call about_quametix first if unsure." : "");
+        }
+
+        // ---------------- licence dialog links ----------------
+
+        private void CopyFingerprint(object sender, LinkLabelLinkClickedEventArgs e)
+        {
+            try { Clipboard.SetText(LicenseManager.Fingerprint); statusLabel.Text = "fingerprint copied"; }
+            catch { }
+        }
+
+        private void OpenManageLink(object sender, LinkLabelLinkClickedEventArgs e)
+        {
+            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(LicenseManager.ManageUrl) { UseShellExecute = true }); }
+            catch { }
+        }
+
+        private void OpenEula(object sender, LinkLabelLinkClickedEventArgs e)
+        {
+            Control link = sender as Control;
+            using (Form f = new Form { Text = "Quametix licence agreement", ClientSize = new Size(640, 520), StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, ShowInTaskbar = false })
+            {
+                DialogFrame frame = DialogFrame.Create(f, "doc", f.Text, "The licence agreement of Quametix AI Security.");
+                f.Controls.Add(new TextBox { Left = 12, Top = 10, Width = 616, Height = 460, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.White,
+                    Text = LicenceAgreement.EulaText.Replace("\r\n", "\n").Replace("\n", "\r\n") });
+                Button close = new Button { Text = "Close", Width = 88, Height = 28, DialogResult = DialogResult.Cancel };
+                f.Controls.Add(close);
+                f.CancelButton = close;
+                frame.AddTrailingButtons(new Control[] { close });
+                frame.IsResizable = true;
+                frame.Layout();
+                f.ShowDialog(link != null ? link.FindForm() : this);
+            }
+        }
+
+        // ---------------- incidents ----------------
+
+        // The incident register as a report in the reports folder, kept current with the list
+        // (DORA: the register is at hand also without Quametix).
+        private void CopyReport(List<Incident> incidents)
+        {
+            string html = IncidentStore.BuildReport(incidents);
+            string path = Path.Combine(SecurityReport.Folder, "incident-register.html");
+            if (File.Exists(path) && File.ReadAllText(path) == html) return;
+            SecurityReport.SaveReportFile(html, "incident-register.html");
+        }
+
+        // ---------------- Cloudflare protection ----------------
+
+        /// <summary>
+        /// Inbound > Cloudflare protection: the API token (checked at Cloudflare), protection on /
+        /// off, the IIS sites and their zones, sync now, the origin lock.
+        /// </summary>
+        private void ShowCloudflareSettings()
+        {
+            if (!CloudflareSync.IsLicensed()) { ChangePlan("server", this); return; }
+            FormState state = new FormState();
+            state.Owner = this;
+            state.Host = new DialogHolder();
+            Form dlg = new Form { Text = "Cloudflare protection", ClientSize = new Size(760, 560), StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, ShowInTaskbar = false };
+            state.Host.Dialog = dlg;
+            try
+            {
+                DialogFrame frame = DialogFrame.Create(dlg, "cloud", dlg.Text, "Attackers Quametix bans are blocked at Cloudflare too, before they reach this web server.");
+                bool hasToken = CloudflareSync.HasToken;
+                state.TitleLabel = new Label { Left = 12, Top = 10, Width = 736, Height = 20, Text = hasToken ? "Token: set (stored encrypted for this computer)" : "Token: not set", ForeColor = hasToken ? Color.FromArgb(0, 120, 0) : Color.DimGray };
+                dlg.Controls.Add(state.TitleLabel);
+                dlg.Controls.Add(new Label { Left = 12, Top = 38, Width = 150, Height = 20, Text = "New API token:" });
+                state.SearchBox = new TextBox { Left = 164, Top = 35, Width = 400, UseSystemPasswordChar = true };
+                dlg.Controls.Add(state.SearchBox);
+                state.CheckTokenButton = new Button { Text = "Check token", Left = 572, Top = 33, Width = 176, Height = 28 };
+                dlg.Controls.Add(state.CheckTokenButton);
+                state.ShowClosedBox = new CheckBox { Left = 12, Top = 68, Width = 560, Height = 22, Text = "Protect my sites at Cloudflare (the protection service syncs every " + CloudflareSync.SyncIntervalMinutes + " minutes)", Checked = CloudflareSync.On };
+                dlg.Controls.Add(state.ShowClosedBox);
+                state.CancelButton = new Button { Text = "Remove token", Left = 572, Top = 64, Width = 176, Height = 28, Enabled = hasToken };
+                dlg.Controls.Add(state.CancelButton);
+                state.CountLabel = new Label { Left = 12, Top = 98, Width = 736, Height = 70, UseMnemonic = false };
+                dlg.Controls.Add(state.CountLabel);
+                state.ResultsList = new ListView { Left = 12, Top = 172, Width = 736, Height = 200, View = View.Details, FullRowSelect = true, HideSelection = false };
+                foreach (string column in new[] { "Site", "Host name", "Zone", "Proxied", "Rule" }) state.ResultsList.Columns.Add(column, column == "Host name" ? 220 : 120);
+                dlg.Controls.Add(state.ResultsList);
+                dlg.Controls.Add(new Label { Left = 12, Top = 380, Width = 120, Height = 20, Text = "Origin lock:", Font = new Font(DialogFrame.Body, FontStyle.Bold) });
+                state.HintLabel = new Label { Left = 12, Top = 402, Width = 736, Height = 48, UseMnemonic = false };
+                dlg.Controls.Add(state.HintLabel);
+                Button lockOn = new Button { Text = "Origin lock...", Left = 12, Top = 454, Width = 150, Height = 28 };
+                Button lockOff = new Button { Text = "Undo origin lock", Left = 170, Top = 454, Width = 150, Height = 28 };
+                state.PrintButton = new Button { Text = "Update Cloudflare's address list", Left = 328, Top = 454, Width = 240, Height = 28 };
+                state.ExportButton = new Button { Text = "Sync now", Left = 576, Top = 454, Width = 172, Height = 28 };
+                dlg.Controls.Add(lockOn); dlg.Controls.Add(lockOff); dlg.Controls.Add(state.PrintButton); dlg.Controls.Add(state.ExportButton);
+                state.StatusLabel = new Label { Left = 12, Top = 490, Width = 736, Height = 40, UseMnemonic = false };
+                dlg.Controls.Add(state.StatusLabel);
+
+                state.OnResults = state.ShowRules;
+                state.RowBuilder = ToRecordRows;
+                state.OnRefresh = state.RefreshTokenStatus;
+                state.OnClose = state.RefreshProtectionStatus;
+                state.OnConfirm = state.RunBusy;
+                state.CheckTokenButton.Click += state.CheckToken;
+                state.CancelButton.Click += state.RemoveToken;
+                state.ExportButton.Click += state.SyncNow;
+                state.PrintButton.Click += state.LoadAddressList;
+                lockOn.Click += state.EnableOriginLock;
+                lockOff.Click += state.DisableOriginLock;
+                state.RefreshTokenStatus();
+                state.RefreshProtectionStatus();
+                state.ShowRules(CloudflareSync.GetErrors().Select(SplitRecord).Where(HasFullRecord).Select(NormalizeRecord));
+
+                Button ok = new Button { Text = "OK", Width = 88, Height = 28, DialogResult = DialogResult.OK };
+                Button cancel = new Button { Text = "Cancel", Width = 88, Height = 28, DialogResult = DialogResult.Cancel };
+                dlg.Controls.Add(ok); dlg.Controls.Add(cancel);
+                dlg.AcceptButton = ok; dlg.CancelButton = cancel;
+                frame.AddTrailingButtons(new Control[] { cancel, ok });
+                frame.IsResizable = true;
+                frame.Layout();
+                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                string token = state.SearchBox.Text.Trim();
+                bool on = state.ShowClosedBox.Checked;
+                if ((token.Length > 0 || on != CloudflareSync.On) && BlockIfViewerMode()) return;
+                if (token.Length > 0) CloudflareSync.Token = token;
+                if (on == CloudflareSync.On && token.Length == 0) return;
+                bool wasOn = CloudflareSync.On;
+                CloudflareSync.On = on;
+                SettingsStore.RecordSettingChange("Cloudflare protection: " + (on ? "on" : "off") + (token.Length > 0 ? ", new token" : ""));
+                if (wasOn && !on && CloudflareSync.HasToken)
+                {
+                    ProtectionStatusUpdater updater = new ProtectionStatusUpdater();
+                    updater.Owner = state;
+                    updater.Host = state.Host;
+                    updater.Token = CloudflareSync.Token;
+                    System.Threading.ThreadPool.QueueUserWorkItem(updater.UpdateStatus);
+                }
+                statusLabel.Text = on ? "Cloudflare protection on - the protection service syncs within " + CloudflareSync.SyncIntervalMinutes + " minutes" : "Cloudflare protection off";
+            }
+            finally { dlg.Dispose(); }
+        }
+
+        // ---------------- Quametix network list ----------------
+
+        /// <summary>
+        /// Inbound > Quametix network list: on / off, the state of the list, update now, and "is
+        /// this address on the list?".
+        /// </summary>
+        private void ShowNetworkListDialog()
+        {
+            ListDialogState holder = new ListDialogState();
+            ListDialogControls panel = new ListDialogControls();
+            panel.parentHolder = holder;
+            Form dlg = new Form { Text = "Quametix network list", ClientSize = new Size(620, 360), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false };
+            holder.ParentWindow = dlg;
+            try
+            {
+                DialogFrame frame = DialogFrame.Create(dlg, "shield", dlg.Text, "Attacker addresses seen by at least two independent Quametix customers, blocked inbound here.");
+                bool on = ProtectionSettings.GetInt("NetworkList", 1) != 0;
+                CheckBox onBox = new CheckBox { Left = 12, Top = 10, Width = 596, Height = 22, Checked = on, Text = "Block the addresses of the Quametix network list (inbound, separate rules 'Quametix Network list N (in)')" };
+                dlg.Controls.Add(onBox);
+                panel.updateLabel = new Label { Left = 12, Top = 40, Width = 596, Height = 70, UseMnemonic = false, Text = NetworkList.Describe() };
+                dlg.Controls.Add(panel.updateLabel);
+                Button update = new Button { Text = "Update now", Left = 12, Top = 114, Width = 140, Height = 28 };
+                dlg.Controls.Add(update);
+                panel.statusLabel = new Label { Left = 160, Top = 118, Width = 448, Height = 36, UseMnemonic = false, ForeColor = Color.DimGray };
+                dlg.Controls.Add(panel.statusLabel);
+                dlg.Controls.Add(new Label { Left = 12, Top = 166, Width = 596, Height = 20, Text = "Is an address on the list - and is it blocked here?" });
+                panel.inputBox = new TextBox { Left = 12, Top = 190, Width = 300 };
+                dlg.Controls.Add(panel.inputBox);
+                Button check = new Button { Text = "Check", Left = 320, Top = 188, Width = 100, Height = 28 };
+                dlg.Controls.Add(check);
+                panel.resultLabel = new Label { Left = 12, Top = 222, Width = 596, Height = 80, UseMnemonic = false };
+                dlg.Controls.Add(panel.resultLabel);
+                update.Click += panel.RequestUpdate;
+                check.Click += panel.CheckInput;
+                Button ok = new Button { Text = "OK", Width = 88, Height = 28, DialogResult = DialogResult.OK };
+                Button cancel = new Button { Text = "Cancel", Width = 88, Height = 28, DialogResult = DialogResult.Cancel };
+                dlg.Controls.Add(ok); dlg.Controls.Add(cancel);
+                dlg.CancelButton = cancel;
+                frame.AddTrailingButtons(new Control[] { cancel, ok });
+                frame.Layout();
+                if (dlg.ShowDialog(this) != DialogResult.OK || onBox.Checked == on || BlockIfViewerMode()) return;
+                ProtectionSettings.SetInt("NetworkList", onBox.Checked ? 1 : 0);
+                SettingsStore.RecordSettingChange("Quametix network list: " + (onBox.Checked ? "on" : "off"));
+                if (PipeClient.SendRequest("netlist_update", null, 5000) == null) NetworkList.RequestRefresh();
+                statusLabel.Text = "Quametix network list " + (onBox.Checked ? "on" : "off");
+            }
+            finally { dlg.Dispose(); }
         }
     }
 }

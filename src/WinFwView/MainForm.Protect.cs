@@ -218,8 +218,8 @@ namespace WinFwView
             {
                 // Only sessions on this port are kept, from both open and recent connections. The
                 // newest five are shown by their A value.
-                var sessions = status.OpenConnections.Concat(status.RecentConnections).Where(s => s.RemoteAddress && s.LocalAddress == port);
-                var recent = sessions.OrderByDescending(s => s.A).Take(5).ToList();
+                var sessions = status.OpenConnections.Concat(status.RecentConnections).Where(s => s.Protocol == protocol && s.PacketsIn == port);
+                var recent = sessions.OrderByDescending(s => s.StartedAt).Take(5).ToList();
                 if (recent.Count > 0)
                     build.Append("\nLast sessions: " + string.Join("; ", recent.Select(s => s.ProcessName).ToArray()));
             }

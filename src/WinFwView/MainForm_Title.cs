@@ -116,7 +116,7 @@ namespace WinFwView
             catch
             {
             }
-            SourceRows.Run(12, "Checking", new Func<ProgressTracker, List<Finding>>(BuildStatusRows), new Action<List<Finding>, Exception>(context.OnScanFinished), "Quametix check");
+            SourceRows.Start(12, "Checking", new Func<ProgressTracker, List<Finding>>(BuildStatusRows), new Action<List<Finding>, Exception>(context.OnScanFinished), "Quametix check");
         }
 
         private void RefreshOverview()
@@ -156,7 +156,7 @@ namespace WinFwView
                 // queue count.
                 lock (SeenEvents) refreshState.Filter.Margin = EventQueue.Count +
                        (IsClosing ? 1 : 0);
-                try { refreshState.Filter.StealthTargets = outboundGuard.Entries.Count(IsAllowRule); }
+                try { refreshState.Filter.DecidedProgramCount = outboundGuard.Entries.Count(IsAllowRule); }
                 catch { }
                 refreshState.Filter.ForceIcons = HasNavNode("web");
             }
@@ -201,7 +201,7 @@ namespace WinFwView
             s.Width = bans.Count;
             try
             {
-                s.Locks = TrafficStatus.Load();
+                s.Traffic = TrafficStatus.Load();
                 List<ProgramState> entries = QuarantineList.LoadEntries();
                 List<ProgramState> liveBlocks = entries.Where(IsActive).OrderByDescending(GetCreatedAt).ToList();
                 s.Index = liveBlocks.Count;
@@ -209,7 +209,7 @@ namespace WinFwView
                 // Up to three labels are shown, and " ..." is added only when more than three
                 // blocks are active.
                 s.Format = String.Join(", ", liveBlocks.Take(3).Select(FormatProgramLabel).ToArray()) + (liveBlocks.Count > 3 ? " ..." : "");
-                s.IsReady = s.Locks != null && s.Locks.RecentEvents.Any(HasRecentAlert);
+                s.IsReady = s.Traffic != null && s.Traffic.RecentEvents.Any(HasRecentAlert);
                 s.Order = TrafficChecker.GetEntries(false).Count;
             }
             catch

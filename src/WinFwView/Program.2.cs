@@ -68,10 +68,10 @@ namespace WinFwView {
             // With no top attacker the footnote leads with "No new bans today." only when Height
             // is zero, then the active-ban total.
             if ((status.Footer.Length <= 0)) {
-                card.Footnote = string.Concat(((status.Height == 0) ? "No new bans today. " : ""), this.FormatCount(status.Width, "active ban", "active bans"), " in total.");
+                card.Footnote = string.Concat(((status.Height == 0) ? "No new bans today. " : ""), FormatCount(status.Width, "active ban", "active bans"), " in total.");
             }
             else {
-                card.Footnote = string.Concat("Top: ", status.Footer, "\n", this.FormatCount(status.Width, "active ban", "active bans"), " in total");
+                card.Footnote = string.Concat("Top: ", status.Footer, "\n", FormatCount(status.Width, "active ban", "active bans"), " in total");
             }
             card = tiles["logins"];
             card.Heading = "Password attacks";
@@ -87,10 +87,10 @@ namespace WinFwView {
                 // Banned addresses are compared with the address count: Spacing at or above Rows
                 // reads "all banned", e.g. 5 of 5; 2 of 5 reads "2 banned"; zero adds nothing.
                 if ((status.Rows > 0)) {
-                    parts.Add(string.Concat("from ", this.FormatCount(status.Rows, "address", "addresses"), ((status.Spacing >= status.Rows) ? " - all banned" : ((status.Spacing > 0) ? (" - " + status.Spacing.ToString("N0") + " banned") : ""))));
+                    parts.Add(string.Concat("from ", FormatCount(status.Rows, "address", "addresses"), ((status.Spacing >= status.Rows) ? " - all banned" : ((status.Spacing > 0) ? (" - " + status.Spacing.ToString("N0") + " banned") : ""))));
                 }
                 if ((status.Zoom > 0)) {
-                    parts.Add(string.Concat(this.FormatCount(status.Zoom, "address", "addresses"), " in your LAN (never banned)"));
+                    parts.Add(string.Concat(FormatCount(status.Zoom, "address", "addresses"), " in your LAN (never banned)"));
                 }
                 // When neither address part applies the footnote falls back to a generic line so
                 // it is never empty.
@@ -129,7 +129,7 @@ namespace WinFwView {
                 card.accentColor = Theme.DangerColor;
                 card.ButtonText = "Open";
             }
-            this.FillTrafficStatus(tiles["traffic"], status.TrafficStats, status.Index, status.IsLoaded, status.IsReady);
+            FillTrafficStatus(tiles["traffic"], status.Traffic, status.Index, status.IsLoaded, status.IsReady);
             card = tiles["quarantine"];
             // The quarantine tile is highlighted exactly when nothing is quarantined.
             card.IsHighlighted = (status.Index == 0);
@@ -203,7 +203,7 @@ namespace WinFwView {
                 card.accentColor = Theme.SelectedColor;
             }
             else if ((status.Selected > 0)) {
-                card.Value = this.FormatCount(status.Selected, "change", "changes");
+                card.Value = FormatCount(status.Selected, "change", "changes");
                 // MinWidth counts changes by trusted programs and is shown in brackets only when
                 // positive.
                 card.Footnote = "by other programs today - " + ((status.MinHeight > 0) ? "reviewed" : "nothing serious") + ((status.MinWidth > 0) ? (" (" + status.MinWidth.ToString("N0") + " by trusted programs)") : "");
@@ -327,16 +327,16 @@ namespace WinFwView {
                     stopped = status.Format.Split(new char[] { ',' })[0];
                 }
                 else {
-                    stopped = this.FormatCount(status.Rank, "program", "programs");
+                    stopped = FormatCount(status.Rank, "program", "programs");
                 }
                 add("Quametix stopped " + stopped + " from reaching the internet - it behaved like malware. Your decision is needed.", "quarantine");
             }
             // Check findings count only after a check has run at least once.
             if ((this.SnoozeUntil != DateTime.MinValue && ((this.highRiskCount + this.WarnCount) > 0))) {
-                add(string.Concat("The security check found ", ((this.highRiskCount > 0) ? (this.FormatCount(this.highRiskCount, "high risk", "high risks") + ((this.WarnCount > 0) ? " and " : "")) : ""), ((this.WarnCount > 0) ? this.FormatCount(this.WarnCount, "medium risk", "medium risks") : ""), "."), "check");
+                add(string.Concat("The security check found ", ((this.highRiskCount > 0) ? (FormatCount(this.highRiskCount, "high risk", "high risks") + ((this.WarnCount > 0) ? " and " : "")) : ""), ((this.WarnCount > 0) ? FormatCount(this.WarnCount, "medium risk", "medium risks") : ""), "."), "check");
             }
             if ((status.ForceDetails && status.Focused > 0)) {
-                add("The firewall was changed by another program (" + this.FormatCount(status.Focused, "serious change", "serious changes") + " to review).", "firewall");
+                add("The firewall was changed by another program (" + FormatCount(status.Focused, "serious change", "serious changes") + " to review).", "firewall");
             }
             if ((status.ShowTimeline && status.ShowLegend)) {
                 add((status.ForceLegend ? "An incident report is overdue." : "An incident report is due (" + status.Note + ")."), "incidents");
@@ -362,7 +362,7 @@ namespace WinFwView {
                 // The header is shown with its first letter upper-cased; an empty header falls
                 // back to "Details" and is never indexed.
                 callout.PillText = ((status.Header.Length > 0) ? (char.ToUpperInvariant(status.Header[0]) + status.Header.Substring(1)) : "Details");
-                callout.Body = (this.DescribeExposure(status.Hint) + " A wrong admin password (RDP, SSH, SQL) is banned at once." + (status.IsLoaded ? (" OUTBOUND LOCKDOWN " + status.Prefix + " as well.") : ""));
+                callout.Body = (DescribeExposure(status.Hint) + " A wrong admin password (RDP, SSH, SQL) is banned at once." + (status.IsLoaded ? (" OUTBOUND LOCKDOWN " + status.Prefix + " as well.") : ""));
             }
             else if ((status.IsLoaded)) {
                 callout.ButtonState = 2;
@@ -371,7 +371,7 @@ namespace WinFwView {
                 callout.LinkText = "";
                 callout.Title = ("OUTBOUND LOCKDOWN " + ((status.Prefix.Length > 0) ? status.Prefix : "is on"));
                 callout.PillText = "Details";
-                callout.Body = (((status.Suffix.Length > 0) ? (status.Suffix + ". ") : "") + "Only Windows essentials, Quametix and programs allowed everywhere reach the internet; your LAN stays reachable." + ((status.Index > 0) ? (" " + this.FormatCount(status.Index, "program is", "programs are") + " quarantined.") : ""));
+                callout.Body = (((status.Suffix.Length > 0) ? (status.Suffix + ". ") : "") + "Only Windows essentials, Quametix and programs allowed everywhere reach the internet; your LAN stays reachable." + ((status.Index > 0) ? (" " + FormatCount(status.Index, "program is", "programs are") + " quarantined.") : ""));
             }
             else if ((attention.Keys.Count > 0)) {
                 callout.ButtonState = 1;
@@ -391,10 +391,10 @@ namespace WinFwView {
                 // The attack count is mentioned only when the grid shows and is forced; otherwise
                 // only bans are reported.
                 if ((!status.ShowGrid || !status.ForceGrid)) {
-                    summary = ("Quametix banned " + this.FormatCount(status.Height, "attacker", "attackers") + " today.");
+                    summary = ("Quametix banned " + FormatCount(status.Height, "attacker", "attackers") + " today.");
                 }
                 else {
-                    summary = string.Concat("Quametix blocked ", this.FormatCount(status.StartTicks, "attack", "attacks"), " today and banned ", this.FormatCount(status.Height, "attacker", "attackers"), ".");
+                    summary = string.Concat("Quametix blocked ", FormatCount(status.StartTicks, "attack", "attacks"), " today and banned ", FormatCount(status.Height, "attacker", "attackers"), ".");
                 }
                 callout.Body = (summary + " Nothing needs your attention.");
             }

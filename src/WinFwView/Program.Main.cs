@@ -1,25 +1,58 @@
+using App;
 using App.Controls;
+using Firewall;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
+using System.Threading;
+using System.Windows.Forms;
+using WebFilter;
 
 namespace WinFwView
 {
     /// <summary>
-    /// The start of Quametix.exe: the --selftest-&lt;name&gt; switches and the main window.
+    /// The start of Quametix.exe: the --selftest-&lt;name&gt; switches, the elevated helper
+    /// (/outbound-decide), the protection service (--service) and the main window.
     /// </summary>
     static class Program
     {
         [DllImport("kernel32.dll")]
         private static extern bool AttachConsole(int processId);
 
-        // Each switch runs a self-test that returns the number of failures and writes
-        // %TEMP%\quametix-selftest-<name>.txt; the report is shown on standard output.
-        static readonly Dictionary<string, Func<int>> SelfTests = new Dictionary<string, Func<int>>(StringComparer.OrdinalIgnoreCase)
+        // Each switch runs a self-test that returns the number of failures (or 1 when any failed)
+        // and writes %TEMP%\quametix-selftest-<name>.txt; the report is shown on standard output.
+        static readonly Dictionary<string, Func<int>> Switches = new Dictionary<string, Func<int>>(StringComparer.OrdinalIgnoreCase)
         {
+            { "banrules", BanRuleSelfTest.Run },
+            { "fwlog", SelfTest.RunSelfTest },
+            { "cloudflare", CloudflareSync.RunSelfTest },
+            { "anomaly", AnomalySelfTest.RunSelfTest },
+            { "tray", StartupTaskManager.RunSelfTest },
+            { "wfpevents", EventProbe.RunEventComparison },
+            { "scripts", App.Controls.SelfTests.RunSelfTests },
+            { "webprobe", WebServedCache.RunSelfTest },
+            { "history", LoginGuard.RunHistorySelfTest },
+            { "scanspeed", MainForm.RunSelfTest2 },
+            { "outnames", OutboundGuard.SelfTestNames },
+            { "incidentform", MainForm.RunSelfTest },
+            { "eula", LicenceAgreement.RunSelfTest },
+            { "dialogframe", DialogFrame.ShowDialogSelfTest },
+            { "helplink", Firewall.HelpNavigator.RunSelfTest },
+            { "dnsrules", DnsRuleEngine.RunSelfTest },
+            { "allowedrule", FirewallAllowList.RunSelfTest },
+            { "geoip", GeoIp.RunSelfTest },
+            { "blocked", BlockStats.RunSelfTest },
+            { "mcpusage", UsageReporter.RunSelfTest },
+            { "knock", KnockSelfTest.RunSelfTest },
+            { "phish", PhishChecks.RunSelfTests },
+            { "contact", ContactClient.RunSelfTest },
+            { "netlist", NetworkListSelfTest.RunSelfTest },
+            { "schedule", HoursOfUseService.RunSelfTest },
             { "scanignore", ScanIgnores.RunSelfTest },
-            { "tray", WebFilter.StartupTaskManager.RunSelfTest },
+            { "closest", RuleMatcher.RunSelfTest },
+            { "preinstall", Preinstall.RunSelfTest },
         };
 
         [STAThread]
@@ -30,6 +63,27 @@ namespace WinFwView
             {
                 return RunSelfTest(first.Substring("--selftest-".Length));
             }
+            if (string.Equals(first, "/outbound-decide", StringComparison.OrdinalIgnoreCase))
+            {
+                return OutboundDecision.RunFromArgs(args);
+            }
+            Application.ThreadException += MainForm.OnUiThreadException;
+            AppDomain.CurrentDomain.UnhandledException += MainForm.OnBackgroundException;
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            MainForm.ExitHelper.StartTracking();
+            if (!LicenceAgreement.ShowAgreement())
+            {
+                MainForm.ExitHelper.StopTracking("licence agreement declined");
+                return 0;
+            }
+            // Started by the logon task: the window stays hidden, with its tray icon.
+            if (StartupTaskManager.HasTrayArgument(args))
+            {
+                MainForm.ShowBalloonTips = true;
+            }
+            Application.Run(new MainForm());
             return 0;
         }
 
@@ -38,7 +92,7 @@ namespace WinFwView
             // A window program has no console of its own: the report goes to the one it was started from.
             try { AttachConsole(-1); } catch { }
             Func<int> test;
-            if (!SelfTests.TryGetValue(name, out test))
+            if (!Switches.TryGetValue(name, out test))
             {
                 Console.Error.WriteLine("Unknown switch --selftest-" + name);
                 return 2;

@@ -142,7 +142,7 @@ namespace WinFwView
 			string detail;
 			if (findings != null)
 			{
-				detail = this.FindingCountText(items.Count, ignoredCount) + ((this.SnoozeUntil == DateTime.MinValue) ? "" : string.Concat(new object[]
+				detail = FindingCountText(items.Count, ignoredCount) + ((this.SnoozeUntil == DateTime.MinValue) ? "" : string.Concat(new object[]
 				{
 					" · ",
 					highCount,
@@ -175,7 +175,7 @@ namespace WinFwView
 		{
 			ViewMenuState state = new ViewMenuState();
 			state.Host = this;
-			state.SimpleViewItem = new ToolStripMenuItem("Simple view", null, new EventHandler(this.OnScanAll));
+			state.SimpleModeItem = new ToolStripMenuItem("Simple view", null, new EventHandler(this.OnScanAll));
 			state.RecentItem = new ToolStripMenuItem("Full view", null, new EventHandler(this.OnScanQuick));
 			ToolStripMenuItem startIn = new ToolStripMenuItem("Start in");
 			// The handlers are cached in fields so that building the menu again reuses the same
@@ -195,7 +195,7 @@ namespace WinFwView
 			// when it is built.
 			viewMenu.DropDownOpening += state.OnOpened;
 			viewMenu.DropDownItems.Add(new ToolStripSeparator());
-			viewMenu.DropDownItems.Add(state.SimpleViewItem);
+			viewMenu.DropDownItems.Add(state.SimpleModeItem);
 			viewMenu.DropDownItems.Add(state.RecentItem);
 			viewMenu.DropDownItems.Add(startIn);
 		}

@@ -107,7 +107,7 @@ namespace WinFwView
             {
                 Size s = TextRenderer.MeasureText(g, licenseLink, SmallFont);
                 linkArea = new Rectangle(pad, bottom - s.Height, Math.Min(width, s.Width), s.Height);
-                TextRenderer.DrawText(g, licenseLink, new Font(SmallFont, FontStyle.Underline), linkArea, Theme.ColorFromRgb(0x7DB8F0), TextFormatFlags.NoPrefix);
+                TextRenderer.DrawText(g, licenseLink, Theme.GetCachedFont(8.5f, FontStyle.Underline), linkArea, Theme.ColorFromRgb(0x7DB8F0), TextFormatFlags.NoPrefix);
                 bottom -= s.Height + Theme.ScaleToPixels(2);
             }
             h = TextRenderer.MeasureText(g, licenseText, SmallFont, new Size(width, int.MaxValue), TextFormatFlags.WordBreak).Height;

@@ -32,7 +32,7 @@ public partial class MainForm : Form {
     string ev = @do.Filter + (@do.Owner.Length > 0 ? (@do.Filter.Length > 0 ? ", " : "") + @do.Owner : "");
     return @do.From.ToString("MM-dd HH:mm:ss") + " | " + @do.Prefix + " | " + @do.Category + (ev.Length > 0 ? " (" + ev + ")" : "") + " | " + @do.Host +
       (@do.MinPort >= 0 ? " | count " + @do.MinPort : "") + (@do.Scope.Length > 0 ? " | users tried: " + @do.Scope : "") + (@do.Region.Length > 0 ? " | ports tried: " + @do.Region : "") + (@do.Label.Length > 0 ? " | reason: " + @do.Label : "") +
-      (@do.MaxPort >= 0 ? " | attempts since ban: " + @do.MaxPort : "") + (@do.cos != null && @do.Heading == "bans" ? " | last attempt " + @do.cos.Value.ToString("MM-dd HH:mm") : "") + (@do.Text.Length > 0 ? " | expiry: " + @do.Text : "") + " | " + @do.Summary;
+      (@do.MaxPort >= 0 ? " | attempts since ban: " + @do.MaxPort : "") + (@do.LastSeen != null && @do.Heading == "bans" ? " | last attempt " + @do.LastSeen.Value.ToString("MM-dd HH:mm") : "") + (@do.Text.Length > 0 ? " | expiry: " + @do.Text : "") + " | " + @do.Summary;
   }
 
   string BuildActivityReport(ActivityReport @do, int ev) {
@@ -266,7 +266,7 @@ public partial class MainForm : Form {
     List<AttackRow> kv = @do.Reports.Where(this.MatchesFilter).Take(500).ToList();
     List<ListViewItem> @on = new List<ListViewItem>();
     foreach (AttackRow @or in kv) {
-      ListViewItem @add = new ListViewItem(new string[] { FormatEventTime(@or.From), @or.Prefix, @or.Category, GetOwnerCountryText(@or), @or.Host, @or.MinPort >= 0 ? @or.MinPort.ToString("N0") : "", @or.Scope, @or.Region, @or.Label, (@or.MaxPort >= 0 ? @or.MaxPort.ToString("N0") : ""), (@or.cos != null ? FormatEventTime(@or.cos.Value) : ""), @or.Text, @or.Summary });
+      ListViewItem @add = new ListViewItem(new string[] { FormatEventTime(@or.From), @or.Prefix, @or.Category, GetOwnerCountryText(@or), @or.Host, @or.MinPort >= 0 ? @or.MinPort.ToString("N0") : "", @or.Scope, @or.Region, @or.Label, (@or.MaxPort >= 0 ? @or.MaxPort.ToString("N0") : ""), (@or.LastSeen != null ? FormatEventTime(@or.LastSeen.Value) : ""), @or.Text, @or.Summary });
       // The item key joins kind, address and port. Scans also add the start ticks, so several
       // scans from the same address on the same port stay separate items.
       @add.Name = @or.Heading + "|" + @or.Category + "|" + @or.Host + (@or.Heading == "scans" ? "|" + @or.From.Ticks : "");
