@@ -92,7 +92,7 @@ namespace App {
 				serverList.Add("2a03:9:8:7::1");
 				check("rule names: 'Quametix Network list N (in)' - removed by the uninstaller (a 'Quametix' rule), never kept as a ban ('Quametix Ban ...')", NetworkList.RuleName(3) == "Quametix Network list 3 (in)" && "Quametix Network list ".StartsWith("Quametix") && !"Quametix Network list ".StartsWith("Quametix Ban ", StringComparison.OrdinalIgnoreCase), NetworkList.RuleName(3));
 				// the relayer's text: single addresses only
-				var parsed = NetworkList.ParseIpList("1.2.3.4\n*\n10.0.0.0/8\n9.9.9.9\n5.6.7.0-5.6.7.9\nexample.com\n1.2.3.4\n2A03:0009:0000::1\n4.3.2.1\n");
+				var parsed = NetworkList.ParseIpList("");
 				check("the relayer's text: only single valid addresses (never '*', a range, a CIDR, a name), duplicates once, canonical", string.Join(",", parsed.ToArray()) == "1.2.3.4,9.9.9.9,2a03:9::1,4.3.2.1", string.Join(",", parsed.ToArray()));
 
 				// ===== planning =====

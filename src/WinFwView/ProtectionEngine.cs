@@ -80,7 +80,7 @@ namespace WinFwView
             ClickFixDetector.LogSink = log;
             ClickFixDetector.Start();
             ScriptResolver.HookStartedEvents();
-            ProcessStartWatcher.OnStatus = log;
+            if (log != null) ProcessStartWatcher.OnStatus = log;
             ProcessStartWatcher.StartWatching();
             UninstallProtection.StartGuard(log);
             TrafficMonitor.Start(log);
