@@ -381,7 +381,7 @@ namespace WinFwView
             l = dnsRules.TryGetValue(path, out l) ? l : new List<string[]>();
             var kept = l.Where(e => names.Contains(e[0])).ToList();
             foreach (string n in names)
-                if (!kept.Any(e => e[0] == n && e[1] == "any" && e[2] == "any")) kept.Add(new[] { n, "any", "any" });
+                if (!kept.Any(e => e[0] == n)) kept.Add(new[] { n, "any", "any" });
             // only the lines whose names changed are rewritten: those that stay
             // keep their rule
             var desired = DistinctPrograms(l.Concat(kept).ToList())

@@ -67,6 +67,13 @@ namespace WinFwView
             {
                 return OutboundDecision.RunFromArgs(args);
             }
+            // Started by Windows as the Quametix Protection service (QuametixService.Install
+            // registers "<exe>" --service); off Windows mono-service runs Main with the same switch.
+            if (string.Equals(first, "--service", StringComparison.OrdinalIgnoreCase))
+            {
+                ServiceBase.Run(new QuametixService());
+                return 0;
+            }
             Application.ThreadException += MainForm.OnUiThreadException;
             AppDomain.CurrentDomain.UnhandledException += MainForm.OnBackgroundException;
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);

@@ -4,7 +4,11 @@ using System.Globalization;
 using System.IO;
 using System.ServiceProcess;
 using System.Text;
+using System.Threading;
+using App;
+using App.Controls;
 using Firewall;
+using WebFilter;
 
 namespace WinFwView
 {
@@ -24,11 +28,112 @@ namespace WinFwView
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quametix\\service.log"); }
         }
 
+        // What the service runs while it is started.
+        private BanStore bans;
+        private ProtectionEngine engine;
+        private EventRingBuffer ring;
+        private FirewallLog firewallLog;
+        private PipeClient.PipeServer pipe;
+        private readonly System.Collections.Generic.List<System.Threading.Timer> timers = new System.Collections.Generic.List<System.Threading.Timer>();
+
         public QuametixService()
         {
             ServiceName = PipeClient.ServiceName;
             CanStop = true;
             CanShutdown = true;
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            Log("service: starting (" + typeof(QuametixService).Assembly.GetName().Version + ")");
+            ProblemReporter.IsService = true;
+            bans = new BanStore(true);
+            bans.OnError += Log;
+            engine = new ProtectionEngine(bans, true);
+            // Logins first: StartTamper hooks the failed logins into the history.
+            engine.StartLogins(Log);
+            engine.StartTamper(Log);
+            ring = new EventRingBuffer();
+            // The service reads the Security log itself; the window reads the events from here
+            // (the pipe's fwevents).
+            firewallLog = new FirewallLog { UseService = false };
+            firewallLog.OnEvent += OnFirewallEvent;
+            firewallLog.OnError += Log;
+            try { firewallLog.Start(); }
+            catch (Exception ex) { Log("service: the firewall log is not read: " + ex.Message); }
+            pipe = new PipeClient.PipeServer(engine, bans) { Logger = Log, LiveLog = ring };
+            pipe.Start();
+            AlertService.Enabled = true;
+            OutboundGuard.EnsureOwnRule();
+
+            // Hours of Use: a refused switch is "tried again in 30 s".
+            Every("hours of use", TimeSpan.FromSeconds(HoursOfUseService.RetryIntervalSeconds), TimeSpan.FromSeconds(HoursOfUseService.RetryIntervalSeconds), () => HoursOfUseService.RunCheck(Log));
+            // The licence server itself is asked at most every 6 hours; a pending trial starts seconds after the start.
+            Every("licence", TimeSpan.FromSeconds(10), TimeSpan.FromMinutes(1), () => LicenseManager.MonitorLicense(Log));
+            Every("cloudflare", TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(CloudflareSync.SyncIntervalMinutes), () => CloudflareSync.TrySync(() => bans.Active, Log, false));
+            // The network list's minute tick (it fetches the list every 6 hours).
+            Every("network list", TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1), () => NetworkList.Refresh(Log));
+            Every("update", TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(10), CheckForUpdate);
+            Every("monthly report", TimeSpan.FromMinutes(5), TimeSpan.FromHours(1), () => SecurityReport.RunMonthlyReport(Log));
+            Every("vpn countries", TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1), AlertService.CheckVpnCountries);
+            Log("service: started");
+        }
+
+        protected override void OnStop()
+        {
+            lock (timers)
+            {
+                foreach (System.Threading.Timer timer in timers) timer.Dispose();
+                timers.Clear();
+            }
+            if (pipe != null) pipe.Stop();
+            if (firewallLog != null) try { firewallLog.Stop(); } catch { }
+            if (bans != null) bans.Flush();
+            // The statistics batch and the pending history are written now, not at the next tick.
+            HistoryStore.FlushPending(true);
+            Log("service: stopped");
+        }
+
+        protected override void OnShutdown()
+        {
+            OnStop();
+        }
+
+        // The events of the Security log: detection, the live log for the window, the statistics.
+        private void OnFirewallEvent(FwEvent ev)
+        {
+            engine.Observe(ev);
+            ring.Add(ev);
+            BlockStats.RecordIfCounted(ev);
+        }
+
+        // The update check: about 10 minutes after the start and then every 6 hours; a newer
+        // version is installed by itself unless the mode is Notify only (Night: 02:00 - 05:00).
+        private void CheckForUpdate()
+        {
+            System.Collections.Generic.Dictionary<string, object> status = CachedStatus.Load();
+            DateTime last = DateTimeConvert.ParseUtc(status != null ? PipeClient.GetString(status, "lastCheckUtc") : "");
+            if ((DateTime.UtcNow - last).TotalHours >= 6) CachedStatus.CheckNow();
+            status = CachedStatus.Load();
+            Version available;
+            if (status == null || !Version.TryParse(PipeClient.GetString(status, "available"), out available) || !CachedStatus.IsNewer(available, CachedStatus.Current)) return;
+            CachedStatus.UpdateMode mode = CachedStatus.CurrentMode;
+            if (mode == CachedStatus.UpdateMode.NotifyOnly) return;
+            if (mode == CachedStatus.UpdateMode.Night && (DateTime.Now.Hour < 2 || DateTime.Now.Hour >= 5)) return;
+            string problem = CachedStatus.InstallNow();
+            if (problem != null) Log("update: " + problem);
+        }
+
+        // Runs job after first and then every period on a pool thread; a failure is logged and
+        // the next run comes as planned.
+        private void Every(string name, TimeSpan first, TimeSpan period, Action job)
+        {
+            var timer = new System.Threading.Timer(delegate
+            {
+                try { job(); }
+                catch (Exception ex) { Log("service: " + name + ": " + ex.Message); }
+            }, null, first, period);
+            lock (timers) timers.Add(timer);
         }
 
         /// <summary>Appends one line to service.log. Best effort: a failure never reaches the caller.</summary>
