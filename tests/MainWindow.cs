@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Quametix.Tests
 {
+    [Collection("window and service")]
     public class MainWindow
     {
         // The window as Main opens it: its menus and the navigation tree with the pages.
