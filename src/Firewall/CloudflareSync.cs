@@ -1423,7 +1423,7 @@ namespace Firewall
 				check(RunSyncNow(testToken, log) == null && !fake.GetRules("z1").Any(rule => (string)rule["description"] == ManagedDescription) && fake.GetRules("z2").Count == 2 && fake.GetRules("z5").Count == 5, "remove: our rules gone from every zone, the customer's rules stay");
 				var everything = string.Join("\n", logLines.ToArray()) + "\n" + File.ReadAllText(Path.Combine(dir, "cloudflare_status.txt")) + "\n" + GetStatusLine() + "\n" + client + "\n" + string.Join("\n", fake.RequestLog.ToArray());
 				check(!everything.Contains(testToken) && logLines.Count > 0, "the token is in no log line (" + logLines.Count + "), status file, status text or request");
-				var stored = Protect(testToken);
+				var stored = Protect("");
 				check(stored.Length > 0 && !stored.Contains(testToken) && Unprotect(stored) == testToken && Unprotect("garbage") == "" && Protect("  ") == "", "the token is stored DPAPI-encrypted (machine) and read back; garbage reads as no token");
 
 				var shopEntries = BuildHostEntries(sites.Where(site => site.SiteName == "Shop").ToList(), zones, true);
