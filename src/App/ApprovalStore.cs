@@ -237,12 +237,7 @@ namespace App
         /// <summary>The same set of addresses, whatever the order, case or the /255.255.255.255 Windows adds.</summary>
         public static bool SameHostSet(string a, string b)
         {
-            Func<string, HashSet<string>> toSet = text => new HashSet<string>((text ?? "").Split(',')
-                .Select(x => x.Trim())
-                .Where(x => x.Length > 0)
-                .Select(x => x.EndsWith("/255.255.255.255", StringComparison.Ordinal) ? x.Substring(0, x.Length - 16) : x)
-                .Select(x => (NetworkInfo.CanonicalAddress(x) ?? x).ToLowerInvariant()), StringComparer.OrdinalIgnoreCase);
-            return toSet(a).SetEquals(toSet(b));
+            return FirewallHelper.AddressSetsEqual(a, b);
         }
 
         /// <summary>An address shown without its last part: "203.0.113.x" or "2a01:4f8:aa:bb:x".</summary>
@@ -314,11 +309,6 @@ namespace App
         }
 
         // ---- file helpers ----
-
-        static string Esc(string text)
-        {
-            return (text ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
-        }
 
         static string Ticks(DateTime time)
         {
@@ -403,8 +393,8 @@ namespace App
         static bool SaveAcceptedRisks(List<FirewallRule> risks)
         {
             bool ok = WriteEntries(AcceptedRisksPath, risks.Select(r => string.Join("\t", new[] {
-                Esc(r.RuleName), Esc(r.Protocol), Num(r.HitCount), r.Enabled ? "1" : "0", Ticks(r.FirstSeen), Ticks(r.ExpiresAt),
-                Esc(r.LocalAddress), Esc(r.LocalPort), Esc(r.RemoteAddress), Esc(r.RemotePort) })));
+                HoursOfUseService.Clean(r.RuleName), HoursOfUseService.Clean(r.Protocol), Num(r.HitCount), r.Enabled ? "1" : "0", Ticks(r.FirstSeen), Ticks(r.ExpiresAt),
+                HoursOfUseService.Clean(r.LocalAddress), HoursOfUseService.Clean(r.LocalPort), HoursOfUseService.Clean(r.RemoteAddress), HoursOfUseService.Clean(r.RemotePort) })));
             lock (cacheLock) cachedRisksStamp = null;
             return ok;
         }
@@ -497,8 +487,8 @@ namespace App
         static bool SaveDevicePorts(List<FirewallRuleSpec> ports)
         {
             return WriteEntries(DevicePortsPath, ports.Select(p => string.Join("\t", new[] {
-                Num(p.Port), Esc(p.Protocol), Num(p.Priority), Ticks(p.Timestamp), Esc(p.Program), Esc(p.LocalAddress), Esc(p.RemoteAddress),
-                string.Join("|", p.Addresses.Select(Esc).ToArray()) })));
+                Num(p.Port), HoursOfUseService.Clean(p.Protocol), Num(p.Priority), Ticks(p.Timestamp), HoursOfUseService.Clean(p.Program), HoursOfUseService.Clean(p.LocalAddress), HoursOfUseService.Clean(p.RemoteAddress),
+                string.Join("|", p.Addresses.Select(HoursOfUseService.Clean).ToArray()) })));
         }
 
         /// <summary>Saves a device-approval port, replacing the entry of the same port and protocol.</summary>
@@ -538,7 +528,7 @@ namespace App
         static bool WriteGrantFile(string path, IEnumerable<FilterRule> grants)
         {
             return WriteEntries(path, grants.Select(g => string.Join("\t", new[] {
-                Esc(g.Comment), Esc(g.Name), Esc(g.Program), Esc(g.Path), Esc(g.Ports), Esc(g.Mode), Ticks(g.ValidUntil), Ticks(g.LastUsed) })));
+                HoursOfUseService.Clean(g.Comment), HoursOfUseService.Clean(g.Name), HoursOfUseService.Clean(g.Program), HoursOfUseService.Clean(g.Path), HoursOfUseService.Clean(g.Ports), HoursOfUseService.Clean(g.Mode), Ticks(g.ValidUntil), Ticks(g.LastUsed) })));
         }
 
         /// <summary>The phone grants the service keeps; an unreadable file gives none.</summary>
@@ -644,10 +634,10 @@ namespace App
         public static bool SaveDevices(List<PeerKey> devices)
         {
             return WriteEntries(DevicesPath, devices.Select(d => string.Join("\t", new[] {
-                Esc(d.PeerName), Esc(d.Address), Esc(d.Tag), Esc(d.TrustState), Esc(d.Fingerprint), Num(d.SuccessCount), Num(d.FailureCount),
+                HoursOfUseService.Clean(d.PeerName), HoursOfUseService.Clean(d.Address), HoursOfUseService.Clean(d.Tag), HoursOfUseService.Clean(d.TrustState), HoursOfUseService.Clean(d.Fingerprint), Num(d.SuccessCount), Num(d.FailureCount),
                 Num(d.TotalBytes), d.KeyChanged ? "1" : "0", Ticks(d.ChangedAt), Ticks(d.EnrolledAt), Ticks(d.LastSeen), d.IsNew ? "1" : "0",
-                Esc(d.Alias), Esc(d.Notes),
-                string.Join(";", d.FailureCounts.Select(kv => Esc(kv.Key).Replace(";", " ").Replace("=", " ") + "=" + Num(kv.Value)).ToArray()) })));
+                HoursOfUseService.Clean(d.Alias), HoursOfUseService.Clean(d.Notes),
+                string.Join(";", d.FailureCounts.Select(kv => HoursOfUseService.Clean(kv.Key).Replace(";", " ").Replace("=", " ") + "=" + Num(kv.Value)).ToArray()) })));
         }
 
         /// <summary>A short, readable fingerprint of a pinned key: the first 8 bytes of its SHA-256, "ab12-cd34-ef56-7890".</summary>
@@ -682,7 +672,7 @@ namespace App
 
         public static bool SaveNonces(Dictionary<string, DateTime> nonces)
         {
-            return WriteEntries(NoncesPath, nonces.Select(kv => Esc(kv.Key) + "\t" + Ticks(kv.Value)));
+            return WriteEntries(NoncesPath, nonces.Select(kv => HoursOfUseService.Clean(kv.Key) + "\t" + Ticks(kv.Value)));
         }
 
         // ---- enrolments ----
@@ -708,7 +698,7 @@ namespace App
 
         static bool SaveEnrolments(List<TimeWindow> windows)
         {
-            return WriteEntries(EnrolmentsPath, windows.Select(w => Ticks(w.Start) + "\t" + Ticks(w.End) + "\t" + Esc(w.Reason) + "\t" + Num(w.Priority)));
+            return WriteEntries(EnrolmentsPath, windows.Select(w => Ticks(w.Start) + "\t" + Ticks(w.End) + "\t" + HoursOfUseService.Clean(w.Reason) + "\t" + Num(w.Priority)));
         }
 
         /// <summary>Opens an enrolment: a phone registering before its end gets its key pinned. Ended enrolments are dropped.</summary>
@@ -753,7 +743,7 @@ namespace App
                 list.RemoveAll(c => c.Host == peerName);
                 list.Add(new HostEntry { Host = peerName, Label = fingerprint, Source = user ?? "", AddedAt = DateTime.UtcNow });
                 return true;
-            }, list => WriteEntries(ConfirmationsPath, list.Select(c => Esc(c.Host) + "\t" + Esc(c.Label) + "\t" + Esc(c.Source) + "\t" + Ticks(c.AddedAt))));
+            }, list => WriteEntries(ConfirmationsPath, list.Select(c => HoursOfUseService.Clean(c.Host) + "\t" + HoursOfUseService.Clean(c.Label) + "\t" + HoursOfUseService.Clean(c.Source) + "\t" + Ticks(c.AddedAt))));
         }
 
         /// <summary>
@@ -814,7 +804,7 @@ namespace App
                 list.RemoveAll(h => string.Equals(h.Host, network, StringComparison.OrdinalIgnoreCase));
                 list.Add(new HostEntry { Host = network, Reason = owner ?? "", Label = NetworkInfo.CanonicalAddress(address) ?? "", Source = user ?? "", AddedAt = DateTime.UtcNow });
                 return true;
-            }, list => WriteEntries(WatchedPortsPath, list.Select(h => string.Join("\t", new[] { Esc(h.Host), Esc(h.Reason), Esc(h.Label), Esc(h.Source), Ticks(h.AddedAt) }))));
+            }, list => WriteEntries(WatchedPortsPath, list.Select(h => string.Join("\t", new[] { HoursOfUseService.Clean(h.Host), HoursOfUseService.Clean(h.Reason), HoursOfUseService.Clean(h.Label), HoursOfUseService.Clean(h.Source), Ticks(h.AddedAt) }))));
         }
 
         /// <summary>False, with the reason in message, when an address may not be confirmed as one's own.</summary>
@@ -879,7 +869,7 @@ namespace App
             return WriteEntries(PortHistoryPath, history.Select(kv => string.Join("\t", new[] {
                 Num(kv.Key), Num(kv.Value.PeakCount), Num(kv.Value.Total),
                 string.Join(",", kv.Value.CountsByHour.Select(n => Num(n)).ToArray()),
-                string.Join(";", kv.Value.CountsByName.Select(c => Esc(c.Key).Replace(";", " ").Replace("=", " ") + "=" + Num(c.Value)).ToArray()) })));
+                string.Join(";", kv.Value.CountsByName.Select(c => HoursOfUseService.Clean(c.Key).Replace(";", " ").Replace("=", " ") + "=" + Num(c.Value)).ToArray()) })));
         }
 
         // ---- watched sessions ----

@@ -23,9 +23,8 @@ namespace App
         public const string Placeholder = "192.0.2.1";
         private const int EssentialsHours = 6;
 
-        internal static string DataDirectory = SettingsStore.DataFolder;
-        private static string SkippedFile { get { return Path.Combine(DataDirectory, "privacy_skipped.txt"); } }
-        private static string EssentialsFile { get { return Path.Combine(DataDirectory, "privacy_essentials.txt"); } }
+        private static string SkippedFile { get { return Path.Combine(SettingsStore.DataFolder, "privacy_skipped.txt"); } }
+        private static string EssentialsFile { get { return Path.Combine(SettingsStore.DataFolder, "privacy_essentials.txt"); } }
         private static readonly object sync = new object();
 
         public static string GroupRuleName(TelemetryEndpoints.EndpointGroup group) { return RulePrefix + group.Title; }
@@ -150,15 +149,8 @@ namespace App
             string host;
             if (essentials.TryGetValue(canonical, out host)) return "shared with " + host;
             if (TelemetryEndpoints.PublicDnsResolvers.Contains(canonical, StringComparer.OrdinalIgnoreCase)) return "a public DNS resolver";
-            byte[] a, unused;
-            if (!ScanExceptionList.TryParseRange(canonical, out a, out unused)) return null;
             foreach (string[] owner in TelemetryEndpoints.GoogleAndMicrosoftRanges)
-                foreach (string range in owner.Skip(1))
-                {
-                    byte[] start, end;
-                    if (ScanExceptionList.TryParseRange(range, out start, out end) && start.Length == a.Length
-                        && ScanExceptionList.CompareAddresses(a, start) >= 0 && ScanExceptionList.CompareAddresses(a, end) <= 0) return "shared with " + owner[0];
-                }
+                if (ApprovalStore.AddressInAllowList(string.Join(",", owner.Skip(1)), canonical)) return "shared with " + owner[0];
             return null;
         }
 

@@ -132,9 +132,9 @@ namespace Firewall
                 if (IsWhitelistedCheck(ip)) return "whitelisted";
                 string rule = FirewallRuleLookup(ip);
                 if (rule != null) return "allowed by the firewall rule '" + rule + "'";
-                if (InList(ip, OwnAddressSource())) return "a network you confirmed as yours";
-                if (InList(ip, PhoneAddressSource())) return "a registered phone unlocked from it";
-                if (InList(ip, VpnAddressSource())) return "your own VPN server";
+                if (ApprovalStore.AddressInAllowList(string.Join(",", OwnAddressSource()), ip)) return "a network you confirmed as yours";
+                if (ApprovalStore.AddressInAllowList(string.Join(",", PhoneAddressSource()), ip)) return "a registered phone unlocked from it";
+                if (ApprovalStore.AddressInAllowList(string.Join(",", VpnAddressSource()), ip)) return "your own VPN server";
                 return null;
             }
             catch (Exception ex)
@@ -163,20 +163,6 @@ namespace Firewall
             {
                 return "the never-report check failed (" + ex.Message + ") - not reported";
             }
-        }
-
-        // The address is in one of the entries (single addresses, ranges a-b, subnets a/len).
-        private static bool InList(string ip, IEnumerable<string> entries)
-        {
-            byte[] address, unused;
-            if (entries == null || !ScanExceptionList.TryParseRange(ip, out address, out unused)) return false;
-            foreach (string entry in entries)
-            {
-                byte[] start, end;
-                if (ScanExceptionList.TryParseRange(entry, out start, out end) && start.Length == address.Length
-                    && ScanExceptionList.CompareAddresses(address, start) >= 0 && ScanExceptionList.CompareAddresses(address, end) <= 0) return true;
-            }
-            return false;
         }
 
         // This computer: its own addresses and networks, and the network's public address.
@@ -319,7 +305,7 @@ namespace Firewall
                     // Seen again: only the time changes, written at most once a day.
                     if (row != null && row[3].Length >= 10 && now.StartsWith(row[3].Substring(0, 10), StringComparison.Ordinal)) return;
                     rows.RemoveAll(r => r.Length >= 2 && r[0] == ip && r[1] == kind);
-                    rows.Add(new[] { ip, kind, Clean(reason), now });
+                    rows.Add(new[] { ip, kind, HoursOfUseService.Clean(reason), now });
                     WriteRows(OwnFile, rows);
                 }
             }
@@ -329,17 +315,10 @@ namespace Firewall
         // The saved own addresses of one kind; the file is read again only when it changed.
         private static IEnumerable<string> SavedAddresses(string kind)
         {
-            string path = OwnFile;
-            DateTime stamp = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue;
+            string key = OwnFile + "|" + ApprovalStore.FileStamp(OwnFile);
             KeyValuePair<string, List<string[]>> cached = ownRows;
-            List<string[]> rows;
-            if (cached.Value != null && cached.Key == path + "|" + stamp.Ticks) rows = cached.Value;
-            else
-            {
-                rows = ReadRows(path);
-                ownRows = new KeyValuePair<string, List<string[]>>(path + "|" + stamp.Ticks, rows);
-            }
-            return rows.Where(r => r.Length >= 2 && r[1] == kind).Select(r => r[0]).ToList();
+            if (cached.Value == null || cached.Key != key) ownRows = cached = new KeyValuePair<string, List<string[]>>(key, ReadRows(OwnFile));
+            return cached.Value.Where(r => r.Length >= 2 && r[1] == kind).Select(r => r[0]).ToList();
         }
 
         #endregion
@@ -389,9 +368,8 @@ namespace Firewall
                 }
                 else
                 {
-                    Dictionary<string, object> reply = RelayClient.SendRequest(new Dictionary<string, object> { { "cmd", "abuse_withdraw" }, { "ip", ip } }, 30, false);
-                    object value;
-                    error = reply.TryGetValue("error", out value) && value != null && value.ToString().Length > 0 ? value.ToString() : null;
+                    string refused = ApprovalStore.GetString(RelayClient.SendRequest(new Dictionary<string, object> { { "cmd", "abuse_withdraw" }, { "ip", ip } }, 30, false), "error");
+                    error = refused.Length > 0 ? refused : null;
                 }
             }
             catch (Exception ex) { error = ex.Message; }
@@ -556,7 +534,7 @@ namespace Firewall
             {
                 if (!gate.Acquired) { ScheduleSend(RetryMinutes * 60); return; }
                 DateTime oldest = DateTime.UtcNow.AddHours(-QueueHours);
-                rows = ReadRows(QueueFile).Where(r => r.Length >= 4 && ParseUtc(r[0]) >= oldest).ToList();
+                rows = ReadRows(QueueFile).Where(r => r.Length >= 4 && DateTimeConvert.ParseUtc(r[0]) >= oldest).ToList();
                 WriteRows(QueueFile, rows);
             }
             if (rows.Count == 0 || !ReportingEnabled) return;
@@ -582,9 +560,8 @@ namespace Firewall
                 else
                 {
                     List<object> reports = rows.Select(r => (object)new Dictionary<string, object> { { "ip", r[1] }, { "categories", r[2] }, { "comment", r[3] }, { "time", r[0] } }).ToList();
-                    Dictionary<string, object> reply = RelayClient.SendRequest(new Dictionary<string, object> { { "cmd", "abuse_report" }, { "reports", reports } }, 30, false);
-                    object value;
-                    if (reply.TryGetValue("error", out value) && value != null && value.ToString().Length > 0) error = value.ToString();
+                    string refused = ApprovalStore.GetString(RelayClient.SendRequest(new Dictionary<string, object> { { "cmd", "abuse_report" }, { "reports", reports } }, 30, false), "error");
+                    if (refused.Length > 0) error = refused;
                     else sent.AddRange(rows);
                 }
             }
@@ -680,7 +657,7 @@ namespace Firewall
         public static string DescribeStatus()
         {
             if (!ReportingEnabled) return "Reporting is off.";
-            int waiting = ReadRows(QueueFile).Count(r => r.Length >= 4 && ParseUtc(r[0]) >= DateTime.UtcNow.AddHours(-QueueHours));
+            int waiting = ReadRows(QueueFile).Count(r => r.Length >= 4 && DateTimeConvert.ParseUtc(r[0]) >= DateTime.UtcNow.AddHours(-QueueHours));
             Dictionary<string, string> status = ReadStatus();
             string value;
             StringBuilder sb = new StringBuilder("Reporting is on - " + (OwnKey.Length > 0 ? "with your own AbuseIPDB key." : "through Quametix."));
@@ -705,14 +682,6 @@ namespace Firewall
 
         #region files
 
-        private static DateTime ParseUtc(string text)
-        {
-            DateTime t;
-            return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out t) ? t : DateTime.MinValue;
-        }
-
-        private static string Clean(string text) { return (text ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' '); }
-
         // Tab-separated lines; a missing or unreadable file is empty.
         private static List<string[]> ReadRows(string path)
         {
@@ -729,7 +698,7 @@ namespace Firewall
             string error;
             // A file that cannot be written (a window without the rights) is left as it is.
             try { Directory.CreateDirectory(Path.GetDirectoryName(path)); } catch { return; }
-            SettingsStore.TryWriteFile(path, string.Concat(rows.Select(r => string.Join("\t", r.Select(Clean).ToArray()) + "\r\n").ToArray()), out error);
+            SettingsStore.TryWriteFile(path, string.Concat(rows.Select(r => string.Join("\t", r.Select(HoursOfUseService.Clean).ToArray()) + "\r\n").ToArray()), out error);
         }
 
         private static Dictionary<string, string> ReadStatus()

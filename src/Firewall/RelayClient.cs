@@ -79,14 +79,12 @@ namespace Firewall
         public sealed class CertificateTrustException : Exception
         {
             public readonly string PublicKeyHash;
-            public readonly bool IsChanged;
             public readonly string Question;
 
             public CertificateTrustException(string host, string publicKeyHash, bool changed)
                 : base(changed ? "the Quametix server's certificate key has changed" : "the Quametix server's certificate is not confirmed yet")
             {
                 PublicKeyHash = publicKeyHash;
-                IsChanged = changed;
                 Question = (changed
                         ? "The Quametix server " + host + " shows a DIFFERENT certificate key than before.\n\nThis happens when the server's certificate was renewed with a new key - or when something between this computer and the server pretends to be it."
                         : "This is the first connection to the Quametix server " + host + ". Its certificate is not confirmed yet.")

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -43,7 +42,7 @@ namespace WebFilter
 
         private static string StatusPath
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quametix", "update.json"); }
+            get { return Path.Combine(global::App.Controls.SettingsStore.DataFolder, "update.json"); }
         }
 
         // The running version.
@@ -102,12 +101,8 @@ namespace WebFilter
         {
             try
             {
-                string path = StatusPath;
-                if (!File.Exists(path)) return null;
-                string text;
-                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                using (var reader = new StreamReader(stream, Encoding.UTF8))
-                    text = reader.ReadToEnd();
+                string text, error;
+                if (!global::App.Controls.SettingsStore.TryReadFile(StatusPath, false, out text, out error) || text == null) return null;
                 return new JavaScriptSerializer().DeserializeObject(text) as Dictionary<string, object>;
             }
             catch { return null; }
@@ -118,20 +113,13 @@ namespace WebFilter
         {
             lock (Sync)
             {
-                try
-                {
-                    Dictionary<string, object> status = Load() ?? new Dictionary<string, object>();
-                    foreach (KeyValuePair<string, object> entry in values) status[entry.Key] = entry.Value;
-                    // The window reads the mode from here while the service is not reachable.
-                    status["mode"] = ModeName(CurrentMode);
-                    string path = StatusPath;
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    string temp = path + ".tmp";
-                    File.WriteAllText(temp, new JavaScriptSerializer().Serialize(status), new UTF8Encoding(false));
-                    if (File.Exists(path)) File.Replace(temp, path, null);
-                    else File.Move(temp, path);
-                }
-                catch (Exception ex) { QuametixService.Log("update: the status could not be saved: " + ex.Message); }
+                Dictionary<string, object> status = Load() ?? new Dictionary<string, object>();
+                foreach (KeyValuePair<string, object> entry in values) status[entry.Key] = entry.Value;
+                // The window reads the mode from here while the service is not reachable.
+                status["mode"] = ModeName(CurrentMode);
+                string error;
+                if (!global::App.Controls.SettingsStore.TryWriteFile(StatusPath, new JavaScriptSerializer().Serialize(status), out error))
+                    QuametixService.Log("update: the status could not be saved: " + error);
             }
         }
 
@@ -240,16 +228,12 @@ namespace WebFilter
         private static string Install(UpdateInfo info)
         {
             QuametixService.Log("update: downloading " + info.Version + " from " + info.Url);
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quametix", "update");
+            string folder = Path.Combine(global::App.Controls.SettingsStore.DataFolder, "update");
             Directory.CreateDirectory(folder);
             string file = Path.Combine(folder, "QuametixSetup-" + info.Version + ".exe");
             int status;
             if (Fetch(info.Url, MaxSetupBytes, file, out status) == null || status != 200) return "download failed (" + (status == 0 ? "no connection" : "HTTP " + status) + ")";
-            string hash;
-            using (SHA256 sha = SHA256.Create())
-            using (var stream = File.OpenRead(file))
-                hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
-            if (hash != info.Sha256) { TryDelete(file); return "the download's SHA-256 does not match"; }
+            if (global::App.Controls.TrafficMonitor.GetFileHash(file) != info.Sha256) { TryDelete(file); return "the download's SHA-256 does not match"; }
             X509Certificate2 signer;
             int code;
             Signature.Status signature = Signature.CheckEmbedded(file, out signer, out code, true);

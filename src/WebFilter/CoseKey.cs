@@ -14,7 +14,6 @@ namespace WebFilter
         private const int AlgorithmRs256 = -257;
 
         private int KeyType;
-        private int Algorithm;
         private ECParameters ec;
         private RSAParameters rsa;
 
@@ -38,8 +37,8 @@ namespace WebFilter
             if (!map.TryGetValue(1, out value) || !(value is long)) { error = "no key type"; return null; }
             key.KeyType = (int)(long)value;
             if (!map.TryGetValue(3, out value) || !(value is long)) { error = "no algorithm"; return null; }
-            key.Algorithm = (int)(long)value;
-            if (key.KeyType == KeyTypeEc2 && key.Algorithm == AlgorithmEs256)
+            int algorithm = (int)(long)value;
+            if (key.KeyType == KeyTypeEc2 && algorithm == AlgorithmEs256)
             {
                 object curve, x, y;
                 if (!map.TryGetValue(-1, out curve) || !(curve is long) || (long)curve != 1) { error = "not a P-256 key"; return null; }
@@ -50,7 +49,7 @@ namespace WebFilter
                 catch (CryptographicException ex) { error = "the point is not on the curve (" + ex.Message + ")"; return null; }
                 return key;
             }
-            if (key.KeyType == KeyTypeRsa && key.Algorithm == AlgorithmRs256)
+            if (key.KeyType == KeyTypeRsa && algorithm == AlgorithmRs256)
             {
                 object n, e;
                 if (!map.TryGetValue(-1, out n) || !map.TryGetValue(-2, out e) || !(n is byte[]) || !(e is byte[]) || ((byte[])n).Length < 256 || ((byte[])e).Length == 0)
@@ -58,7 +57,7 @@ namespace WebFilter
                 key.rsa = new RSAParameters { Modulus = (byte[])n, Exponent = (byte[])e };
                 return key;
             }
-            error = "unsupported key (type " + key.KeyType + ", algorithm " + key.Algorithm + ")";
+            error = "unsupported key (type " + key.KeyType + ", algorithm " + algorithm + ")";
             return null;
         }
 

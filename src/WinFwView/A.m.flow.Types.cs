@@ -32,20 +32,10 @@ namespace WinFwView
                 return name.Length > 0 ? name : code;
             }
 
-            public string GetPlanName(Dictionary<string, object> option)
-            {
-                return lookup(option, "plan");
-            }
-
             public string GetPlanCode(Dictionary<string, object> option)
             {
                 return lookup(option, "plan");
             }
-        }
-
-        private sealed class PlanFormContext
-        {
-            public Form OwnerForm;
         }
 
         /// <summary>
@@ -54,7 +44,7 @@ namespace WinFwView
         /// </summary>
         private sealed class PlanChangeController
         {
-            public PlanFormContext FormContext;
+            public DialogHost3 FormContext;
             public PlanLookup Lookup;
             public ComboBox PlanComboBox;
             public ComboBox BillingComboBox;

@@ -118,7 +118,7 @@ namespace WinFwView
                 return;
             }
 
-            var context = new PlanFormContext();
+            var context = new DialogHost3();
             context.OwnerForm = new Form
             {
                 Text = "Change plan",
@@ -225,7 +225,7 @@ namespace WinFwView
 
                 // Plan names are de-duplicated because several options can share one plan under
                 // different billing variants.
-                foreach (string plan in lookup.plans.Select(lookup.GetPlanName).Distinct())
+                foreach (string plan in lookup.plans.Select(lookup.GetPlanCode).Distinct())
                     controller.PlanComboBox.Items.Add(planName(plan));
 
                 controller.CurrentPlanGetter = controller.SelectedPlan;

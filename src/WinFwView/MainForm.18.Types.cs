@@ -9,15 +9,10 @@ namespace WinFwView
 {
 	public partial class MainForm
 	{
-		private sealed class GroupDialogHost
-		{
-			public Form Dialog;
-		}
-
 		/// <summary>The old-versions dialog: the ticked groups go to the remover.</summary>
 		private sealed class ListViewDialogHandler
 		{
-			public MainForm.GroupDialogHost host;
+			public MainForm.DialogHolder host;
 			public MainForm owner;
 			public ListView listView;
 
@@ -70,15 +65,10 @@ namespace WinFwView
 			}
 		}
 
-		private sealed class DuplicatesDialogHolder
-		{
-			public Form Dialog;
-		}
-
 		/// <summary>The duplicates dialog: the ticked rule names go to the remover.</summary>
 		private sealed class DuplicatesDialogState
 		{
-			public MainForm.DuplicatesDialogHolder host;
+			public MainForm.DialogHolder host;
 			public MainForm owner;
 			public ListView listView;
 

@@ -214,7 +214,7 @@ namespace WinFwView
 				FormBorderStyle = FormBorderStyle.Sizable,
 				MaximizeBox = true
 			};
-			MainForm.GroupDialogHost mvVar = new MainForm.GroupDialogHost();
+			MainForm.DialogHolder mvVar = new MainForm.DialogHolder();
 			mvVar.Dialog = form;
 			Form form1 = mvVar.Dialog;
 			try
@@ -309,7 +309,7 @@ namespace WinFwView
 				FormBorderStyle = FormBorderStyle.Sizable,
 				MaximizeBox = true
 			};
-			MainForm.DuplicatesDialogHolder myVar = new MainForm.DuplicatesDialogHolder();
+			MainForm.DialogHolder myVar = new MainForm.DialogHolder();
 			myVar.Dialog = form1;
 			try
 			{

@@ -107,7 +107,7 @@ namespace WinFwView
             // text appears only when nothing at all matches, not when matches were cut off.
             var rules=(_allRules??new List<FwRule>()).Where(x=>x.Dir=="In" && x.Enabled=="Yes"
                     && (x.Protocol=="Any" || x.Protocol==proto)
-                    && (string.IsNullOrEmpty(x.LocalPort)||x.LocalPort=="Any"||PortListContains(x.LocalPort,port))
+                    && (string.IsNullOrEmpty(x.LocalPort)||x.LocalPort=="Any"||HoursOfUseService.PortInList(x.LocalPort,port))
                     && (RuleAppliesHere(x)))
                 .Take(15).ToList();
             var sb=new StringBuilder();

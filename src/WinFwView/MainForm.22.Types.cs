@@ -186,13 +186,9 @@ namespace WinFwView {
             }
         }
 
-        private sealed class ComputersDialogContext {
-            public Form OwnerForm;
-        }
-
         /// <summary>The computers of the license, read from the license server; one can be removed.</summary>
         private sealed class ComputersDialog {
-            public ComputersDialogContext Holder;
+            public DialogHost3 Holder;
             public MainForm Host;
             public ListView ComputerList;
             public Label StatusLabel;
@@ -238,18 +234,8 @@ namespace WinFwView {
             public void OnRemoveCompleted(object sender, EventArgs e) { Reloaded(); }
         }
 
-        private sealed class DialogCloseHandler {
-            public MainForm Host;
-            public Form DialogForm;
-            // This window is closed first, then the license window opens.
-            public void OnLinkClicked(object sender, LinkLabelLinkClickedEventArgs e) {
-                DialogForm.Close();
-                Host.BeginInvoke(new Action(Host.ShowLicenseDialog));
-            }
-        }
-
         private sealed class AiOptionsPanel {
-            public DialogCloseHandler CloseHandler;
+            public AboutContext CloseHandler;
             public CheckBox AiRelayCheck;
             public CheckBox AiEnabledCheck;
             public void OnRelayChanged(object sender, EventArgs e) {

@@ -169,7 +169,7 @@ namespace WinFwView {
         // Every computer of the license: remove one that is gone (broken, re-imaged, replaced) so the
         // license works elsewhere.
         private void ShowLicenseComputers(IWin32Window owner){
-            var context=new ComputersDialogContext();
+            var context=new DialogHost3();
             using(var dlg=new Form { Text="Computers of this license", ClientSize=new Size(560,330), StartPosition=FormStartPosition.CenterParent, FormBorderStyle=FormBorderStyle.FixedDialog, MaximizeBox=false, MinimizeBox=false, ShowInTaskbar=false }) {
             context.OwnerForm=dlg;
             var ui=new ComputersDialog();
@@ -205,7 +205,7 @@ namespace WinFwView {
             }
         }
         private void ShowAiRelayDialog(){
-            var closer=new DialogCloseHandler();
+            var closer=new AboutContext();
             closer.Host=this;
             using(var dlg=new Form { Text="AI relay service", ClientSize=new Size(600,290), StartPosition=FormStartPosition.CenterParent, FormBorderStyle=FormBorderStyle.FixedDialog, MaximizeBox=false, MinimizeBox=false, ShowInTaskbar=false }) {
             closer.DialogForm=dlg;
@@ -232,7 +232,7 @@ namespace WinFwView {
             dlg.Controls.Add(lnkLicense);
             // The licence link goes through the close handler, so this dialog can be closed before
             // the licence window opens.
-            lnkLicense.LinkClicked+=closer.OnLinkClicked;
+            lnkLicense.LinkClicked+=closer.OnCloseClicked;
             dlg.Controls.Add(new Label { Left=12, Top=160, Width=576, Height=34, ForeColor=Color.DimGray,
                 Text="Questions and the context Quametix adds are sent to the relay service and its AI. The AI can only READ - it never changes anything on this computer." });
             panel.AiEnabledCheck=new CheckBox { Left=12, Top=200, Width=576, Text="Hide user names, e-mail addresses and people's names from the AI (recommended)",

@@ -246,15 +246,10 @@ namespace WinFwView
             public bool Confirmed;
         }
 
-        private sealed class DialogHolder3
-        {
-            public Form Dialog;
-        }
-
         /// <summary>Ignored findings: the ticked ones are shown by the scan again.</summary>
         private sealed class CheckedFixDialog
         {
-            public DialogHolder3 Holder;
+            public DialogHolder Holder;
             public FixOptions Options;
             public CheckedListBox CheckedList;
 

@@ -308,7 +308,7 @@ namespace WinFwView
             options.Findings = findings;
             options.Owner = this;
             options.Confirmed = false;
-            var holder = new DialogHolder3();
+            var holder = new DialogHolder();
             holder.Dialog = new Form { Text = "Ignored findings", Width = 640, Height = 440, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false };
             try
             {

@@ -73,8 +73,8 @@ namespace WinFwView {
             // The same program listening on IPv4 and IPv6 gives one row with both addresses.
             string key = c.Proto + "|" + c.LocalPort + "|" + c.Path;
             string where = ToSafeDisplayText(c.Local);
-            ListViewItem existing = list.Items.Cast<ListViewItem>().FirstOrDefault(i => (string)i.Tag == key);
             if (!seen.Add(key)) {
+              ListViewItem existing = list.Items.Cast<ListViewItem>().FirstOrDefault(i => (string)i.Tag == key);
               if (existing != null && existing.SubItems[4].Text.IndexOf(where, StringComparison.OrdinalIgnoreCase) < 0) existing.SubItems[4].Text += ", " + where;
               continue;
             }

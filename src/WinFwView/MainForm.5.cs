@@ -47,10 +47,6 @@ public partial class MainForm : Form {
         } catch {}
     }
 
-    /// <summary>
-    /// Same SendMessageW export as above, bound under a separate name.
-    /// </summary>
-
     void BuildMenuBar() {
         MenuActions menu = new MenuActions(); menu.Form = this;
         MenuStrip strip = new MenuStrip(); strip.Dock = DockStyle.Top;

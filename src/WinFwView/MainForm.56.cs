@@ -98,7 +98,7 @@ namespace WinFwView
         private sealed class GroupRefreshHandler
         {
             public GroupActions owner;
-            public DialogHolder22 mainForm;
+            public DialogHolder mainForm;
             public GroupStoreHolder store;
             public Action refresh;
 

@@ -121,15 +121,5 @@ namespace WinFwView
 				});
 			}
 		}
-
-		private sealed class IncidentListItem
-		{
-			public string text;
-
-			public bool Contains2(string word)
-			{
-				return text.IndexOf(word, StringComparison.OrdinalIgnoreCase) >= 0;
-			}
-		}
 	}
 }

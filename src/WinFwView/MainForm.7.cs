@@ -143,13 +143,13 @@ namespace WinFwView
 			IncidentList.BeginUpdate();
 			IncidentList.Items.Clear();
 			foreach (var inc in v) {
-				var match = new IncidentListItem();
+				var match = new FilterContext2();
 				// The same field array feeds both the search text and the row columns, so the
 				// filter matches exactly what the user sees.
 				var fields = new[] { inc.Id, DateTimeConvert.ToLocal(inc.Detected).ToString("yyyy-MM-dd HH:mm"), inc.Title, inc.Category, inc.StatusText, inc.IsMajor ? "MAJOR" + (inc.MajorDecided ? "" : " (suggested)") : "no", inc.NextDue };
-				match.text = string.Join(" ", fields);
+				match.Pattern = string.Join(" ", fields);
 				// Every word must match somewhere in the row; one missing word hides the incident.
-				if (!words.All(match.Contains2)) continue;
+				if (!words.All(match.Contains3)) continue;
 				var row = new ListViewItem(fields);
 				// The row keeps the incident id so later actions can find the incident without
 				// parsing column text.

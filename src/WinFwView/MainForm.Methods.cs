@@ -91,14 +91,8 @@ namespace WinFwView
                 case "lockdown":
                     OpenLockdownSection();
                     break;
-                case "quarantine":
-                    OpenQuarantineSection();
-                    break;
                 case "firewall":
                     OpenChanges();
-                    break;
-                case "programs":
-                    ShowProgramsPage();
                     break;
                 default:
                     SelectTreeNode(section);
@@ -196,9 +190,7 @@ namespace WinFwView
             if (ReadRegistryInt("NotifyQuiet", 0) == 0) return false;
             int from = ParseQuietTime(ReadRegistryString("NotifyQuietFrom", "22:00"), 1320);
             int to = ParseQuietTime(ReadRegistryString("NotifyQuietTo", "07:00"), 420);
-            int now = DateTime.Now.Hour * 60 + DateTime.Now.Minute;
-            if (from == to) return false;
-            return from < to ? now >= from && now < to : now >= from || now < to;
+            return QueueHelpers.IsInWindow(from, to, DateTime.Now.Hour * 60 + DateTime.Now.Minute);
         }
 
         private void NotifyUnderAttack(bool active)
@@ -339,16 +331,14 @@ namespace WinFwView
         // ---------------- the Quametix server ----------------
 
         /// <summary>
-        /// One request to the Quametix server, e.g. "newsletter" with the stored newsletter
-        /// address (the server sends the confirmation mail). False when it was not accepted.
+        /// One request to the Quametix server with the stored newsletter address (the only caller
+        /// sends "newsletter"; the server sends the confirmation mail). False when not accepted.
         /// </summary>
         private bool PingServer(string cmd)
         {
             try
             {
-                Dictionary<string, object> request = new Dictionary<string, object> { { "cmd", cmd } };
-                if (cmd == "newsletter") request["email"] = ProtectionSettings.NewsletterEmail;
-                Dictionary<string, object> answer = RelayClient.SendRequest(request, 30, false);
+                Dictionary<string, object> answer = RelayClient.SendRequest(new Dictionary<string, object> { { "cmd", cmd }, { "email", ProtectionSettings.NewsletterEmail } }, 30, false);
                 return answer != null && LicenseClient.ErrorMessage(answer) == null;
             }
             catch { return false; }
@@ -528,13 +518,13 @@ namespace WinFwView
             List<FwRule> rules;
             try { rules = FirewallRules.List() ?? new List<FwRule>(); }
             catch { rules = new List<FwRule>(); }
-            List<FwRule> enabledAllows = rules.Where(r => IsYes(r.Enabled) && string.Equals(r.Action, "Allow", StringComparison.OrdinalIgnoreCase)).ToList();
+            List<FwRule> enabledAllows = rules.Where(r => string.Equals(r.Enabled, "Yes", StringComparison.OrdinalIgnoreCase) && string.Equals(r.Action, "Allow", StringComparison.OrdinalIgnoreCase)).ToList();
             List<FwRule> inboundAllows = enabledAllows.Where(r => string.Equals(r.Dir, "In", StringComparison.OrdinalIgnoreCase)).ToList();
 
             ProgressTracker.Advance(progress, "Services open to the internet");
             foreach (var service in inboundAllows
                 .Where(r => string.IsNullOrEmpty(r.RemoteIp) || r.RemoteIp == "Any" || r.RemoteIp == "*")
-                .SelectMany(r => ExposedServicePorts.Where(p => PortListContains(r.LocalPort, p.Key)).Select(p => new { Rule = r, Port = p.Key, Name = p.Value }))
+                .SelectMany(r => ExposedServicePorts.Where(p => HoursOfUseService.PortInList(r.LocalPort, p.Key)).Select(p => new { Rule = r, Port = p.Key, Name = p.Value }))
                 .GroupBy(x => x.Rule.Name + "|" + x.Port))
             {
                 var first = service.First();
@@ -683,22 +673,6 @@ namespace WinFwView
 
             findings.Sort(CompareByPriority);
             return findings;
-        }
-
-        static bool IsYes(string value) { return string.Equals(value, "Yes", StringComparison.OrdinalIgnoreCase) || string.Equals(value, "True", StringComparison.OrdinalIgnoreCase); }
-
-        // "Any", a single port, a list "80,443" or ranges "5900-5910".
-        static bool PortListContains(string ports, int port)
-        {
-            if (string.IsNullOrEmpty(ports) || ports == "Any" || ports == "*") return false;
-            foreach (string part in ports.Split(','))
-            {
-                string p = part.Trim();
-                int dash = p.IndexOf('-'), from, to;
-                if (dash > 0 ? int.TryParse(p.Substring(0, dash), out from) && int.TryParse(p.Substring(dash + 1), out to) && port >= from && port <= to
-                             : int.TryParse(p, out from) && from == port) return true;
-            }
-            return false;
         }
 
         // After a background check: one notification for high risks, again only when they change.

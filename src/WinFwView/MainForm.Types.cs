@@ -80,11 +80,6 @@ namespace WinFwView
             }
         }
 
-        private sealed class DialogHolder22
-        {
-            public Form Dialog;
-        }
-
         /// <summary>The group store a groups dialog edits; Changed is set for the port groups.</summary>
         private sealed class GroupStoreHolder
         {
@@ -95,7 +90,7 @@ namespace WinFwView
         private sealed partial class GroupActions
         {
             public string SelectedGroup;
-            public DialogHolder22 Holder;
+            public DialogHolder Holder;
             public GroupStoreHolder GroupsHolder;
             public Action OnSelect;
             public Action OnChanged;

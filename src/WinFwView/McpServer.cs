@@ -130,24 +130,22 @@ namespace WinFwView
         {
             int port;
             if (int.TryParse((text ?? "").Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out port) && port >= 1 && port <= 65535) return port;
-            return Port >= 1 && Port <= 65535 ? Port : 8731;
+            return Port > 0 ? Port : 8731;
         }
 
         // Starts again with the stored port and address (HKCU\Software\Quametix McpPort / McpHost),
         // keeping the token. Null, or why it could not start.
         public string StartOrRestart()
         {
-            int port = Port > 0 ? Port : 8731;
-            string host = BindHost ?? "127.0.0.1";
+            // Start itself takes 8731 for no port and loopback for no address.
+            int port = Port;
+            string host = BindHost;
             try
             {
                 using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Quametix"))
                 {
-                    if (key != null)
-                    {
-                        if (key.GetValue("McpPort") is int) port = (int)key.GetValue("McpPort");
-                        if (key.GetValue("McpHost") is string) host = (string)key.GetValue("McpHost");
-                    }
+                    if (key?.GetValue("McpPort") is int stored) port = stored;
+                    if (key?.GetValue("McpHost") is string storedHost) host = storedHost;
                 }
             }
             catch { }

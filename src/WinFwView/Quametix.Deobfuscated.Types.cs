@@ -10,7 +10,7 @@ namespace WinFwView
 			public MainForm Host;
 			public Form DialogForm;
 
-			// License...: the About window closes and the license window opens.
+			// License...: this window closes and the license window opens.
 			public void OnCloseClicked(object sender, EventArgs e)
 			{
 				DialogForm.Close();

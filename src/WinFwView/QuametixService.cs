@@ -23,10 +23,7 @@ namespace WinFwView
         private const long LogRotateBytes = 2L * 1024 * 1024;
         private static readonly object LogSync = new object();
 
-        private static string LogPath
-        {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quametix\\service.log"); }
-        }
+        private static readonly string LogPath = Path.Combine(SettingsStore.DataFolder, "service.log");
 
         // What the service runs while it is started.
         private BanStore bans;

@@ -57,7 +57,7 @@ namespace WinFwView
             bool outbound = direction == "Outbound" || direction == "Out";
             actionCombo.SelectedIndex = action == "Allowed" || action == "Allow" ? 0 : 1;
             directionCombo.SelectedIndex = outbound ? 1 : 0;
-            protocolCombo.Text = ProtocolName(protocol);
+            protocolCombo.Text = HoursOfUseService.NormalizeProtocol(protocol);
             // For an inbound packet the source is the other side; outbound it is the destination.
             remoteIpBox.Text = outbound ? dstIp ?? "" : srcIp ?? "";
             if (outbound) remotePortBox.Text = dstPort ?? ""; else localPortBox.Text = dstPort ?? "";
@@ -79,7 +79,7 @@ namespace WinFwView
             enabledCheck.Checked = string.Equals(rule.Enabled, "Yes", StringComparison.OrdinalIgnoreCase);
             actionCombo.SelectedIndex = string.Equals(rule.Action, "Allow", StringComparison.OrdinalIgnoreCase) ? 0 : 1;
             directionCombo.SelectedIndex = rule.Dir == "Out" ? 1 : 0;
-            protocolCombo.Text = ProtocolName(rule.Protocol);
+            protocolCombo.Text = HoursOfUseService.NormalizeProtocol(rule.Protocol);
             string profiles = rule.Profiles ?? "";
             bool all = profiles.Length == 0 || profiles.IndexOf("Any", StringComparison.OrdinalIgnoreCase) >= 0;
             domainCheck.Checked = all || profiles.IndexOf("Domain", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -90,8 +90,7 @@ namespace WinFwView
             remotePortBox.Text = IsAny(rule.RemotePort) ? "" : rule.RemotePort;
             localIpBox.Text = IsAny(rule.LocalIp) ? "" : rule.LocalIp;
             remoteIpBox.Text = IsAny(rule.RemoteIp) ? "" : rule.RemoteIp;
-            string types = rule.InterfaceTypes ?? "";
-            interfaceCombo.SelectedIndex = types.IndexOf("Wireless", StringComparison.OrdinalIgnoreCase) >= 0 ? 2 : types.IndexOf("RemoteAccess", StringComparison.OrdinalIgnoreCase) >= 0 || types.IndexOf("RAS", StringComparison.OrdinalIgnoreCase) >= 0 ? 3 : types.IndexOf("Lan", StringComparison.OrdinalIgnoreCase) >= 0 ? 1 : 0;
+            interfaceCombo.SelectedIndex = InterfaceIndex(rule.InterfaceTypes);
             // A rule that follows DNS names shows the names instead of its current addresses.
             originalNames = DnsRuleEngine.GetRule(rule.Name);
             if (originalNames != null && originalNames.Count > 0) { dnsBox.Text = string.Join(", ", originalNames.ToArray()); remoteIpBox.Text = ""; }
@@ -106,19 +105,6 @@ namespace WinFwView
         }
 
         static bool IsAny(string value) { return string.IsNullOrEmpty(value) || value == "Any" || value == "*"; }
-
-        static string ProtocolName(string protocol)
-        {
-            switch ((protocol ?? "").Trim())
-            {
-                case "": case "Any": case "256": return "Any";
-                case "6": return "TCP";
-                case "17": return "UDP";
-                case "1": return "ICMPv4";
-                case "58": return "ICMPv6";
-                default: return protocol.Trim();
-            }
-        }
 
         public void SetProgram(string path) { programBox.Text = path ?? ""; }
 
@@ -308,33 +294,19 @@ namespace WinFwView
             return string.Join(",", Enumerable.Range(0, 7).Where(i => dayChecks[i].Checked).Select(i => WeeklySchedule.DayName(i)).ToArray());
         }
 
-        static string ResolvePorts(string text)
+        static string ResolvePorts(string text) { return ResolveGroup(PortGroups.Store, text); }
+        static string ResolveAddresses(string text) { return ResolveGroup(IpGroups.Store, text); }
+
+        // A group's name (any case) gives its entries; anything else is taken as typed, without spaces.
+        static string ResolveGroup(NamedGroups groups, string text)
         {
             string t = (text ?? "").Trim();
             if (t.Length == 0) return "";
-            string group = PortGroups.Names.FirstOrDefault(n => string.Equals(n, t, StringComparison.OrdinalIgnoreCase));
-            return group != null ? PortGroups.Resolve(group) : t.Replace(" ", "");
+            string group = groups.Names.FirstOrDefault(n => string.Equals(n, t, StringComparison.OrdinalIgnoreCase));
+            return group != null ? groups.Resolve(group) : t.Replace(" ", "");
         }
 
-        static string ResolveAddresses(string text)
-        {
-            string t = (text ?? "").Trim();
-            if (t.Length == 0) return "";
-            string group = IpGroups.Names.FirstOrDefault(n => string.Equals(n, t, StringComparison.OrdinalIgnoreCase));
-            return group != null ? IpGroups.Resolve(group) : t.Replace(" ", "");
-        }
-
-        static bool IsPortList(string ports)
-        {
-            foreach (string part in ports.Split(','))
-            {
-                string[] range = part.Split('-');
-                int a, b;
-                if (range.Length > 2 || !int.TryParse(range[0], out a) || a < 0 || a > 65535) return false;
-                if (range.Length == 2 && (!int.TryParse(range[1], out b) || b < a || b > 65535)) return false;
-            }
-            return true;
-        }
+        static bool IsPortList(string ports) { return ports.Split(',').All(p => PortGroups.CheckEntry(p) == null); }
 
         // OK checks everything that can be checked before writing; the dialog stays open on a problem.
         void OnOkClicked(object sender, EventArgs e)
@@ -403,7 +375,8 @@ namespace WinFwView
             return args;
         }
 
-        static string RunNetsh(string arguments)
+        // Also SafeDnsSwitcher's runner: TrackCommand only records advfirewall commands.
+        internal static string RunNetsh(string arguments)
         {
             OwnChangeTracker.TrackCommand(arguments);
             try
@@ -421,20 +394,18 @@ namespace WinFwView
         bool RuleChanged()
         {
             if (original == null) return true;
-            FwRule now = new FwRule { Name = nameBox.Text.Trim(), Dir = directionCombo.SelectedIndex == 1 ? "Out" : "In", Action = actionCombo.SelectedIndex == 0 ? "Allow" : "Block" };
             string profiles = string.Join(",", new[] { domainCheck.Checked ? "Domain" : null, privateCheck.Checked ? "Private" : null, publicCheck.Checked ? "Public" : null }.Where(p => p != null).ToArray());
             string origProfiles = original.Profiles ?? "";
             if (origProfiles.Length == 0 || origProfiles.IndexOf("Any", StringComparison.OrdinalIgnoreCase) >= 0) origProfiles = "Domain,Private,Public";
-            return now.Name != original.Name || now.Dir != original.Dir || !string.Equals(now.Action, original.Action, StringComparison.OrdinalIgnoreCase)
+            return nameBox.Text.Trim() != original.Name || (directionCombo.SelectedIndex == 1 ? "Out" : "In") != original.Dir || !string.Equals(actionCombo.SelectedIndex == 0 ? "Allow" : "Block", original.Action, StringComparison.OrdinalIgnoreCase)
                 || enabledCheck.Checked != string.Equals(original.Enabled, "Yes", StringComparison.OrdinalIgnoreCase)
-                || !string.Equals(ProtocolName(original.Protocol), protocolCombo.Text.Trim(), StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(HoursOfUseService.NormalizeProtocol(original.Protocol), protocolCombo.Text.Trim(), StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(profiles.Replace(" ", ""), origProfiles.Replace(" ", ""), StringComparison.OrdinalIgnoreCase)
                 || (IsAny(original.Program) ? "" : original.Program) != programBox.Text.Trim()
                 || (IsAny(original.LocalPort) ? "" : original.LocalPort) != ResolvePorts(localPortBox.Text)
                 || (IsAny(original.RemotePort) ? "" : original.RemotePort) != ResolvePorts(remotePortBox.Text)
                 || (IsAny(original.LocalIp) ? "" : original.LocalIp) != ResolveAddresses(localIpBox.Text)
-                || (dnsAddresses == null && (IsAny(original.RemoteIp) ? "" : original.RemoteIp) != ResolveAddresses(remoteIpBox.Text))
-                || dnsAddresses != null
+                || dnsAddresses != null || (IsAny(original.RemoteIp) ? "" : original.RemoteIp) != ResolveAddresses(remoteIpBox.Text)
                 || (originalNames != null && originalNames.Count > 0 && dnsNames == null)
                 || descriptionBox.Text.Trim() != ReadDescription(original).Trim()
                 || interfaceCombo.SelectedIndex != InterfaceIndex(original.InterfaceTypes);

@@ -150,20 +150,6 @@ namespace WinFwView
             return list;
         }
 
-        static string RunNetsh(string arguments)
-        {
-            try
-            {
-                using (Process p = Process.Start(new ProcessStartInfo("netsh", arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true }))
-                {
-                    string output = p.StandardOutput.ReadToEnd(), error = p.StandardError.ReadToEnd();
-                    p.WaitForExit();
-                    return p.ExitCode == 0 ? null : (output + " " + error).Trim();
-                }
-            }
-            catch (Exception ex) { return ex.Message; }
-        }
-
         static string RunPowerShell(string script)
         {
             try
@@ -197,12 +183,12 @@ namespace WinFwView
             foreach (AdapterState adapter in candidates)
             {
                 string name = adapter.AdapterName.Replace("\"", "");
-                string error = RunNetsh("interface ipv4 set dnsservers name=\"" + name + "\" source=static address=" + SafeIPv4Servers[0] + " register=primary validate=no")
-                    ?? RunNetsh("interface ipv4 add dnsservers name=\"" + name + "\" address=" + SafeIPv4Servers[1] + " index=2 validate=no");
+                string error = RuleDialog.RunNetsh("interface ipv4 set dnsservers name=\"" + name + "\" source=static address=" + SafeIPv4Servers[0] + " register=primary validate=no")
+                    ?? RuleDialog.RunNetsh("interface ipv4 add dnsservers name=\"" + name + "\" address=" + SafeIPv4Servers[1] + " index=2 validate=no");
                 if (error != null) { errors.Add(adapter.AdapterName + ": " + error); continue; }
                 // IPv6 is best effort: an adapter without IPv6 keeps working on IPv4.
-                if (RunNetsh("interface ipv6 set dnsservers name=\"" + name + "\" source=static address=" + SafeIPv6Servers[0] + " register=primary validate=no") == null)
-                    RunNetsh("interface ipv6 add dnsservers name=\"" + name + "\" address=" + SafeIPv6Servers[1] + " index=2 validate=no");
+                if (RuleDialog.RunNetsh("interface ipv6 set dnsservers name=\"" + name + "\" source=static address=" + SafeIPv6Servers[0] + " register=primary validate=no") == null)
+                    RuleDialog.RunNetsh("interface ipv6 add dnsservers name=\"" + name + "\" address=" + SafeIPv6Servers[1] + " index=2 validate=no");
                 saved.RemoveAll(s => s.AdapterId == adapter.AdapterId);
                 saved.Add(adapter);
             }
@@ -221,8 +207,8 @@ namespace WinFwView
             foreach (AdapterState adapter in saved)
             {
                 string name = adapter.AdapterName.Replace("\"", "");
-                string error = RunNetsh("interface ipv4 set dnsservers name=\"" + name + "\" source=dhcp");
-                RunNetsh("interface ipv6 set dnsservers name=\"" + name + "\" source=dhcp");
+                string error = RuleDialog.RunNetsh("interface ipv4 set dnsservers name=\"" + name + "\" source=dhcp");
+                RuleDialog.RunNetsh("interface ipv6 set dnsservers name=\"" + name + "\" source=dhcp");
                 if (error != null)
                 {
                     // An adapter that is gone has nothing left to restore.

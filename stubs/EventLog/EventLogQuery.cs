@@ -18,7 +18,6 @@ namespace System.Diagnostics.Eventing.Reader
 
         public EventLogQuery(string path, PathType pathType, string query)
         {
-            if (path == null) throw new ArgumentNullException(nameof(path));
         }
 
         public bool ReverseDirection { get; set; }

@@ -19,7 +19,6 @@ namespace System.Diagnostics.Eventing.Reader
 
         public EventLogReader(EventLogQuery eventQuery, EventBookmark bookmark)
         {
-            if (eventQuery == null) throw new ArgumentNullException(nameof(eventQuery));
         }
 
         // the log is empty: there is never a next event

@@ -16,7 +16,6 @@ namespace System.Diagnostics.Eventing.Reader
     {
         public EventLogWatcher(EventLogQuery eventQuery)
         {
-            if (eventQuery == null) throw new ArgumentNullException(nameof(eventQuery));
         }
 
         // never raised: nothing is ever written to the empty log

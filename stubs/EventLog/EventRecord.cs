@@ -45,7 +45,6 @@ namespace System.Diagnostics.Eventing.Reader
     {
         public EventLogPropertySelector(IEnumerable<string> propertyQueries)
         {
-            if (propertyQueries == null) throw new ArgumentNullException(nameof(propertyQueries));
         }
     }
 }

@@ -40,7 +40,6 @@ namespace App.Controls
         /// <summary>What the audit policy holds for the subcategories that matter here.</summary>
         public sealed class PolicyState
         {
-            public bool ReadSucceeded;
             /// <summary>Subcategory name -> audit flags (1 success, 2 failure).</summary>
             public readonly Dictionary<string, uint> Flags = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
             /// <summary>Subcategories a domain Group Policy sets.</summary>
@@ -83,9 +82,6 @@ namespace App.Controls
             new object[] { "Directory Service Access", "{0CCE923B-69AE-11D9-BED3-505054503030}", new int[] { 4661, 4662 } },
         };
 
-        [DllImport("kernel32.dll")]
-        static extern ulong GetTickCount64();
-
         [DllImport("advapi32.dll", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.U1)]
         static extern bool AuditQuerySystemPolicy([In] Guid[] subcategories, uint count, out IntPtr policy);
@@ -106,7 +102,8 @@ namespace App.Controls
         {
             var snapshot = new AuditSnapshot();
             // Right after start-up Windows writes its boot entries in a burst, which says nothing.
-            if (GetTickCount64() < 10UL * 60 * 1000)
+            DateTime? boot = ProblemReporter.GetLastBootTime();
+            if (boot.HasValue && DateTime.UtcNow - boot.Value < TimeSpan.FromMinutes(10))
             {
                 snapshot.ErrorMessage = "not measured in the first 10 minutes after Windows started";
                 return snapshot;
@@ -211,7 +208,6 @@ namespace App.Controls
                     try { state.Flags[(string)row[0]] = ((NativeAuditPolicy)Marshal.PtrToStructure(buffer, typeof(NativeAuditPolicy))).PolicyFlags; }
                     finally { AuditFree(buffer); }
                 }
-                state.ReadSucceeded = state.Flags.Count > 0;
             }
             catch { }
             state.Missing = FirewallLog.AuditMissing() ?? new List<string>();
@@ -247,7 +243,6 @@ namespace App.Controls
         public static List<Finding> BuildFindings(AuditSnapshot snapshot, PolicyState policy, string machineName)
         {
             var findings = new List<Finding>();
-            if (snapshot == null || !snapshot.ReadSucceeded) return findings;
             CultureInfo culture = CultureInfo.InvariantCulture;
             // Every slice must be high: a short burst is not a load. Over 20 entries/s is
             // MEDIUM; over 60/s, or the service at 40 % of a core or more, is HIGH.
@@ -263,7 +258,7 @@ namespace App.Controls
                     {
                         string name = (string)row[0];
                         uint flags;
-                        if (((int[])row[2]).Contains(top.Key) && policy != null && policy.Flags.TryGetValue(name, out flags) && flags != 0 && !causes.Contains(name)) causes.Add(name);
+                        if (((int[])row[2]).Contains(top.Key) && policy.Flags.TryGetValue(name, out flags) && flags != 0 && !causes.Contains(name)) causes.Add(name);
                     }
                 }
                 string rate = snapshot.WindowNoiseRate.ToString("0.#", culture);
@@ -298,31 +293,25 @@ namespace App.Controls
                     FixInstructions = "Nothing - wait. The backlog can take up to an hour; until then Quametix sees failed logins and port scans that much later."
                 });
             }
-            if (policy != null)
+            List<string> enforced = policy.Missing.Where(m => policy.SetByDomainPolicy.Any(d => m.StartsWith(d, StringComparison.OrdinalIgnoreCase))).ToList();
+            if (enforced.Count > 0)
             {
-                List<string> enforced = policy.Missing.Where(m => policy.SetByDomainPolicy.Any(d => m.StartsWith(d, StringComparison.OrdinalIgnoreCase))).ToList();
-                if (enforced.Count > 0)
+                findings.Add(new Finding
                 {
-                    findings.Add(new Finding
-                    {
-                        Title = NeededOffTitle,
-                        Details = "A domain Group Policy switches off auditing of " + string.Join(", ", enforced.ToArray()) + ". Without it Quametix does not see these connections or failed logins.",
-                        FixInstructions = "Nothing on this computer: Quametix never overrides a domain policy. Give the text for the administrator to whoever manages the domain.",
-                        AdministratorText = "On " + machineName + " the domain Group Policy switches off the audit subcategories " + string.Join(", ", enforced.ToArray()) + ". The firewall protection on this computer (Quametix) needs them."
-                            + "\nPlease set them in the GPO (Computer Configuration > Policies > Windows Settings > Security Settings > Advanced Audit Policy Configuration): Filtering Platform Connection: Success and Failure; Filtering Platform Packet Drop: Failure; Logon and Kerberos Authentication Service: at least Failure. 'gpresult /h gp.html' on " + machineName + " shows which GPO sets them."
-                    });
-                }
+                    Title = NeededOffTitle,
+                    Details = "A domain Group Policy switches off auditing of " + string.Join(", ", enforced.ToArray()) + ". Without it Quametix does not see these connections or failed logins.",
+                    FixInstructions = "Nothing on this computer: Quametix never overrides a domain policy. Give the text for the administrator to whoever manages the domain.",
+                    AdministratorText = "On " + machineName + " the domain Group Policy switches off the audit subcategories " + string.Join(", ", enforced.ToArray()) + ". The firewall protection on this computer (Quametix) needs them."
+                        + "\nPlease set them in the GPO (Computer Configuration > Policies > Windows Settings > Security Settings > Advanced Audit Policy Configuration): Filtering Platform Connection: Success and Failure; Filtering Platform Packet Drop: Failure; Logon and Kerberos Authentication Service: at least Failure. 'gpresult /h gp.html' on " + machineName + " shows which GPO sets them."
+                });
             }
             return findings;
         }
 
-        /// <summary>"45 s", "12 min", "2 h 5 min".</summary>
+        /// <summary>"45 s", "12 min", "2 h 05 min" (ApprovalStore.FormatDuration).</summary>
         public static string FormatDuration(int seconds)
         {
-            if (seconds < 60) return Math.Max(0, seconds) + " s";
-            if (seconds < 3600) return seconds / 60 + " min";
-            int minutes = seconds / 60 % 60;
-            return seconds / 3600 + " h" + (minutes > 0 ? " " + minutes + " min" : "");
+            return ApprovalStore.FormatDuration(TimeSpan.FromSeconds(seconds));
         }
     }
 }

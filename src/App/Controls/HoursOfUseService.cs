@@ -245,7 +245,7 @@ namespace App.Controls
         }
 
         // Single-line fields only.
-        static string Clean(string text)
+        internal static string Clean(string text)
         {
             // Tabs and line breaks would split a field into extra columns or lines in the
             // tab-separated file, so they become spaces.

@@ -24,8 +24,6 @@ namespace App.Controls
         // Where setup puts Quametix.exe.
         public static string TargetExe { get { return Path.Combine(ProgramFiles, "Quametix", "Quametix.exe"); } }
 
-        public static string LogFile { get { return Path.Combine(SettingsStore.DataFolder, "setup.log"); } }
-
         // The installation folder, or null when Quametix is not installed there.
         public static string A()
         {
@@ -43,7 +41,7 @@ namespace App.Controls
         {
             try
             {
-                string path = LogFile;
+                string path = Path.Combine(SettingsStore.DataFolder, "setup.log");
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 FileInfo info = new FileInfo(path);
                 if (info.Exists && info.Length > RotateBytes)

@@ -54,9 +54,9 @@ namespace App.Controls
                 SentEntry entry = new SentEntry
                 {
                     Time = DateTime.UtcNow,
-                    Kind = Clean(kind),
-                    Host = Clean(host),
-                    Detail = Clean(detail),
+                    Kind = HoursOfUseService.Clean(kind),
+                    Host = HoursOfUseService.Clean(host),
+                    Detail = HoursOfUseService.Clean(detail),
                     Count = Math.Max(1, count),
                     Answered = answered,
                     Source = ProblemReporter.IsService || !Environment.UserInteractive ? "service" : "window"
@@ -144,12 +144,6 @@ namespace App.Controls
                 entries.Add(new SentEntry { Time = time, Count = count, Answered = f[2] != "0", Source = f[3], Kind = f[4], Host = f[5], Detail = string.Join(" ", f.Skip(6).ToArray()) });
             }
             return entries;
-        }
-
-        // Tabs and line breaks would break the one-line format.
-        private static string Clean(string text)
-        {
-            return (text ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
         }
     }
 }
